@@ -77,7 +77,7 @@ class Launcher : Form
         Shown += async (s,e)=>await UpdateGame(true); FormClosing += (s,e)=>{ if(updating) e.Cancel=true; };
     }
     string ReadActive(){ try{string p=File.ReadAllText(Path.Combine(home,"active-version.txt")).Trim(); string full=SafePath(home,p); if(File.Exists(Path.Combine(full,"RogueRacing.exe"))) return full;}catch{} return home; }
-    static string SafePath(string root,string relative){ if(string.IsNullOrWhiteSpace(relative)||Path.IsPathRooted(relative)||relative.Contains(":")||relative.Split(new[]{'/','\\'}).Any(x=>x=="..")) throw new Exception("Unsafe update path"); string full=Path.GetFullPath(Path.Combine(root,relative)); if(!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase)) throw new Exception("Update path escaped installation"); return full; }
+    static string SafePath(string root,string relative){ if(string.IsNullOrWhiteSpace(relative)||Path.IsPathRooted(relative)||relative.Contains(":")||relative.Split(new[]{'/','\\'}).Any(x=>x=="..")) throw new Exception("Unsafe update path"); string full=Path.GetFullPath(Path.Combine(root,relative)); if(!full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new Exception("Update path escaped installation"); return full; }
     static string Hash(string p){using (var f=File.OpenRead(p))using (var h=SHA256.Create()) return BitConverter.ToString(h.ComputeHash(f)).Replace("-","").ToLowerInvariant(); }
     Release Verify(string text){
         var e=json.Deserialize<Envelope>(text); var payload=Convert.FromBase64String(e.payload);
