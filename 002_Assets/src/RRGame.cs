@@ -75,13 +75,14 @@ namespace ZenneVik.RogueRacing
             changed = changed | next != current;
             return next;
         }
+        private struct SwitchColumn { public Rect r; public RRGame owner; public bool changed; public bool Switch(float y, string title, string help, bool current, bool enabled) => owner.CheckboxRow(r, ref changed, y, title, help, current, enabled); }
 
         private bool CanAddFantasyItem(FantasyItem c)
         {
             return c.constructor == fantasy.constructors && !fantasy.drivers.Contains(c.id) && !fantasy.teams.Contains(c.id) && !(fantasy.Cost + c.price > 100);
         }
 
-        private Vector2 ProjectDebrief(Rect area, Vector3 p)
+        private Vector2 MapPoint(Vector3 p, Rect area)
         {
             return debriefMap.Project(area, p);
         }
@@ -91,14 +92,14 @@ namespace ZenneVik.RogueRacing
             return c.page == tablePage && TableVisible(c.name);
         }
 
-        internal static void DrawLabel(Rect r, string text, int size, Color color, bool bold = false)
+        internal static void vt(Rect r, string text, int size, Color color, bool bold = false)
         {
             GUIStyle style = new GUIStyle(GUI.skin.label) { fontSize = size, fontStyle = bold ? FontStyle.Bold : FontStyle.Normal, wordWrap = true };
             style.normal.textColor = color;
             GUI.Label(r, text, style);
         }
 
-        internal static void DrawCaption(Rect r, string text, int size, Color color, bool bold = false)
+        internal static void vw(Rect r, string text, int size, Color color, bool bold = false)
         {
             GUIStyle style = new GUIStyle(GUI.skin.label) { fontSize = size, fontStyle = bold ? FontStyle.Bold : FontStyle.Normal, wordWrap = true };
             style.normal.textColor = color;

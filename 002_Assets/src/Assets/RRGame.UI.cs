@@ -13,11 +13,11 @@ namespace ZenneVik.RogueRacing
             var ink=new Color(0.07f,0.09f,0.09f);
             Text(new Rect(650,110,620,70),"ROGUE RACING",42,ink,true);
             Text(new Rect(680,175,560,40),"I N F O R M A T I O N",20,ink,true);
-            InfoTopic(new Rect(225,265,430,250),"ABOUT THE GAME","A turn-based racing\ncard game.",null);
-            InfoTopic(new Rect(720,270,420,250),"HOW TO PLAY","Plan your cards.\nPress GO. Race.",()=>Go("howto"));
-            InfoTopic(new Rect(1190,270,390,250),"ZENNEVIK WEBSITE","News and updates  ↗",()=>Application.OpenURL("https://www.studio-site.example"));
-            InfoTopic(new Rect(480,585,510,270),"JOIN THE DISCORD","Meet the community  ↗",()=>Application.OpenURL("https://discord.gg/INVITE_CODE"));
-            InfoTopic(new Rect(1075,585,510,270),"CREDITS","The people behind the game  →",()=>Go("credits"));
+            DrawMenuPanel(new Rect(225,265,430,250),"ABOUT THE GAME","A turn-based racing\ncard game.",null,ink);
+            DrawMenuPanel(new Rect(720,270,420,250),"HOW TO PLAY","Plan your cards.\nPress GO. Race.",OpenHowToPlay,ink);
+            DrawMenuPanel(new Rect(1190,270,390,250),"ZENNEVIK WEBSITE","News and updates  ↗",()=>Application.OpenURL("https://www.studio-site.example"),ink);
+            DrawMenuPanel(new Rect(480,585,510,270),"JOIN THE DISCORD","Meet the community  ↗",()=>Application.OpenURL("https://discord.gg/INVITE_CODE"),ink);
+            DrawMenuPanel(new Rect(1075,585,510,270),"CREDITS","The people behind the game  →",()=>modal="CREDITS",ink);
             if(BackButton("Back"))Go("title");
             SettingsShortcut("info");
         }

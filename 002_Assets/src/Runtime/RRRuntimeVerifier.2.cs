@@ -17,7 +17,7 @@ namespace ZenneVik.RogueRacing
             game.validationFreeze = true;
             game.data.settings.master = 0f;
             AudioListener.volume = 0f;
-            game.profile.accessMode = ProfileAccess.ExtraGarages;
+            game.profile.accessMode = RRAccessMode.ExtraGarages;
             game.profile.name = "Robin";
 
             Check(!RRLocalPlaytest.Enabled, "Experimental controls enabled in public build");
@@ -202,7 +202,7 @@ namespace ZenneVik.RogueRacing
         {
             if(Application.version!="0.1.36"||RRStintPreview.IsPreview||RRLocalPlaytest.Enabled||!RRRequiredPitPreview.Enabled)throw new Exception("036 public gates");
             game.validationFreeze=true;
-            game.profile.tutorialComplete=true; game.profile.accessMode=ProfileAccess.ExtraGarages;
+            game.profile.tutorialComplete=true; game.profile.accessMode=RRAccessMode.ExtraGarages;
             CareerRules.Begin(game.profile,3);
             game.Go("career"); yield return Capture("036-career");
             game.ReviewHybridStarter(); yield return Capture("036-hybrid-starter");
@@ -211,7 +211,7 @@ namespace ZenneVik.RogueRacing
             yield return VerifyPitDeck036(game);
             game.sim=null; game.data.race=null;
             game.profile=CareerRules.NewProfile("Unity Test Driver");
-            game.profile.accessMode=ProfileAccess.ExtraGarages; game.profile.tutorialComplete=true;
+            game.profile.accessMode=RRAccessMode.ExtraGarages; game.profile.tutorialComplete=true;
             game.data.profiles.Clear(); game.data.profiles.Add(game.profile); game.data.active=game.profile.id;
             game.Go("modes");
             yield return VerifyRelease035(game);

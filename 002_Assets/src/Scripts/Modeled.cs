@@ -44,7 +44,7 @@ public static class RRDriverTemperament {
     // Assembles a varied narrative snippet from library fragments using a seeded sequence.
     public static string Biography(DriverTemperament t, string name, string mate, string rival) {
         if (bank == null) {
-            var asset = Resources.Load<TextAsset>("driver-biography-v1");
+            var asset = UnityEngine.Resources.Load<TextAsset>("driver-biography-v1");
             if (asset == null) throw new InvalidOperationException("Driver biography library missing");
             bank = JsonUtility.FromJson<RRBiographyBank>(asset.text);
         }

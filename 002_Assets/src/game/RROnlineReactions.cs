@@ -53,3 +53,22 @@ System.Collections.IEnumerator Start(){folder=Environment.GetEnvironmentVariable
  yield return Shot("01-online-tracks");game.OnlineReviewTab("deck");yield return Shot("02-online-deck");game.OnlineReviewTab("shop");yield return Shot("03-online-shop");game.OnlineReviewTab("tracks");System.IO.File.WriteAllText(System.IO.Path.Combine(folder,"menus-ready.txt"),"PASS");
  while(true){var view=game.online.view;string next=null;if(view?.race!=null&&game.screen=="race"&&view.phase=="planning")next=view.qualifying?"04-qualifying-cockpit":"08-head-to-head-cockpit";if(view?.race!=null&&view.phase=="grid")next="07-side-by-side-grid";if(game.screen=="online-results")next=view.qualifying?"05-qualifying-result":"09-head-to-head-result";if(next!=null&&!captured.Contains(next)){yield return Shot(next);if(next=="05-qualifying-result"&&game.online.view.account.tracks.Any(t=>t.track==game.online.view.race.track&&t.completed)){game.OnlineReviewRating(game.online.view.race.track);yield return Shot("06-track-rating");game.modal="";}}yield return null;}}
 System.Collections.IEnumerator Shot(string name){captured.Add(name);yield return new WaitForSecondsRealtime(.8f);yield return new WaitForEndOfFrame();ScreenCapture.CaptureScreenshot(System.IO.Path.Combine(folder,name+".png"));yield return new WaitForSecondsRealtime(.2f);}}}
+// The request side of the local server: one HTTP request a connection, handed to the main thread (Update) as a Job.
+namespace ZenneVik.RogueRacing{using System;using System.Collections.Generic;using System.Linq;using UnityEngine;
+public partial class RROnlineServer{static string Failure(string error){return JsonUtility.ToJson(new OnlineReply{ok=false,error=error});}
+void Serve(System.Net.Sockets.TcpClient socket){try{using(socket){var stream=socket.GetStream();stream.ReadTimeout=stream.WriteTimeout=10000;var data=new List<byte>();var buffer=new byte[8192];int end=-1;
+ while(end<0){int n=stream.Read(buffer,0,buffer.Length);if(n<=0)return;data.AddRange(buffer.Take(n));for(int i=Math.Max(0,data.Count-n-3);i+3<data.Count&&end<0;i++)if(data[i]=='\r'&&data[i+1]=='\n'&&data[i+2]=='\r'&&data[i+3]=='\n')end=i;if(end<0&&data.Count>16384){Respond(stream,Failure("Request header too large."),431);return;}}
+ var head=new RequestHead{lines=System.Text.Encoding.ASCII.GetString(data.ToArray(),0,end).Split("\r\n")};var start=head.lines[0].Split(' ');
+ if(start.Length!=3||start[0]!="POST"||start[1]!="/online"){Respond(stream,Failure("Not found."),404);return;}
+ if(!int.TryParse(HeaderValue("Content-Length",ref head),out int length)||length<0||length>65536){Respond(stream,Failure("A request body of at most 64 KB is required."),411);return;}
+ var body=data.Skip(end+4).ToList();while(body.Count<length){int n=stream.Read(buffer,0,buffer.Length);if(n<=0)break;body.AddRange(buffer.Take(n));}
+ if(body.Count<length){Respond(stream,Failure("Incomplete request."),400);return;}
+ var json=System.Text.Encoding.UTF8.GetString(body.ToArray(),0,length);var auth=HeaderValue("Authorization",ref head);var secret=auth.StartsWith("Bearer ")?auth.Substring(7).Trim():"";
+ if(secret==""){Respond(stream,Failure("Sign-in required."),401);return;}
+ OnlineRequest request=null;try{request=JsonUtility.FromJson<OnlineRequest>(json);}catch{}
+ if(request==null){Respond(stream,Failure("Invalid request."),400);return;}
+ if(request.op=="_host_access"&&homeSecurity!=null&&!homeSecurity.Host(secret)){Respond(stream,Failure("Host authentication required."),403);return;}
+ var job=new Job{account=Hash(secret),name=request.name,json=json};jobs.Enqueue(job);
+ if(!job.signal.Wait(15000)){Respond(stream,Failure("The server is busy. Try again."),503);return;}
+ Respond(stream,job.response,200);}}
+catch(Exception e){Debug.LogWarning("RR_ONLINE_CONNECTION_FAILED "+e.GetType().Name);}finally{System.Threading.Interlocked.Decrement(ref connections);}}}}

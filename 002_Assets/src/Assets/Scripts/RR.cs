@@ -10,7 +10,6 @@ namespace ZenneVik.RogueRacing
 /// <summary>Clean IMGUI shell around the existing race and scenery engine.</summary>
 public partial class RRGame : MonoBehaviour
 {
-    public string notice { get; set; }
 
     private void DecorationInspector()
     {
@@ -208,7 +207,7 @@ public partial class RRGame : MonoBehaviour
         for (int y = 0; y < 32; y++) for (int x = 0; x < 32; x++)
         {
             Vector2 p = new Vector2(x, 31 - y);
-            float d = Mathf.Min(Dist(p, new Vector2(6, 16), new Vector2(13, 24)), Dist(p, new Vector2(13, 24), new Vector2(26, 7)));
+            float d = Mathf.Min(DistanceToSegment(p, new Vector2(6, 16), new Vector2(13, 24)), DistanceToSegment(p, new Vector2(13, 24), new Vector2(26, 7)));
             displayTick.SetPixel(x, y, new Color(.7f,1f,.3f, Mathf.Clamp01(2.2f - d)));
         }
         displayTick.Apply();

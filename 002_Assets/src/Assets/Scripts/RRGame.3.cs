@@ -237,7 +237,7 @@ namespace ZenneVik.RogueRacing
             audio = gameObject.AddComponent<RRAudio>(); StartCoroutine(gameObject.AddComponent<RRReports>().Retry());
             if (!ValidationMode) screen = "title";
             if (RROnlineServer.IsTestClient) StartCoroutine(StartOnlineTestClient());
-            StartCoroutine(CheckReleaseOnLaunch());
+            StartCoroutine(CheckForUpdates());
         }
         public string notice { get => storedNotice; set { storedNotice = value;
             // Draw notices inside the live HUD.

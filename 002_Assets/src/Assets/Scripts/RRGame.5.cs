@@ -349,7 +349,7 @@ namespace ZenneVik.RogueRacing
             if (turn.samples.Count==0) return 0;
             for(int i=1;i<turn.samples.Count;i++)
             {
-                var a=turn.samples[i-1],b=turn.samples[i]; if (distance<=b.distance) return Mathf.Lerp(a.speed,b.speed,Mathf.InverseLerp(a.distance,b.distance,distance));
+                SpeedSample a=turn.samples[i-1],b=turn.samples[i]; if (distance<=b.distance) return Mathf.Lerp(a.speed,b.speed,Mathf.InverseLerp(a.distance,b.distance,distance));
             }
             return turn.samples.Last().speed;
         }    }

@@ -8,16 +8,16 @@ namespace ZenneVik.RogueRacing
 {
     public partial class RRRuntimeVerifier : MonoBehaviour
     {
-        IEnumerator RuntimePitRejoin(RRGame game)
+        IEnumerator VerifyRaceGuidance(RRGame game)
         {
             AudioListener.volume=0f;
             game.data.settings.master=game.data.settings.music=game.data.settings.sfx=game.data.settings.commentary=0f;
             game.trackId=3;game.series=3;game.presentation=1;
             game.StartRace(false,false);yield return null;
-            Racer p=game.sim.state.racers[0];TrackData track=game.sim.track;
+            Racer p=game.sim.state.racers[0];TrackDef track=game.sim.track;
             game.raceRecorded=true;game.modal="";game.notice="";foreach(Racer rival in game.sim.state.racers.Skip(1))rival.pos=50f;
             float approach=track.lap-track.PitEntryOffset;
-            void Place(float pos,bool armed,int pitPhase){p.pos=pos+track.start;p.speed=42;p.pitArmed=armed;p.pitPhase=pitPhase;p.turnsIn=0;p.incline=0;}
+            void Place(float pos,bool armed,int pitPhase){p.pos=pos;p.speed=42;p.pitArmed=armed;p.pit=pitPhase;p.pitApproach=null;p.lane=0;}
             Place(approach-20,false,0);
             yield return Capture("01-no-pit-corner");
             game.Pit();if(RRRaceGuidance.Resolve(track,p,false).target!=RRGuidanceTarget.PitEntry)throw new Exception("Pit button does not switch navigation");
@@ -30,7 +30,7 @@ namespace ZenneVik.RogueRacing
             if(entryStrip!=null&&entryStrip.enabled)throw new Exception("Next-lap corner remains highlighted during pit approach");
             Place(approach,true,2);game.presentation=1;game.world.view=1;game.world.Tick(0,false);
             yield return Capture("05-pit-service");
-            float lastCorner=track.corners.Max(c=>c.end),finishedCorner=track.corners.Max(c=>c.arc);
+            float lastCorner=track.corners.Max(c=>track.Entry(c)),finishedCorner=track.corners.Max(c=>track.Entry(c)+Mathf.Repeat(c.exit-c.entry,track.lap));
             Place(track.finish-track.lap+lastCorner-10,false,0);
             yield return Capture("06-before-last-corner");
             if(!RRRaceGuidance.Resolve(track,p,false).IsCorner)throw new Exception("Finish replaced an actual upcoming corner");
@@ -47,7 +47,7 @@ namespace ZenneVik.RogueRacing
             if(p.pitArmed)throw new Exception("Requested impossible stop after last eligible entry");
             checks.Add("Muted native cockpit/overhead: pit request switches distance, cancellation restores corner, service label replaces countdown; last corner retains its guidance until entered; final straight shows flag including stale pit request and 1m remaining; no upcoming-corner road marker for pit/finish; unavailable stop rejected.");
         }
-        IEnumerator AppVisuals(RRGame game)
+        IEnumerator VerifySections035(RRGame game)
         {
             game.validationFreeze=true;game.data.settings.master=0;AudioListener.volume=0;
             game.profile.accessMode=2;game.profile.tutorialComplete=true;game.Go("hex");RRHexEditor e=game.hex;e.NewMap();

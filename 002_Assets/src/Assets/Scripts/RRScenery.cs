@@ -37,7 +37,7 @@ namespace ZenneVik.RogueRacing
         public static bool IsDry(TrackDef track) => new[] { "Morocco", "Namibia", "Chile", "Peru", "Iceland" }.Contains(track.region) || (track.region == "USA" && (track.id == 17 || track.id == 22));
         public static Vector3 LightDirection(CircuitPanorama entry)
         {
-            var longitude = (.5f - entry.lightU) * Mathf.PI * 2, latitude = entry.lightV * Mathf.PI;
+            float longitude = (.5f - entry.lightU) * Mathf.PI * 2, latitude = entry.lightV * Mathf.PI;
             var local = new Vector3(Mathf.Cos(longitude) * Mathf.Sin(latitude), Mathf.Cos(latitude), Mathf.Sin(longitude) * Mathf.Sin(latitude));
             return (Quaternion.AngleAxis(-entry.rotation, Vector3.up) * Quaternion.AngleAxis(-entry.horizonTilt, Vector3.forward) * local).normalized;
         }

@@ -33,6 +33,7 @@ namespace ZenneVik.RogueRacing
         public List<Transform> cars = new List<Transform>();
         public float yaw = 25f, pitch = 53f, zoom = 40f;
         public int view = 3;
+        public const int Chassis = 1, Chase = 3;
         public bool follow = true;
         public List<float> displayed = new List<float>();
         public List<Quaternion> orientations = new List<Quaternion>();

@@ -42,6 +42,7 @@ namespace ZenneVik.RogueRacing
     p.run = run;
     RRDriverTemperament.Ensure(run);
   }
+  public static List<CareerDriver> Opponents(Profile p) => p.run?.drivers?.Where(d => d != null && d.id != p.id).ToList() ?? new List<CareerDriver>();
   public static List<CareerDriver> Standings(Career run)
   {
    var ordered = run.drivers.ToList();

@@ -6,7 +6,7 @@ namespace ZenneVik.RogueRacing
 {
     public partial class RRRuntimeVerifier : MonoBehaviour
     {
-        IEnumerator VerifyHexCrossings(RRGame game)
+        IEnumerator VerifyBatteryApproach035(RRGame game)
         {
             game.validationFreeze = true;
             game.data.settings.master = 0;
@@ -46,7 +46,7 @@ namespace ZenneVik.RogueRacing
             yield return VerifyBatterySupply035(game);
         }
 
-        IEnumerator VerifyCleanWheelTargets(RRGame game)
+        IEnumerator VerifyCleanWheel(RRGame game)
         {
             foreach (int presentation in new[] { 1, 3 })
             {
@@ -123,7 +123,7 @@ namespace ZenneVik.RogueRacing
             checks.Add("Clean wheel actual screen hit targets: cards, close, lock, REFRESH, PIT, separate GO pedal in both views; turn-based GO; realtime release gate");
         }
 
-        IEnumerator VerifyObstacleResponses(RRGame game)
+        IEnumerator VerifyObstacles(RRGame game)
         {
             AudioListener.volume = 0;
             game.data.settings.master = game.data.settings.music = game.data.settings.sfx = game.data.settings.commentary = 0;
@@ -170,7 +170,7 @@ namespace ZenneVik.RogueRacing
             checks.Add("Muted native cockpit/overhead: amber card, GO selects unresolved obstacle, response panel, safe speed-limit banner, Oil/Cooling unavailable-cost states with free fallback, redraw retention, KEEP exclusion, pending response saved.");
         }
 
-        IEnumerator VerifyCircuitPanoramas(RRGame game)
+        IEnumerator VerifyPanorama(RRGame game)
         {
             if (System.Environment.GetEnvironmentVariable("RR_SCENERY_REFINEMENTS") == "1")
             {

@@ -173,6 +173,7 @@ namespace ZenneVik.RogueRacing {
         Dictionary<string, Texture2D> photos = new Dictionary<string, Texture2D>();
         public string screen = "home", returnScreen = "modes", modal = "", profileName = "", liveryName = "", trustCode = "", feedback = "";
         public int series = 3, presentation = 3, trackId = 1, selectedCard = -1, settingsDrawer = -1;
+        public const int Cockpit = 1, Overhead = 3;
         public string category = "All", deckBack = "tracks";
         public string activeTutorial="";
         public Dictionary<string, Texture2D> textures = new Dictionary<string, Texture2D>();

@@ -106,7 +106,7 @@ namespace ZenneVik.RogueRacing {
    game.Go("modes");yield return Capture("02-garage");
    game.Go("settings");game.OpenHowToPlay();
    for(int page=0;page<RRGame.HelpTitles.Length;page++){
-    typeof(RRGame).GetField("helpIndex",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).SetValue(game,page);
+    typeof(RRGame).GetField("helpIndex",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public).SetValue(game,page);
     yield return Capture("help-"+(page+1).ToString("00"));
    }game.modal="";checks.Add("All twelve current help topics rendered in the packaged game.");
    game.Go("hex");game.hex.draft=RRHexEditor.ConnectedExample();var draft=game.hex.draft;

@@ -212,7 +212,7 @@ public partial class RRRuntimeVerifier : MonoBehaviour {
   // before the normal race paths. Seed a fresh primitive draft so an older
   // saved map geometry cannot change this screenshot inventory.
   game.data.settings.trusted=false;game.Go("hex");yield return Capture("11-hex-creator");
-  game.hex.draft=new HexDraft();for(int q=-2;q<=2;q++)game.hex.draft.pieces.Add(RRHexEditor.Piece(q,0));
+  game.hex.draft=new HexDraft();for(int q=-2;q<=2;q++)game.hex.draft.pieces.Add(RRHexEditor.Piece(q,0,0));
   game.hex.draft.pieces.Add(RRHexEditor.Piece(3,0,2,3));
   game.hex.Rebuild();game.hex.pending=-1;
   game.hex.entry=1;game.hex.status=game.hex.PlacementIssue(RRHexEditor.Piece(3,-1,-1,1),-1);

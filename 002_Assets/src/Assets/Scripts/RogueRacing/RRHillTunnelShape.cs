@@ -59,6 +59,11 @@ namespace ZenneVik.RogueRacing
             if (Valid && AlongTunnel(p)) { Vector3 q; float d=Nearest(tunnel,p,out q); f=Mathf.Max(f,(2.12f+q.y)*(1-Mathf.SmoothStep(0,1,(d-HalfOpening-.2f)/3.3f))); }
             return f;
         }
+        public bool Blocks(Vector3 p, float radius)
+        {
+            if (p.x < bounds.min.x - radius || p.x > bounds.max.x + radius || p.z < bounds.min.z - radius || p.z > bounds.max.z + radius) return false;
+            Vector3 q; return RawHeight(p) >= .04f || Nearest(upper, p, out q) < HalfOpening + radius || (Valid && Nearest(tunnel, p, out q) < HalfOpening + radius);
+        }
         public bool Visible(Vector3 p)
         {
             Vector3 q; return RawHeight(p)>=.04f && (Nearest(lower,p,out q)>3.2f || AlongTunnel(p));

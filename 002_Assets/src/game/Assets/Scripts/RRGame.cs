@@ -101,7 +101,7 @@ public partial class RRGame:MonoBehaviour{
   if(decorationMarquee&&release){Rect box=DragRect(decorationDown,mouse);if(!decorationAdditive)decorationSelection.Clear();
    foreach(var pair in decorationObjects)if(pair.Value!=null&&pair.Value.gameObject.activeSelf&&box.Contains(DecorationUI(world.root.InverseTransformPoint(DecorationBounds(pair.Value).center)))){var one=decorations.First(x=>x.id==pair.Key);foreach(var d in decorations.Where(x=>!x.deleted&&(x.id==one.id||!string.IsNullOrEmpty(one.group)&&x.group==one.group)))decorationSelection.Add(d.id);}
    decorationMarquee=false;decorationInspectorOwner="";}}
- static Rect DragRect(Vector2 a,Vector2 b)=>Rect.MinMaxRect(Mathf.Min(a.x,b.x),Mathf.Min(a.y,b.y),Mathf.Max(a.x,b.x),Mathf.Max(a.y,b.y));
+ static Rect DragRect(Vector2 a,Vector2 b)=>UnityEngine.Rect.MinMaxRect(Mathf.Min(a.x,b.x),Mathf.Min(a.y,b.y),Mathf.Max(a.x,b.x),Mathf.Max(a.y,b.y));
  int DecorationHandle(Vector2 mouse,bool shift){if(SelectedDecorationCount==0||(!shift&&decorationMode==0))return -1;Vector2 c=DecorationUI(DecorationPivot());
   if(Vector2.Distance(mouse,c+new Vector2(65,-65))<18)return decorationMode==3?3:2;if(Mathf.Abs(Vector2.Distance(mouse,c)-80)<12)return 1;return -1;}
  void DrawDecorationSelection(){

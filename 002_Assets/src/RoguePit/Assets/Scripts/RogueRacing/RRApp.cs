@@ -15,8 +15,8 @@ public partial class RRGame : MonoBehaviour {
     }
     void DrawDebriefMap(Rect r,List<TurnRecord> history,TurnRecord selected){
         if(debriefMap==null)debriefMap=gameObject.AddComponent<RRDebriefMapView>();
-        Texture b=debriefMap.Get(world,r.width/r.height);if(b==null)return;
-        GUI.DrawTexture(r,b,ScaleMode.StretchToFill);
+        Texture map=debriefMap.Get(world,r.width/r.height);if(map==null)return;
+        GUI.DrawTexture(r,map,ScaleMode.StretchToFill);
         TrackDef g=sim.track;
         float best=float.MaxValue,bestS=0;Vector2 mouse=Event.current.mousePosition;
         for(int i=0;i<700;i++){float s=i*g.lap/700,n=s+g.lap/700;Vector2 p=MapPoint(g.At(s,0),r),d=MapPoint(g.At(n,0),r)-p;float u=d.sqrMagnitude<.001f?0:Mathf.Clamp01(Vector2.Dot(mouse-p,d)/d.sqrMagnitude);float e=Vector2.Distance(mouse,p+d*u);if(e<best){best=e;bestS=s+g.lap/700*u;}}

@@ -65,7 +65,7 @@ namespace ZenneVik.RogueRacing
                 Panel(new Rect(x, 415, 550, 370), .98f);
                 Rect(new Rect(x, 415, 550, 5), picked ? Color.cyan : new Color(.3f, .45f, .48f));
                 Text(new Rect(x + 20, 440, 510, 65), t.name.ToUpperInvariant(), 27, null, true);
-                MiniMap(new Rect(x + 135, 510, 280, 120), t);
+                MiniMap(new Rect(x + 135, 510, 280, 120), t, null);
                 Text(new Rect(x + 20, 640, 510, 35), "Your best: " + RROnlineRules.Time(view.account.tracks.FirstOrDefault(r => r.track == id)?.bestMilliseconds ?? 0), 22, null, true);
                 if (Button(new Rect(x + 30, 695, 490, 68), picked ? "CHOICE LOCKED" : "CHOOSE & LOCK", view.trackVote == 0 && online.connected && !online.sending && !view.paused && online.EstimatedNow < view.deadline)) online.Send(new OnlineRequest { op = "vote", track = id });
             }
