@@ -37,10 +37,12 @@ public class MinimapTests : IDisposable
         Assert.Equal(builds, map.GeometryBuilds);
     }
 
-    // The race run to the flag by the AI (the player's car too), then the results.
+    // A four-car race run to the flag by the AI (the player's car too), then the results.
     void FinishRace()
     {
         var sim = game.sim;
+        sim.state.racers = sim.state.racers.Take(4).ToList();
+        game.world.Setup(sim, game.profile);
         for (int i = 0; i < 3000 && !sim.Complete; i++) { foreach (var c in sim.state.racers) sim.PlanAI(c); sim.Step(.5f, false); }
         WheelTests.Frames(3);
         Assert.True(game.raceRecorded);
@@ -53,7 +55,7 @@ public class MinimapTests : IDisposable
     public void DebriefPicksADriverALapAndATurn()
     {
         FinishRace();
-        var rival = game.sim.Results().Skip(3).First(r => r.id != game.profile.id);
+        var rival = game.sim.Results().First(r => r.id != game.profile.id);
         WheelTests.Type("click " + rival.name);
         Assert.Contains(rival.name.ToUpper() + " · TELEMETRY", WheelTests.Screen());
         WheelTests.Type("click ›");

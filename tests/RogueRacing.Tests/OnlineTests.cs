@@ -268,7 +268,7 @@ public class OnlineProgramTests : IDisposable
         // Each turn both drivers play their first card (select, play) and hit GO.
         a.WaitScreen("HEAD-TO-HEAD RESULTS", 240, () => { foreach (var p in new[] { a, b }) p.Type("key Alpha1", "key Alpha1", "key Space"); });
         b.WaitScreen("HEAD-TO-HEAD RESULTS");
-        a.Type("click RATE THIS TRACK", "wait 0.5", "click 4 ★"); a.WaitScreen("Your rating has been updated.");
+        a.Type("click RATE THIS TRACK", "wait 0.5", "click 4 ★", "wait 1", "click CONTINUE"); a.WaitScreen("Your rating has been updated.");
         var db = JsonUtility.FromJson<OnlineDatabase>(File.ReadAllText(Path.Combine(server, "online-accounts.json")));
         Assert.All(db.accounts, x => Assert.Equal(1, x.wins + x.losses + x.draws));
         Assert.Equal(2000, db.accounts.Sum(x => x.rating));

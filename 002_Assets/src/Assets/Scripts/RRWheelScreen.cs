@@ -124,11 +124,12 @@ namespace ZenneVik.RogueRacing
         {
             if (!Live) return false;
             if (game.wheelHistoryOpen) { game.wheelHistoryOpen = false; return true; }
+            // The message strip lies over the hand (and a raised card), then the cards over the rest.
+            if (button == 0 && MessageReadoutBounds.Contains(d)) { game.wheelHistoryOpen = true; historyScroll = 0; return true; }
             int card = CardAt(d);
             if (card >= 0) { if (button == 1) game.ToggleKeepCard(card); else game.SelectCard(card); return true; }
             if (button == 0)
             {
-                if (MessageReadoutBounds.Contains(d)) { game.wheelHistoryOpen = true; historyScroll = 0; return true; }
                 if (Pedal.Contains(d)) { game.Resolve(); return true; }
                 if (InCircle(Refresh, d)) { game.RefreshHand(); return true; }
                 if (InCircle(PitButton, d)) { game.Pit(); return true; }
@@ -220,12 +221,6 @@ namespace ZenneVik.RogueRacing
             bool enabled = GUI.enabled; GUI.enabled = open && sim.StintCards;
             GUI.Button(Tank, new GUIContent("CARD TANK", "Open the card tank"), Style(18, cyan));
             GUI.enabled = enabled;
-            // The message strip (click it for the history) and the status line.
-            int priority; string status = sim.WheelStatus();
-            string message = sim.driverMessages.Read(Time.realtimeSinceStartup, "", status, out priority);
-            Fill(MessageReadoutBounds, new Color(0, .1f, .13f, .95f));
-            GUI.Button(MessageReadoutBounds, new GUIContent(message, "Message history"), Style(15, priority >= 2 ? amber : Color.white, TextAnchor.MiddleCenter, priority >= 2));
-            if (message != status) GUI.Label(Status, status, Style(15, dim));
             // REFRESH (lit while a redraw is possible) and PIT (lit while a stop is requested).
             bool refresh = game.RefreshArmed;
             Fill(Refresh, refresh ? new Color(0, .45f, .55f) : new Color(.08f, .1f, .11f));
@@ -235,6 +230,12 @@ namespace ZenneVik.RogueRacing
             // The hand: later cards lie over earlier ones; the raised card over all.
             for (int i = 0; i < me.hand.Count; i++) if (i != game.selectedCard) DrawCard(i, false);
             if (game.selectedCard >= 0 && game.selectedCard < me.hand.Count) DrawCard(game.selectedCard, true);
+            // The message strip (click it for the history) and the status line.
+            int priority; string status = sim.WheelStatus();
+            string message = sim.driverMessages.Read(Time.realtimeSinceStartup, "", status, out priority);
+            Fill(MessageReadoutBounds, new Color(0, .1f, .13f, .95f));
+            GUI.Button(MessageReadoutBounds, new GUIContent(message, "Message history"), Style(15, priority >= 2 ? amber : Color.white, TextAnchor.MiddleCenter, priority >= 2));
+            if (message != status) GUI.Label(Status, status, Style(15, dim));
             // The GO pedal.
             Fill(Pedal, game.busy ? new Color(.1f, .15f, .1f) : new Color(.05f, .35f, .12f));
             GUI.Button(new Rect(Pedal.x, Pedal.y, Pedal.width, 140), new GUIContent("GO", "Resolve the turn (Space)"), Style(40, Color.white));
