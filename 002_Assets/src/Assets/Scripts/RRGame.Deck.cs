@@ -18,12 +18,12 @@ namespace ZenneVik.RogueRacing
             var e = Event.current; Vector2 mouse = e.mousePosition;
             if (!deckPickedUp)
             {
-                foreach (var c in looseCards.Where(OnCurrentTablePage).ToList())
+                foreach (var c in looseCards.Where(OnCurrentTablePage).OrderBy(c => c == movingLoose).ToList()) // the moving card on top
                 {
                     var p = c == movingLoose && tableDragging ? mouse - tableDragOffset : c.at; var r = new Rect(p.x, p.y, TableCardSize.x, TableCardSize.y);
                     CardFace(r, c.name, inspectedDeckCard == c.name, true);
                     if (e.type == EventType.MouseDown && e.button == 0 && r.Contains(mouse))
-                    { movingLoose = c; movingFromDeck = ""; inspectedDeckCard = c.name; tableDragStart = mouse; tableDragOffset = mouse - c.at; tableDragging = true; e.Use(); }
+                    { movingLoose = c; movingFromDeck = ""; inspectedDeckCard = c.name; notice = ""; tableDragStart = mouse; tableDragOffset = mouse - c.at; tableDragging = true; e.Use(); }
                 }
                 Panel(tableDeckSpot, .9f);
                 Text(new Rect(tableDeckSpot.x, tableDeckSpot.y + 150, tableDeckSpot.width, 60), "YOUR DECK\n" + editDeck.Count + " cards", 26, default, true);
@@ -39,9 +39,9 @@ namespace ZenneVik.RogueRacing
                     var at = new Vector2(openDeckMat.x + 20 + i % 8 * 134, openDeckMat.y + 20 + i / 8 * 186);
                     var p = movingFromDeck == page[i] && tableDragging ? mouse - tableDragOffset : at; var r = new Rect(p.x, p.y, 120, 170);
                     CardFace(r, page[i], inspectedDeckCard == page[i], true);
-                    Text(new Rect(at.x, at.y + 150, 120, 22), "×" + editDeck.Count(n => n == page[i]), 16, Color.cyan, true);
+                    Text(new Rect(at.x, at.y + 169, 120, 17), "×" + editDeck.Count(n => n == page[i]), 14, Color.cyan, true);
                     if (e.type == EventType.MouseDown && e.button == 0 && r.Contains(mouse))
-                    { movingFromDeck = page[i]; movingLoose = null; inspectedDeckCard = page[i]; tableDragStart = mouse; tableDragOffset = mouse - at; tableDragging = true; e.Use(); }
+                    { movingFromDeck = page[i]; movingLoose = null; inspectedDeckCard = page[i]; notice = ""; tableDragStart = mouse; tableDragOffset = mouse - at; tableDragging = true; e.Use(); }
                 }
                 if (Button(new Rect(tableDeckSpot.x + 40, tableDeckSpot.yMax - 75, tableDeckSpot.width - 80, 55), "PUT DECK DOWN", true)) deckPickedUp = false;
             }
@@ -57,6 +57,7 @@ namespace ZenneVik.RogueRacing
             }
             TableTools();
             Text(new Rect(235, 905, 1450, 29), $"{editDeck.Count}/40 cards · minimum 5", 20);
+            Text(new Rect(235, 942, 1450, 31), notice != "" ? notice : inspectedDeckCard == "" ? "Drag cards from the table onto your deck, or pick up the deck and drag cards back." : inspectedDeckCard + " · " + Catalog.Card(inspectedDeckCard).description, 18);
             if (IconButton(new Rect(225, 982, 74, 74), 0, "Back", true)) { editingCareer = false; tableDraft = null; Go(deckBack); }
             if (Button(new Rect(1450, 988, 405, 65), "SAVE DECK →", editDeck.Count >= 5 && editDeck.Count <= 40))
             { if (SaveTableDeck()) { editingCareer = false; tableDraft = null; Go(deckBack); } else notice = "You do not own those card copies."; }
