@@ -14,7 +14,7 @@ namespace ZenneVik.RogueRacing
         public float latitude, longitude;
         public bool locationSet;
         public int panoramaTrackId;
-        public int laps = 3;
+        public int laps; // RRTrackGenerator.Compile clamps it to 1..10: an editor draft test-drives one lap, the examples set 2
         public float tile_radius = RRHexEditor.TileRadius;
         public List<HexPiece> pieces = new List<HexPiece>();
         public List<RRGame.Decoration> decorations = new List<RRGame.Decoration>();
