@@ -11,6 +11,7 @@ using Xunit;
 using ZenneVik.RogueRacing;
 
 // Online: the hub's rules as RROnlineServer.Update hands requests to it (Handle with the account and the server clock).
+[Collection("Game loop")]
 public class OnlineTests
 {
     static long now = 1_000_000;
@@ -261,14 +262,17 @@ public class OnlineProgramTests : IDisposable
 
         a.Type("click FIND HEAD-TO-HEAD"); b.Type("click FIND HEAD-TO-HEAD");
         a.WaitScreen("CHOOSE YOUR CIRCUIT"); b.WaitScreen("CHOOSE YOUR CIRCUIT");
-        a.Type("click CHOOSE & LOCK"); b.Type("click CHOOSE & LOCK");
+        // The ballot's buttons are off while a poll is in flight: click until the choice shows locked.
+        a.WaitScreen("CHOICE LOCKED", 20, () => a.Type("click CHOOSE & LOCK"));
+        b.WaitScreen("LAP 1 / 2", 20, () => b.Type("click CHOOSE & LOCK"));
         a.WaitScreen("SIDE-BY-SIDE START"); a.Type("click START LEFT");
         b.WaitScreen("HIT THE GAS");
         b.Type("click REACTIONS", "wait 0.5", "click NICE ONE"); a.WaitScreen("Ben · NICE ONE");
         // Each turn both drivers play their first card (select, play) and hit GO.
         a.WaitScreen("HEAD-TO-HEAD RESULTS", 240, () => { foreach (var p in new[] { a, b }) p.Type("key Alpha1", "key Alpha1", "key Space"); });
         b.WaitScreen("HEAD-TO-HEAD RESULTS");
-        a.Type("click RATE THIS TRACK", "wait 0.5", "click 4 ★", "wait 1", "click CONTINUE"); a.WaitScreen("Your rating has been updated.");
+        a.Type("click CONTINUE"); a.WaitScreen("FIND HEAD-TO-HEAD");
+        a.Type("click TRACKS", "click RATE TRACK", "wait 0.5", "click 4 ★"); a.WaitScreen("Your rating has been updated.");
         var db = JsonUtility.FromJson<OnlineDatabase>(File.ReadAllText(Path.Combine(server, "online-accounts.json")));
         Assert.All(db.accounts, x => Assert.Equal(1, x.wins + x.losses + x.draws));
         Assert.Equal(2000, db.accounts.Sum(x => x.rating));

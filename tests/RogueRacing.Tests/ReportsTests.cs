@@ -7,69 +7,95 @@ using System.Net.Sockets;
 using UnityEngine;
 using Xunit;
 using ZenneVik.RogueRacing;
+using static WheelTests; // Type, Frames, Until, Screen: typed commands played through the stand-in's loop
 
-// Reports reach stubs/FeedbackServer (the stand-in for the maker's feedback service), started as its own process.
-[Collection("Game")]
+// Reports from the game's start reach stubs/FeedbackServer (the stand-in for the maker's feedback service), run as its own
+// process on this machine; RRReports.Endpoint points at it.
+[Collection("Game loop")]
 public class ReportsTests : IDisposable
 {
     readonly string folder = Directory.CreateTempSubdirectory("rr-reports-").FullName;
     string Received => Path.Combine(folder, "received");
     Process server;
+    RRGame game;
 
     public ReportsTests()
     {
-        Store.OverridePath = Path.Combine(folder, "profile");
-        RRReports.SuppressNetwork = false;
+        StandInPlayer.QuitOnExit = false; RRReports.SuppressNetwork = false;
         var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-        RRReports.Endpoint = "http://127.0.0.1:" + port + "/api/desktop-feedback";
+        RRReports.Endpoint = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/api/desktop-feedback"; probe.Stop();
     }
 
-    public void Dispose() { if (server != null && !server.HasExited) server.Kill(); }
+    public void Dispose() { if (server != null && !server.HasExited) server.Kill(); StandInPlayer.Start(typeof(RRGame).Assembly, null); }
 
     void StartServer()
     {
-        var port = new Uri(RRReports.Endpoint).Port.ToString();
-        server = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "FeedbackServer.dll"), port, Received }, RedirectStandardOutput = true });
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "FeedbackServer.dll"), new Uri(RRReports.Endpoint).Port.ToString(), Received }) info.ArgumentList.Add(arg);
+        server = Process.Start(info);
         Assert.StartsWith("FEEDBACK_SERVER_READY", server.StandardOutput.ReadLine());
     }
 
-    static void FramesUntil(Func<bool> done)
+    // The game's start (RRGame's Start sends what the outbox holds), then a new driver in the garage.
+    void Launch()
     {
-        var clock = Stopwatch.StartNew();
-        while (!done() && clock.Elapsed.TotalSeconds < 20) { StandInPlayer.Frame(); System.Threading.Thread.Sleep(10); }
-        Assert.True(done());
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder); Store.OverridePath = null;
+        StandInPlayer.Start(typeof(RRGame).Assembly, () => game = new GameObject("RogueRacing").AddComponent<RRGame>());
+        Frames(3);
+    }
+
+    void SingleRace()
+    {
+        foreach (var line in new[] { "click ENTER GARAGE", "click CREATE NEW DRIVER", "click 300 635", "type Ann Player", "click CREATE DRIVER", "click SKIP FOR NOW", "click SINGLE RACE", "click Canal Ring", "click SAVED" }) Type(line);
+        Until(() => Screen().Contains("Button \"START RACE  →\" (1420,805,395,80)\n"));
+        Type("click START RACE");
+        Assert.Equal("race", game.screen);
+    }
+
+    System.Collections.Generic.Dictionary<string, object> Sent(string kind)
+    {
+        Until(() => Directory.GetFiles(RRReports.Outbox).Length == 0 && Directory.Exists(Received) && Directory.GetFiles(Received, "*" + kind + ".json").Length == 1);
+        return Json.Obj(Json.Parse(File.ReadAllText(Directory.GetFiles(Received).Single())));
     }
 
     [Fact]
-    public void BugReportIsQueuedAndSent()
+    public void BugReportDuringARaceIsQueuedAndSent()
     {
-        StartServer();
-        StandInPlayer.Start(typeof(RRReports).Assembly, null);
-        new GameObject("Game").AddComponent<RRReports>().QueueBug("The car spun at the hairpin", null, true);
-        string id = Path.GetFileName(Directory.GetFiles(RRReports.Outbox).Single());
-        FramesUntil(() => Directory.GetFiles(RRReports.Outbox).Length == 0);
-        var stored = Json.Obj(Json.Parse(File.ReadAllText(Path.Combine(Received, id))));
-        Assert.Equal("The car spun at the hairpin", Json.Str(Json.Obj(Json.Get(stored, "feedback")), "notes"));
-        Assert.EndsWith("-bug", Json.Str(stored, "id"));
+        StartServer(); Launch(); SingleRace();
+        Type("click Report a bug");
+        Type("click 960 480"); Type("type The car spun at the hairpin");
+        if (!game.data.settings.record) Type("click Include gameplay details");
+        Type("click SEND REPORT");
+        Assert.Equal("Report queued. Failed delivery will retry when online.", game.notice);
+        var report = Sent("-bug");
+        Assert.Equal("The car spun at the hairpin", Json.Str(Json.Obj(Json.Get(report, "feedback")), "notes"));
+        Assert.Equal("unity_race_summary", Json.Str(Json.Obj(Json.Arr(Json.Get(report, "events"))[0]), "event"));
     }
 
     [Fact]
-    public void UnsentReportStaysAndGoesAtTheNextStart()
+    public void ReportAfterARaceWhenSharing()
     {
-        StandInPlayer.Start(typeof(RRReports).Assembly, null);
-        var reports = new GameObject("Game").AddComponent<RRReports>();
-        reports.QueueBug("Sent while offline", null, false);
+        StartServer(); Launch();
+        game.data.settings.shareReports = true;
+        SingleRace();
+        Type("key Escape"); Type("click CONCEDE RACE"); Type("click SKIP TO RESULTS");
+        Until(() => game.modal == "RACE RESULTS", 120); // the other cars run to the flag fast-forwarded
+        Assert.Equal("Completed Unity play session", Json.Str(Json.Obj(Json.Get(Sent("-play"), "feedback")), "notes"));
+    }
+
+    [Fact]
+    public void UnsentReviewCopyStaysAndGoesAtTheNextStart()
+    {
+        Launch();
+        var draft = RRHexEditor.ConnectedExample(); draft.city = "London"; draft.country = "United Kingdom"; draft.locationSet = true;
+        Assert.True(game.gameObject.AddComponent<RRReports>().Queue(RRTrackSubmission.Payload(draft, "Ann Player")));
         string file = Directory.GetFiles(RRReports.Outbox).Single();
         var clock = Stopwatch.StartNew();
-        while (clock.Elapsed.TotalSeconds < 2) StandInPlayer.Frame();
+        while (clock.Elapsed.TotalSeconds < 2) Frames(1);
         Assert.True(File.Exists(file));
-        Assert.False(Directory.Exists(Received));
-
-        StartServer();
-        var next = new GameObject("Game").AddComponent<RRReports>();
-        next.StartCoroutine(next.Retry());
-        FramesUntil(() => !File.Exists(file));
-        Assert.True(File.Exists(Path.Combine(Received, Path.GetFileName(file))));
+        StartServer(); Launch();
+        var review = Sent("-bug");
+        Assert.Equal(Path.GetFileName(file), Json.Str(review, "id") + ".json");
+        Assert.Equal("track_creation_submission", Json.Str(Json.Obj(Json.Arr(Json.Get(review, "events"))[0]), "event"));
     }
 }
