@@ -66,7 +66,7 @@ namespace ZenneVik.RogueRacing
                 world.simulation=sim;
                 if(sim.state.racers[0].pendingChoice==""&&modal=="CARD CHOICE")modal="";
             }
-            if(reply.done&&!busy){screen="online-results";modal="";paused=false;world.Clear();}
+            if(reply.done&&!busy&&screen!="online-results"){screen="online-results";modal="";paused=false;world.Clear();}
         }
         bool UpdateOnline()
         {
