@@ -82,7 +82,7 @@ namespace ZenneVik.RogueRacing
             Check(RRHexEditor.Validate(e.draft).StartsWith("CONNECTED"),"A loop assembled from either end has one consistent race direction");
             yield return Capture("05-curved-locked-section");
             game.StartHexTest();Check(game.screen=="race"&&game.sim.track.Generated,"Reversible connected layout launches a playable generated track");
-            game.sim.state.obstaclesEnabled=false;game.sim.state.racers[0].obstacles=null;
+            game.sim.state.obstaclesEnabled=false;game.sim.state.racers[0].obstacles=null;game.sim.state.racers[0].hand.RemoveAll(RRObstacles.Is);
             game.validationFreeze=false;game.Resolve(false);yield return new WaitForSecondsRealtime(2);
             game.validationFreeze=true;Check(game.sim.state.turn>1&&game.sim.state.racers.All(p=>float.IsFinite(p.pos)),"Test race advances normally on the compiled layout");
             yield return Capture("06-test-drive");

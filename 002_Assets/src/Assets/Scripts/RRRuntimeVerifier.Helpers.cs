@@ -140,12 +140,13 @@ namespace ZenneVik.RogueRacing
         IEnumerator VerifyFollowup031(RRGame game)
         {
             game.data.settings.master = 0; AudioListener.volume = 0;
-            game.Go("modes"); game.trackId = 20; game.presentation = 1; game.StartRace(false, false); yield return null;
+            game.Go("modes"); game.trackId = 3; game.presentation = 1; game.StartRace(false, false); yield return null;
+            int reports = game.GetComponents<RRReports>().Length;
             game.modal = "REPORT BUG"; game.data.settings.record = true;
             yield return Capture("report-details-offline");
             game.sim.state.online = true;
             yield return Capture("report-details-online");
-            Check(game.modal == "REPORT BUG" && game.GetComponent<RRReports>() == null, "Report explanations stay open and nothing is sent");
+            Check(game.modal == "REPORT BUG" && game.GetComponents<RRReports>().Length == reports, "Report explanations stay open and nothing is sent");
             game.sim.state.online = false; game.modal = "";
             checks.Add("Offline and online optional-report explanations rendered; no report submitted");
         }

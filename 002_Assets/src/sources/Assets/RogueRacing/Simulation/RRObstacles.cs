@@ -18,18 +18,14 @@ namespace ZenneVik.RogueRacing
             new[] { "SLOW DOWN", "OR RISK GRIP" },
             new[] { "SLOW DOWN", "OR 20% GRIP" },
             new[] { "SLOW DOWN", "OR 2 BATTERY" } };
-        static readonly Dictionary<string, CardDef> definitions = new Dictionary<string, CardDef>();
 
         public static bool Is(string card) => Array.IndexOf(Names, card) >= 0;
 
         public static CardDef Definition(string name)
         {
-            if (definitions.TryGetValue(name, out var card)) return card;
             int i = Math.Max(0, Array.IndexOf(Names, name));
-            card = new CardDef { name = name, rarity = "Obstacle", category = "Obstacle", art = art[i], cost = 0, speed = 0, draw = 0,
+            return new CardDef { name = name, rarity = "Obstacle", category = "Obstacle", art = art[i], cost = 0, speed = 0, draw = 0,
                 description = "Resolve before GO: take it safely, or pay to keep your pace.", lines = lines[i] };
-            definitions[name] = card;
-            return card;
         }
 
         /// <summary>Obstacles dealt to each racer: two, three on a hard circuit; never more than one a lap.</summary>
