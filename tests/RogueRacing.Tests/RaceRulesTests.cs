@@ -6,6 +6,8 @@ using ZenneVik.RogueRacing;
 
 // The race's rules, through RaceSimulation as RRGame drives it (New, Play, ResolveObstacle, Refresh, Step, Results):
 // obstacle cards, card costs, corner limits and runoffs, pit service and the classification.
+// In the loop tests' collection: the game's static catalogue and caches are not shared across threads.
+[Collection("Game loop")]
 public class RaceRulesTests
 {
     static int TrackId { get { Catalog.Load(); return Catalog.Tracks.Any(t => t.id == 3) ? 3 : Catalog.Tracks[0].id; } }
@@ -66,6 +68,7 @@ public class RaceRulesTests
 
         Deal(sim, p, RRObstacles.Names[0]);
         float limit = sim.ObstacleSafeLimit(p, p.pendingChoice);
+        Assert.True(limit < sim.Effective(p));
         Assert.Equal(sim.Effective(p) - RRObstacles.Slowdown(RRObstacles.Names[0]), limit, 3);
         Assert.True(sim.ResolveObstacle(p, 0));
         var offer = p.obstacles.plan.Last();
@@ -139,8 +142,10 @@ public class RaceRulesTests
         }
         Assert.True(p.off && p.runoff != null && p.runoff.timed, "no corner sent a 230 km/h car without grip off the road");
         Assert.Contains("PRESS GO TO RECOVER", p.lastCorner);
-        var end = RRProgressiveMotion.Pose(sim.track, before.pos, p.pos, before.lane, p.lane, before.runoff, p.runoff, false, true, 1);
-        Assert.True(Vector3.Distance(end.position, p.runoff.stop) < .001f);
+        var m = p.runoff;
+        RRCarPose Slide(float t) => RRProgressiveMotion.Pose(sim.track, before.pos, p.pos, before.lane, p.lane, before.runoff, m, false, true, t);
+        Assert.True(Vector3.Distance(Slide(1).position, m.stop) < .001f);
+        for (int k = 0; k < m.path.Length; k += 5) Assert.True(Vector3.Distance(Slide(m.times[k] / m.moveSeconds).position, m.path[k]) < .001f);
 
         float outside = p.pos; p.hand.Clear();
         sim.Step(.5f, false);
