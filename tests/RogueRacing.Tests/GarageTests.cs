@@ -15,11 +15,8 @@ public class GarageTests : IDisposable
 
     public GarageTests()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
-        Store.OverridePath = null;
-        StandInPlayer.QuitOnExit = false; StandInPlayer.ExitCode = null;
-        StandInPlayer.Start(typeof(RRGame).Assembly, () => game = new GameObject("RogueRacing").AddComponent<RRGame>());
-        WheelTests.Frames(3);
+        StandInPlayer.ExitCode = null;
+        game = WheelTests.StartGame(folder);
     }
 
     public void Dispose() { StandInPlayer.Start(typeof(RRGame).Assembly, null); }

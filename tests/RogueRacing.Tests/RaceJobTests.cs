@@ -18,27 +18,13 @@ public class RaceJobTests : IDisposable
 
     public RaceJobTests()
     {
-        StandInPlayer.QuitOnExit = false;
         Launch();
         foreach (var line in new[] { "click ENTER GARAGE", "click CREATE NEW DRIVER", "click 300 635", "type Ann Player", "click CREATE DRIVER" }) Type(line);
     }
 
     public void Dispose() { StandInPlayer.Start(typeof(RRGame).Assembly, null); Store.OverridePath = null; }
 
-    void Launch()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder); Store.OverridePath = null;
-        StandInPlayer.Start(typeof(RRGame).Assembly, () => game = new GameObject("RogueRacing").AddComponent<RRGame>());
-        Frames(3);
-    }
-
-    // garage → SINGLE RACE → a circuit and the saved deck → START RACE (enabled once the circuit's photo is ready)
-    void SingleRace()
-    {
-        Type("click SKIP FOR NOW"); Type("click SINGLE RACE"); Type("click Canal Ring"); Type("click SAVED");
-        Until(() => Screen().Contains("Button \"START RACE  →\" (1420,805,395,80)\n"));
-        Type("click START RACE");
-    }
+    void Launch() => game = StartGame(folder);
 
     // One GO, its turn animation cut short.
     void Go(string key = "key Space") { Type(key); game.anim = 99; Frames(2); }
@@ -59,7 +45,7 @@ public class RaceJobTests : IDisposable
     [Fact]
     public void SingleRaceStartsFromTheGarage()
     {
-        SingleRace();
+        StartSingleRace();
         Assert.Equal("race", game.screen);
         Assert.Equal("Canal Ring", game.sim.track.name);
         Assert.Equal(1, game.profile.quickDeckMode);
@@ -71,7 +57,7 @@ public class RaceJobTests : IDisposable
     [Fact]
     public void TurnPlaysCardsRedrawsPitsAndGoes()
     {
-        SingleRace();
+        StartSingleRace();
         Type("key F");                                    // redraw, before any card is played
         Assert.Equal(game.sim.state.turn, Me.refreshTurn);
         Me.hand = new List<string> { "Accelerate 20", "Brake 20", "Grip", "Accelerate 40", "Charge 1" }; Me.energy = 5;
@@ -97,7 +83,7 @@ public class RaceJobTests : IDisposable
     [Fact]
     public void AmberObstacleHoldsGoUntilResolved()
     {
-        SingleRace();
+        StartSingleRace();
         for (int i = 0; i < 30 && !Me.hand.Any(RRObstacles.Is); i++) Go();
         string amber = Me.hand.First(RRObstacles.Is);     // the first is dealt on the first lap
         int turn = game.sim.state.turn;
@@ -131,7 +117,7 @@ public class RaceJobTests : IDisposable
     [Fact]
     public void PauseResumesSavesExitsAndConcedes()
     {
-        SingleRace();
+        StartSingleRace();
         Type("key Escape");
         Assert.True(game.paused);
         Assert.Contains("RACE PAUSED", Screen());
@@ -186,7 +172,7 @@ public class RaceJobTests : IDisposable
     [Fact]
     public void RaceLeftInTheMiddleComesBackAfterARestart()
     {
-        SingleRace();
+        StartSingleRace();
         for (int i = 0; i < 5; i++) AutoGo();
         string left = Cars();
         Type("key Escape"); Type("click SAVE & GARAGE");

@@ -37,18 +37,12 @@ public class ReportsTests : IDisposable
     }
 
     // The game's start (RRGame's Start sends what the outbox holds), then a new driver in the garage.
-    void Launch()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder); Store.OverridePath = null;
-        StandInPlayer.Start(typeof(RRGame).Assembly, () => game = new GameObject("RogueRacing").AddComponent<RRGame>());
-        Frames(3);
-    }
+    void Launch() => game = StartGame(folder);
 
     void SingleRace()
     {
-        foreach (var line in new[] { "click ENTER GARAGE", "click CREATE NEW DRIVER", "click 300 635", "type Ann Player", "click CREATE DRIVER", "click SKIP FOR NOW", "click SINGLE RACE", "click Canal Ring", "click SAVED" }) Type(line);
-        Until(() => Screen().Contains("Button \"START RACE  →\" (1420,805,395,80)\n"));
-        Type("click START RACE");
+        foreach (var line in new[] { "click ENTER GARAGE", "click CREATE NEW DRIVER", "click 300 635", "type Ann Player", "click CREATE DRIVER" }) Type(line);
+        StartSingleRace();
         Assert.Equal("race", game.screen);
     }
 

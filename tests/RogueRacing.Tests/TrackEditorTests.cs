@@ -18,12 +18,8 @@ public class TrackEditorTests : IDisposable
 
     public TrackEditorTests()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
-        StandInPlayer.QuitOnExit = false;
-        Store.OverridePath = Path.Combine(folder, "profile");
         RRReports.SuppressNetwork = true; // the review copy stays in the outbox
-        StandInPlayer.Start(typeof(RRGame).Assembly, () => game = new GameObject("RogueRacing").AddComponent<RRGame>());
-        Frames(3);
+        game = WheelTests.StartGame(folder, Path.Combine(folder, "profile"));
         Type("click TRACK DESIGN STUDIO");
         Type("click DESIGN LAYOUT");
         Assert.Equal("hex", game.screen);

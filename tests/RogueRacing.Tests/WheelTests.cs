@@ -19,11 +19,7 @@ public class WheelTests : IDisposable
 
     public WheelTests()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
-        StandInPlayer.QuitOnExit = false;
-        Store.OverridePath = Path.Combine(folder, "profile");
-        StandInPlayer.Start(typeof(RRGame).Assembly, () => game = new GameObject("RogueRacing").AddComponent<RRGame>());
-        Frames(3);
+        game = StartGame(folder, Path.Combine(folder, "profile"));
         game.profile = CareerRules.NewProfile("Wheel Tester");
         game.profile.accessMode = 2; game.profile.tutorialComplete = true;
         game.data.profiles.Add(game.profile); game.data.active = game.profile.id;
@@ -37,6 +33,26 @@ public class WheelTests : IDisposable
     }
 
     public void Dispose() { StandInPlayer.Start(typeof(RRGame).Assembly, null); }
+
+    // The game's start as the start program does it, with its saves in `folder` (or in `store` where given).
+    internal static RRGame StartGame(string folder, string store = null)
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        StandInPlayer.QuitOnExit = false;
+        Store.OverridePath = store;
+        RRGame started = null;
+        StandInPlayer.Start(typeof(RRGame).Assembly, () => started = new GameObject("RogueRacing").AddComponent<RRGame>());
+        Frames(3);
+        return started;
+    }
+
+    // From the garage's tutorial offer: SINGLE RACE → a circuit and the saved deck → START RACE (enabled once the circuit's photo is ready).
+    internal static void StartSingleRace()
+    {
+        foreach (var line in new[] { "click SKIP FOR NOW", "click SINGLE RACE", "click Canal Ring", "click SAVED" }) Type(line);
+        Until(() => Screen().Contains("Button \"START RACE  →\" (1420,805,395,80)\n"));
+        Type("click START RACE");
+    }
 
     internal static void Frames(int n) { for (int i = 0; i < n; i++) StandInPlayer.Frame(); }
     // Frames in real time (the loop's clock) until done.
