@@ -47,7 +47,7 @@ public class RaceJobTests : IDisposable
     {
         StartSingleRace();
         Assert.Equal("race", game.screen);
-        Assert.Equal("Canal Ring", game.sim.track.name);
+        Assert.Equal("Switchback Park", game.sim.track.name);
         Assert.Equal(1, game.profile.quickDeckMode);
         string screen = Screen();
         Assert.Contains("Button \"GO\"", screen);

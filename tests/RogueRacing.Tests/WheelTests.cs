@@ -49,7 +49,7 @@ public class WheelTests : IDisposable
     // From the garage's tutorial offer: SINGLE RACE → a circuit and the saved deck → START RACE (enabled once the circuit's photo is ready).
     internal static void StartSingleRace()
     {
-        foreach (var line in new[] { "click SKIP FOR NOW", "click SINGLE RACE", "click Canal Ring", "click SAVED" }) Type(line);
+        foreach (var line in new[] { "click SKIP FOR NOW", "click SINGLE RACE", "click Switchback Park", "click SAVED" }) Type(line);
         Until(() => Screen().Contains("Button \"START RACE  →\" (1420,805,395,80)\n"));
         Type("click START RACE");
     }
