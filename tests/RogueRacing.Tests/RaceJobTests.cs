@@ -189,10 +189,12 @@ public class RaceJobTests : IDisposable
     public void TrainingRaceAndTestStintReachTheirEnds()
     {
         Type("click START TUTORIAL");
+        int pitBriefings = 0; bool finalLapHint = false;
         for (int i = 0; i < 600 && game.modal != "TUTORIAL COMPLETE"; i++)
         {
-            if (game.modal == "TRAINING BRIEFING") { Type("click UNDERSTOOD"); continue; }
             var training = game.sim.state.training;
+            if (game.modal == "TRAINING BRIEFING") { if (training.briefing == "pit") pitBriefings++; Type("click UNDERSTOOD"); continue; }
+            finalLapHint |= game.activeTutorial.StartsWith("FINAL LAP ·");
             int need = Me.hand.FindIndex(n => Catalog.BaseCardName(n) == training.required);
             if (!training.cardDone && need >= 0) { game.SelectCard(need); game.SelectCard(need); }
             else if (Me.pit == 0) game.sim.PlanAI(Me);
@@ -200,6 +202,8 @@ public class RaceJobTests : IDisposable
         }
         Assert.Equal("TUTORIAL COMPLETE", game.modal);
         Assert.True(game.profile.tutorialComplete);
+        Assert.Equal(1, pitBriefings);                     // the one training pit stop, then the final lap's hint
+        Assert.True(finalLapHint);
         Type("click CONTINUE TO GARAGE");
         Assert.Equal("modes", game.screen);
         // The test stint: the deck table's TEST STINT runs twelve turns, then its summary; Escape returns to the table.

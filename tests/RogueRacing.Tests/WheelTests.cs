@@ -16,6 +16,7 @@ public class WheelTests : IDisposable
     internal RRGame game;
     internal Racer Me => game.sim.state.racers[0];
     RRWheelScreen Wheel => game.world.cockpitWheel;
+    Vector2 Strip => Wheel.CleanBounds.position + RRWheelScreen.MessageReadoutBounds.center * (Wheel.CleanBounds.width / 1000);
 
     public WheelTests()
     {
@@ -95,6 +96,7 @@ public class WheelTests : IDisposable
     [Fact]
     public void RightClickHoldsACardAndAnEmptyClickLowersTheRaisedOne()
     {
+        Me.hand[2] = "Grip§2:2:2";                        // a dealt copy: name, id, uses left and maximum
         Type("rclick Grip");
         Assert.Equal(2, Me.lockIndex);
         Assert.Contains("KEEP", Screen());
@@ -102,6 +104,8 @@ public class WheelTests : IDisposable
         Assert.Equal(4, game.selectedCard);
         Click(new Vector2(300, 300));
         Assert.Equal(-1, game.selectedCard);
+        Click(Strip);                                      // the message history names the kept card
+        Assert.Contains(" · Grip · KEEP for the next hand", Screen());
     }
 
     [Fact]
@@ -148,8 +152,7 @@ public class WheelTests : IDisposable
     public void MessageStripOpensScrollsAndClosesTheHistory()
     {
         for (int i = 1; i <= 30; i++) { game.sim.driverMessages.CurrentTurn = i; game.sim.driverMessages.Post("Radio check " + i, 1); }
-        var strip = Wheel.CleanBounds.position + RRWheelScreen.MessageReadoutBounds.center * (Wheel.CleanBounds.width / 1000);
-        Click(strip);
+        Click(Strip);
         Assert.True(game.wheelHistoryOpen);
         Assert.Contains("TURN 30 · Radio check 30", Screen());
         float zoom = game.world.zoom;

@@ -137,7 +137,7 @@ namespace ZenneVik.RogueRacing
             if(OnlineRace){if(OnlineCanAct)online.Send(new OnlineRequest{op="keep",index=index});return;}
             if(sim==null||index<0||index>=sim.state.racers[0].hand.Count)return;
             Racer host=sim.state.racers[0];if(RRObstacles.Is(host.hand[index])){sim.message="Obstacle cards stay automatically. Resolve before GO.";return;}
-            host.lockIndex=host.lockIndex==index?-1:index;sim.driverMessages.Post(host.lockIndex<0?"Card released from KEEP.":host.hand[index]+" · KEEP for the next hand",1);SaveRace();
+            host.lockIndex=host.lockIndex==index?-1:index;sim.driverMessages.Post(host.lockIndex<0?"Card released from KEEP.":RRStintCards.Name(host.hand[index])+" · KEEP for the next hand",1);SaveRace();
         }
     }
 }

@@ -8,9 +8,9 @@ namespace ZenneVik.RogueRacing {
             if (sim == null||!sim.state.tutorial||sim.state.training==null) { if(trainingLine!=null)trainingLine.enabled=false;return; }
             var training=sim.state.training; var race=sim.state.racers[0];
             if(training.briefing!=""){modal="TRAINING BRIEFING";realRunning=false;return;}
-            if(busy)return;
             if(race.pit==0)training.waitingService=false;
             if(race.pit>0&&training.lap<sim.track.laps-1&&!training.waitingService){training.briefing="pit";realRunning=false;modal="TRAINING BRIEFING";SaveRace();return;}
+            if(busy)return;
             if(training.lap==0 && training.cardDone && training.required!="" && sim.state.turn>training.lessonTurn){training.lesson++;RRTraining.Prepare(sim);selectedCard=-1;training.lessonTurn=sim.state.turn;SaveRace();}
             if(training.lap==0 && training.lesson>=RRTraining.Cards.Length && !training.crashSeen){
                 sim.track.Next(race.pos+.01f,out var distance);
