@@ -191,6 +191,26 @@ public class RaceRulesTests
         Assert.True(sim.state.clock - clock >= RaceSimulation.PitServiceSeconds);
     }
 
+    [Fact]
+    public void CarsMeetingAtThePitEntryFromBothSidesDoNotHoldEachOtherForGood()
+    {
+        // Vineyard Circuit, lap 2's pit entry, as a skipped race left them: two cars of different teams came into the lane from
+        // opposite sides, each in the other's way to its own bay. The cooldown's step (SKIP TO RESULTS) runs them on.
+        var sim = RaceSimulation.New(5, 3, 1, new Profile { id = "me", name = "Tester" }, false, false, 2u, true);
+        sim.state.realTime = false; sim.state.pitRulesVersion = 1;
+        sim.state.racers = sim.state.racers.Take(3).ToList();
+        sim.Retire(sim.state.racers[0]);
+        var cars = sim.state.racers.Skip(1).ToList();
+        foreach (var (c, team, lane, distance) in new[] { (cars[0], 4, -1.2788444f, 37.18688f), (cars[1], 5, 1.2393807f, 31.097054f) })
+        {
+            c.team = team; c.lane = lane; c.pit = 2; c.speed = c.targetSpeed = 60; c.pitEntry = 2132.08f; c.pitExit = 2362.08f;
+            c.pitVisit = new PitVisit { separateBay = true, entry = c.pitEntry, exit = c.pitExit, lane = lane, team = team, distance = distance, service = 6.3f, serviceTotal = 6.3f };
+            c.pos = Mathf.Lerp(c.pitEntry, c.pitExit, distance / sim.PitPath(c).total);
+        }
+        for (int i = 0; i < 600 && cars.Any(c => c.pit != 0); i++) sim.Step(.5f / 18f, true);
+        Assert.All(cars, c => Assert.Equal(1, c.completedPitStops));
+    }
+
     // --- Finish ---
 
     [Fact]

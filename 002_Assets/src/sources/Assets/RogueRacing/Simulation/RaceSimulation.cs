@@ -619,9 +619,9 @@ public class RaceSimulation {
 		return true;
 	}
 	public RRTimedPitPath PitPath(Racer c){var v=c.pitVisit;var key=c.id+":"+v.entry+":"+v.lane;if(!timedPitPaths.TryGetValue(key,out var path)){path=new RRTimedPitPath(track,v);timedPitPaths[key]=path;}return path;}
-	bool PitReservationBlocked(Racer c,RRCarPose candidate)
+	bool PitReservationBlocked(Racer c,RRCarPose candidate,bool inOrder=false)
 	{
-		foreach(var other in state.racers)if(other!=c&&other.pit!=0&&other.pitVisit is{} v)
+		foreach(var other in state.racers)if(other!=c&&other.pit!=0&&other.pitVisit is{} v&&(!inOrder||v.distance>=c.pitVisit.distance-0.001f&&(v.distance>c.pitVisit.distance+0.001f||string.CompareOrdinal(other.id,c.id)<0)))
 		{
 			var path=PitPath(other);
 			if(RRTrafficGeometry.Overlap(candidate,path.At(v.distance),out _,0.05f))return true;
@@ -665,7 +665,7 @@ public class RaceSimulation {
 				bool final=FinalPitVisit(v);float limit=v.phase==0?path.bay:(final?Mathf.Max(path.bay,path.finishLine):path.total),next=limit;
 				foreach(var o in state.racers)if(!v.separateBay&&o!=c&&o.pit!=0&&o.pitVisit is{} p&&p.phase<3&&Mathf.Abs(p.entry-v.entry)<=track.lap*0.25f){float n=p.distance;if(p.distance>=v.distance-0.001f&&(p.distance>v.distance+0.001f||string.CompareOrdinal(o.id,c.id)<0))next=Mathf.Min(next,n-finalLength);}
 				float desired=Mathf.Min(next,v.distance+16.666668f*step);desired=Mathf.Max(v.distance,desired);var candidate=path.At(desired);
-				if(v.separateBay){if(PitReservationBlocked(c,candidate))desired=v.distance;}
+				if(v.separateBay){if(PitReservationBlocked(c,candidate,true))desired=v.distance;}
 				else
 				{
 					foreach(var other in state.racers)if(other!=c&&other.pit!=0&&other.pitVisit!=null)
