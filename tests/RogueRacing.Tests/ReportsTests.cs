@@ -1,66 +1,103 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using UnityEngine;
+using System.Text;
+using System.Threading;
 using Xunit;
 using ZenneVik.RogueRacing;
-using static WheelTests; // Type, Frames, Until, Screen: typed commands played through the stand-in's loop
 
-// Reports from the game's start reach stubs/FeedbackServer (the stand-in for the maker's feedback service), run as its own
-// process on this machine; RRReports.Endpoint points at it.
-[Collection("Game loop")]
+// Reports from the start program (RogueRacing with RR_FEEDBACK_ENDPOINT set) reach stubs/FeedbackServer, the stand-in for
+// the maker's feedback service, run as its own process on this machine.
 public class ReportsTests : IDisposable
 {
     readonly string folder = Directory.CreateTempSubdirectory("rr-reports-").FullName;
+    readonly int port;
     string Received => Path.Combine(folder, "received");
-    Process server;
-    RRGame game;
+    string Outbox => Path.Combine(folder, "ZenneVik", "Rogue Racing Unity", "feedback-outbox");
+    readonly List<Process> processes = new List<Process>();
+    Process game; readonly StringBuilder output = new StringBuilder();
 
-    public ReportsTests()
+    public ReportsTests() { var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); }
+
+    public void Dispose() { foreach (var p in processes) if (!p.HasExited) p.Kill(); }
+
+    Process Start(string program, params string[] args)
     {
-        StandInPlayer.QuitOnExit = false; RRReports.SuppressNetwork = false;
-        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
-        RRReports.Endpoint = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/api/desktop-feedback"; probe.Stop();
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program)); foreach (var arg in args) info.ArgumentList.Add(arg);
+        info.Environment["XDG_DATA_HOME"] = folder;
+        info.Environment["RR_FEEDBACK_ENDPOINT"] = "http://127.0.0.1:" + port + "/api/desktop-feedback";
+        var process = Process.Start(info); processes.Add(process);
+        return process;
     }
 
-    public void Dispose() { if (server != null && !server.HasExited) server.Kill(); StandInPlayer.Start(typeof(RRGame).Assembly, null); }
+    void StartServer() => Assert.StartsWith("FEEDBACK_SERVER_READY", Start("FeedbackServer.dll", port.ToString(), Received).StandardOutput.ReadLine());
 
-    void StartServer()
+    // The game's start (RRGame's Start sends what the outbox holds), driven by typed commands.
+    void Launch()
     {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "FeedbackServer.dll"), new Uri(RRReports.Endpoint).Port.ToString(), Received }) info.ArgumentList.Add(arg);
-        server = Process.Start(info);
-        Assert.StartsWith("FEEDBACK_SERVER_READY", server.StandardOutput.ReadLine());
+        game = Start("RogueRacing.dll"); output.Clear();
+        game.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        game.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        game.BeginOutputReadLine(); game.BeginErrorReadLine(); game.StandardInput.AutoFlush = true;
+        Shows("Button \"ENTER GARAGE\"");
     }
 
-    // The game's start (RRGame's Start sends what the outbox holds), then a new driver in the garage.
-    void Launch() => game = StartGame(folder);
+    void Type(params string[] lines) { foreach (var line in lines) game.StandardInput.WriteLine(line); }
 
+    // Asks for the screen until it shows the text.
+    void Shows(string text, int seconds = 30)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed.TotalSeconds < seconds && !game.HasExited)
+        {
+            int mark; lock (output) mark = output.Length;
+            Type("screen"); Thread.Sleep(500);
+            lock (output) if (output.ToString(mark, output.Length - mark).Contains(text)) return;
+        }
+        lock (output) Assert.Fail("Missing '" + text + "' on screen:\n" + output.ToString(Math.Max(0, output.Length - 3000), Math.Min(3000, output.Length)));
+    }
+
+    void Until(Func<bool> done, int seconds = 30)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done() && clock.Elapsed.TotalSeconds < seconds) Thread.Sleep(100);
+        Assert.True(done());
+    }
+
+    // A new driver in the garage, then a single race on the first circuit with the saved deck.
     void SingleRace()
     {
-        foreach (var line in new[] { "click ENTER GARAGE", "click CREATE NEW DRIVER", "click 300 635", "type Ann Player", "click CREATE DRIVER" }) Type(line);
-        StartSingleRace();
-        Assert.Equal("race", game.screen);
+        Type("click ENTER GARAGE", "click CREATE NEW DRIVER", "click 300 635", "type Ann Player", "click CREATE DRIVER",
+            "click SKIP FOR NOW", "click SINGLE RACE", "click SAVED");
+        Shows("Button \"START RACE  →\" (1420,805,395,80)\n");
+        Type("click START RACE");
+        Shows("tooltip \"Report a bug\"");
     }
 
-    System.Collections.Generic.Dictionary<string, object> Sent(string kind)
+    void ReportBug()
     {
-        Until(() => Directory.GetFiles(RRReports.Outbox).Length == 0 && Directory.Exists(Received) && Directory.GetFiles(Received, "*" + kind + ".json").Length == 1);
-        return Json.Obj(Json.Parse(File.ReadAllText(Directory.GetFiles(Received).Single())));
+        Type("click Report a bug", "click 960 480", "type The car spun at the hairpin", "click Include gameplay details", "click SEND REPORT");
+        Shows("Report queued. Failed delivery will retry when online.");
+    }
+
+    Dictionary<string, object> Sent(string kind)
+    {
+        Until(() => Directory.Exists(Received) && Directory.GetFiles(Received, "*" + kind + ".json").Length == 1 && Directory.GetFiles(Outbox).Length == 0, 150);
+        string file = Directory.GetFiles(Received).Single();
+        var report = Json.Obj(Json.Parse(File.ReadAllText(file)));
+        Assert.Equal(Path.GetFileName(file), Json.Str(report, "id") + ".json");
+        return report;
     }
 
     [Fact]
-    public void BugReportDuringARaceIsQueuedAndSent()
+    public void BugReportTypedDuringARaceIsStoredByTheStandIn()
     {
-        StartServer(); Launch(); SingleRace();
-        Type("click Report a bug");
-        Type("click 960 480"); Type("type The car spun at the hairpin");
-        if (!game.data.settings.record) Type("click Include gameplay details");
-        Type("click SEND REPORT");
-        Assert.Equal("Report queued. Failed delivery will retry when online.", game.notice);
+        StartServer(); Launch(); SingleRace(); ReportBug();
         var report = Sent("-bug");
         Assert.Equal("The car spun at the hairpin", Json.Str(Json.Obj(Json.Get(report, "feedback")), "notes"));
         Assert.Equal("unity_race_summary", Json.Str(Json.Obj(Json.Arr(Json.Get(report, "events"))[0]), "event"));
@@ -70,26 +107,23 @@ public class ReportsTests : IDisposable
     public void ReportAfterARaceWhenSharing()
     {
         StartServer(); Launch();
-        game.data.settings.shareReports = true;
+        Type("click Settings", "click 960 548"); // the PRIVACY drawer
+        Shows("Share completed play reports");
+        Type("click Share completed play reports", "click Save and return");
         SingleRace();
-        Type("key Escape"); Type("click CONCEDE RACE"); Type("click SKIP TO RESULTS");
-        Until(() => game.modal == "RACE RESULTS", 120); // the other cars run to the flag fast-forwarded
+        Type("key Escape", "click CONCEDE RACE", "click SKIP TO RESULTS"); // the other cars run to the flag fast-forwarded
         Assert.Equal("Completed Unity play session", Json.Str(Json.Obj(Json.Get(Sent("-play"), "feedback")), "notes"));
     }
 
     [Fact]
-    public void UnsentReviewCopyStaysAndGoesAtTheNextStart()
+    public void ReportQueuedWithNoServerGoesAtTheNextStart()
     {
-        Launch();
-        var draft = RRHexEditor.ConnectedExample(); draft.city = "London"; draft.country = "United Kingdom"; draft.locationSet = true;
-        Assert.True(game.gameObject.AddComponent<RRReports>().Queue(RRTrackSubmission.Payload(draft, "Ann Player")));
-        string file = Directory.GetFiles(RRReports.Outbox).Single();
-        var clock = Stopwatch.StartNew();
-        while (clock.Elapsed.TotalSeconds < 2) Frames(1);
-        Assert.True(File.Exists(file));
+        Launch(); SingleRace(); ReportBug();
+        Type("wait 2", "quit");
+        Assert.True(game.WaitForExit(30000));
+        string file = Directory.GetFiles(Outbox).Single();
         StartServer(); Launch();
-        var review = Sent("-bug");
-        Assert.Equal(Path.GetFileName(file), Json.Str(review, "id") + ".json");
-        Assert.Equal("track_creation_submission", Json.Str(Json.Obj(Json.Arr(Json.Get(review, "events"))[0]), "event"));
+        Assert.Equal(Path.GetFileName(file), Json.Str(Sent("-bug"), "id") + ".json");
+        Type("quit");
     }
 }
