@@ -187,13 +187,14 @@ public class OnlineProgramTests : IDisposable
     readonly List<Program> programs = new List<Program>();
     public void Dispose() { foreach (var p in programs) p.Dispose(); }
 
-    sealed class Program : IDisposable
+    // The start program as its own process (with `arg`, if any), its saves under folder/xdg; ReportsTests drive it too.
+    internal sealed class Program : IDisposable
     {
         public readonly Process process; readonly StringBuilder output = new StringBuilder();
         public Program(string folder, string arg, params (string, string)[] env)
         {
             var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "RogueRacing.dll")); info.ArgumentList.Add(arg);
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "RogueRacing.dll")); if (arg != null) info.ArgumentList.Add(arg);
             info.Environment["XDG_DATA_HOME"] = Path.Combine(folder, "xdg");
             foreach (var (k, v) in env) info.Environment[k] = v;
             process = Process.Start(info);

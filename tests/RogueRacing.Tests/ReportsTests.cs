@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using Xunit;
 using ZenneVik.RogueRacing;
@@ -17,50 +16,32 @@ public class ReportsTests : IDisposable
     readonly string folder = Directory.CreateTempSubdirectory("rr-reports-").FullName;
     readonly int port;
     string Received => Path.Combine(folder, "received");
-    string Outbox => Path.Combine(folder, "ZenneVik", "Rogue Racing Unity", "feedback-outbox");
-    readonly List<Process> processes = new List<Process>();
-    Process game; readonly StringBuilder output = new StringBuilder();
+    string Outbox => Path.Combine(folder, "xdg", "ZenneVik", "Rogue Racing Unity", "feedback-outbox");
+    Process server;
+    OnlineProgramTests.Program game;
 
     public ReportsTests() { var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); }
 
-    public void Dispose() { foreach (var p in processes) if (!p.HasExited) p.Kill(); }
+    public void Dispose() { if (server != null && !server.HasExited) server.Kill(); game?.Dispose(); }
 
-    Process Start(string program, params string[] args)
+    void StartServer()
     {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program)); foreach (var arg in args) info.ArgumentList.Add(arg);
-        info.Environment["XDG_DATA_HOME"] = folder;
-        info.Environment["RR_FEEDBACK_ENDPOINT"] = "http://127.0.0.1:" + port + "/api/desktop-feedback";
-        var process = Process.Start(info); processes.Add(process);
-        return process;
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "FeedbackServer.dll"), port.ToString(), Received }) info.ArgumentList.Add(arg);
+        server = Process.Start(info);
+        Assert.StartsWith("FEEDBACK_SERVER_READY", server.StandardOutput.ReadLine());
     }
-
-    void StartServer() => Assert.StartsWith("FEEDBACK_SERVER_READY", Start("FeedbackServer.dll", port.ToString(), Received).StandardOutput.ReadLine());
 
     // The game's start (RRGame's Start sends what the outbox holds), driven by typed commands.
     void Launch()
     {
-        game = Start("RogueRacing.dll"); output.Clear();
-        game.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-        game.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-        game.BeginOutputReadLine(); game.BeginErrorReadLine(); game.StandardInput.AutoFlush = true;
+        game?.Dispose();
+        game = new OnlineProgramTests.Program(folder, null, ("RR_FEEDBACK_ENDPOINT", "http://127.0.0.1:" + port + "/api/desktop-feedback"));
         Shows("Button \"ENTER GARAGE\"");
     }
 
-    void Type(params string[] lines) { foreach (var line in lines) game.StandardInput.WriteLine(line); }
-
-    // Asks for the screen until it shows the text.
-    void Shows(string text, int seconds = 30)
-    {
-        var clock = Stopwatch.StartNew();
-        while (clock.Elapsed.TotalSeconds < seconds && !game.HasExited)
-        {
-            int mark; lock (output) mark = output.Length;
-            Type("screen"); Thread.Sleep(500);
-            lock (output) if (output.ToString(mark, output.Length - mark).Contains(text)) return;
-        }
-        lock (output) Assert.Fail("Missing '" + text + "' on screen:\n" + output.ToString(Math.Max(0, output.Length - 3000), Math.Min(3000, output.Length)));
-    }
+    void Type(params string[] lines) => game.Type(lines);
+    void Shows(string text) => game.WaitScreen(text);
 
     void Until(Func<bool> done, int seconds = 30)
     {
@@ -120,7 +101,7 @@ public class ReportsTests : IDisposable
     {
         Launch(); SingleRace(); ReportBug();
         Type("wait 2", "quit");
-        Assert.True(game.WaitForExit(30000));
+        Assert.True(game.process.WaitForExit(30000));
         string file = Directory.GetFiles(Outbox).Single();
         StartServer(); Launch();
         Assert.Equal(Path.GetFileName(file), Json.Str(Sent("-bug"), "id") + ".json");
