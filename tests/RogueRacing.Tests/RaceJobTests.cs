@@ -145,6 +145,19 @@ public class RaceJobTests : IDisposable
     }
 
     [Fact]
+    public void ConcededRaceOnPlanningCircuitReachesItsDebrief()
+    {
+        // A saved single race on Planning Circuit, as StartRace makes it but with a fixed seed: the field, run on in the
+        // cooldown's short steps, meets the single-file fourth corner side by side.
+        var sim = RaceSimulation.New(2, 3, 1, game.profile, false, false, 1u, true);
+        sim.state.realTime = false; sim.state.pitRulesVersion = 1; sim.EnableObstaclesForReleasedRace();
+        game.data.race = sim.state;
+        foreach (var line in new[] { "click SKIP FOR NOW", "click CONTINUE SAVED RACE", "key Escape", "click CONCEDE RACE", "click SKIP TO RESULTS" }) Type(line);
+        Assert.Equal("Planning Circuit", game.sim.track.name);
+        Until(() => Screen().Contains("RACE DEBRIEF"), 60);
+    }
+
+    [Fact]
     public void CareerRaceRunsToTheFlagAndRecordsPointsAndCash()
     {
         Type("click SKIP FOR NOW"); Type("click CAREER CHAMPIONSHIP"); Type("click RACE  →");

@@ -117,7 +117,12 @@ namespace ZenneVik.RogueRacing
                 {
                     world.BeginMove();
                     if (sim.state.realTime) sim.RealStep(0.1f);
-                    else sim.Step(0.5f / 18f, true);
+                    else
+                    {
+                        float moved = sim.state.racers.Sum(r => r.pos);
+                        sim.Step(0.5f / 18f, true);
+                        if (sim.state.racers.Sum(r => r.pos) == moved) sim.Step(.5f, true);
+                    }
                 }
             }
             if (sim.state.localRealtimeTest) world.movementBlend = 1f;
