@@ -25,7 +25,7 @@ namespace ZenneVik.RogueRacing {
 			if (t.id==3) t.roadWidths=new[]{ S(2,5,1.15f,true) };
 		}
 		public static TrackDef Resolve(RaceSave state) {
-			if ((state.track>=0 && !state.online && state.trackWidthVersion<=0) || state.customTrack!=null && state.customTrack.points!=null && state.customTrack.points.Length>=4) return state.customTrack;
+			if ((state.track>=0 && !state.online && state.trackWidthVersion<=0 && state.customTrack!=null) || state.customTrack!=null && state.customTrack.points!=null && state.customTrack.points.Length>=4) return state.customTrack;
 			if (state.trackGeometryVersion>=1) {
 				var stockGeometry=RRTrackGeometry.Stock(Catalog.Tracks.First(t=>t.id==state.track));
 				state.customTrack=stockGeometry; return stockGeometry;
