@@ -252,9 +252,11 @@ public class OnlineProgramTests : IDisposable
     {
         string server = Dir("server"), ann = Dir("ann"), ben = Dir("ben");
         Seed(server, ("Ann", ann, 100, 60000), ("Ben", ben, 0, 61000));
+        // Ben's client starts before the server: it keeps trying, and joins once the server runs.
+        var b = Start("--rr-online-client", ("RR_ONLINE_PROFILE", ben), ("RR_ONLINE_NAME", "Ben"));
+        b.WaitScreen("Cannot reach the local test server.");
         Start("--rr-online-server", ("RR_ONLINE_PROFILE", server)).WaitOutput("RR_ONLINE_SERVER_READY");
         var a = Start("--rr-online-client", ("RR_ONLINE_PROFILE", ann), ("RR_ONLINE_NAME", "Ann"));
-        var b = Start("--rr-online-client", ("RR_ONLINE_PROFILE", ben), ("RR_ONLINE_NAME", "Ben"));
         a.WaitScreen("Ann   ·   RATING 1000"); b.WaitScreen("Ben   ·   RATING 1000");
 
         a.Type("click DECK", "click SAVE DECK & DRAW ORDER"); a.WaitScreen("Online deck and qualifying draw order saved.");

@@ -149,6 +149,7 @@ namespace ZenneVik.RogueRacing
                 }
             }
             if (access != null && !connected) access.message = message;
+            if (reply == null && view == null && request.op == "profile") { yield return new WaitForSecondsRealtime(3); if (active && view == null && secret != "" && requests.Count == 0) requests.Enqueue(request); }
             sending = false; inFlight = null;
         }
     }
