@@ -136,7 +136,9 @@ namespace ZenneVik.RogueRacing
         }
         public static string Words(Profile p, string text)
         {
-            return (text ?? "").Replace("{rival}", Rival(p)).Replace("{teammate}", Teammate(p));
+            var value = text ?? "";
+            if (value.Contains("{rival}")) value = value.Replace("{rival}", Rival(p));
+            return value.Replace("{teammate}", Teammate(p));
         }
         public static bool Eligible(StoryState s, StoryScene e)
         {
