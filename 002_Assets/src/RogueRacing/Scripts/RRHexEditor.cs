@@ -680,7 +680,7 @@ namespace ZenneVik.RogueRacing
             DrawSectionControls();
             if (game.Button(new Rect(35, 525, 130, 50), "UNDO", true)) Undo();
             if (game.Button(new Rect(180, 525, 130, 50), "REDO", true)) Redo();
-            if (game.Button(new Rect(35, 600, 275, 55), "SAVE DRAFT", true)) { Store.Write("hex-track-draft-v1.json", draft); status = "Draft saved."; }
+            if (game.Button(new Rect(35, 600, 275, 55), "SAVE DRAFT", true)) { status = Store.Write("hex-track-draft-v1.json", draft) ? "Draft saved." : Store.Error; }
             if (game.Button(new Rect(35, 670, 275, 55), "LOAD DRAFT", true))
             {
                 var loaded = Store.Read<HexDraft>("hex-track-draft-v1.json"); var loadError = Validate(loaded);
