@@ -165,7 +165,7 @@ namespace ZenneVik.RogueRacing
             var racer=sim.state.racers[0];
             var before=world.previous;
             if(racer.pit<=0&&(before==null||before.Count==0||before[0].pit<=0)) return false;
-            if (anim==0f&&before!=null&&before[0].pit==0) SaveRace();
+            if (anim==0f&&before!=null&&before.Count>0&&before[0].pit==0) SaveRace();
             anim+=dt;
             if(anim>=PitTurnPresentationSeconds) {
                 float overflow=anim-PitTurnPresentationSeconds;
