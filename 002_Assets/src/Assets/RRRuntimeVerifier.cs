@@ -36,11 +36,11 @@ namespace ZenneVik.RogueRacing {
             game.data.settings.master = 0f; AudioListener.volume = 0;
             // Double-match fixture reflects the all-random default rather than the
             // tutorial-only Classic starter decks.
-            game.profile.accessMode = 2; game.profile.tutorialComplete = true; game.profile.quickDeckMode = 0;
-            game.Go("modes"); game.trackId = 1; game.series = 3; game.presentation = 1; game.StartRace(false, false);
-            vz(game.sim.state.racers.All(c => RRStintCards.All(c).Count(t => Catalog.BaseCardName(t) == "Charge") == 1
+            game.profile.accessMode = RRAccessMode.Veteran; game.profile.tutorialComplete = true; game.profile.quickDeckMode = 0;
+            game.Go("modes"); game.trackId = 1; game.series = 3; game.presentation = RRGame.Cockpit; game.StartRace(false, false);
+            CheckAndRecord(game.sim.state.racers.All(c => RRStintCards.All(c).Count(t => Catalog.BaseCardName(t) == "Charge") == 1
                 && RRStintCards.All(c).Count(t => Catalog.BaseCardName(t) == "Charge 1") == 2), "Player and all AI random decks have one large and two small Charges");
-            vz(game.sim.state.racers.All(c => c.energy == 3), "Player and AI start at three battery");
+            CheckAndRecord(game.sim.state.racers.All(c => c.energy == 3), "Player and AI start at three battery");
             game.sim.state.obstaclesEnabled = false; // exact budget UI must not change when unrelated event cards appear
             game.sim.state.racers = game.sim.state.racers.Take(1).ToList();
             Racer p = game.sim.state.racers[0]; p.obstacles = null; p.speed = 60; p.grip = 80;
@@ -54,28 +54,28 @@ namespace ZenneVik.RogueRacing {
             yield return Capture("01-three-battery");
             game.OpenCardPool(); yield return Capture("02-three-recharge-copies");
             game.modal = "";
-            vz(game.sim.Play(p, 0, false) && p.energy == 1, "Forty-speed play leaves one battery");
-            vz(!game.sim.Play(p, 0, false) && p.energy == 1, "Brake forty is unaffordable with only one left");
+            CheckAndRecord(game.sim.Play(p, 0, false) && p.energy == 1, "Forty-speed play leaves one battery");
+            CheckAndRecord(!game.sim.Play(p, 0, false) && p.energy == 1, "Brake forty is unaffordable with only one left");
             yield return Capture("03-real-budget-choice");
-            vz(game.sim.Play(p, 2, false) && p.energy == 3, "Large Charge costs one and restores three");
-            vz(game.sim.Play(p, 2, false) && p.energy == 4, "Small Charge remains a free one");
+            CheckAndRecord(game.sim.Play(p, 2, false) && p.energy == 3, "Large Charge costs one and restores three");
+            CheckAndRecord(game.sim.Play(p, 2, false) && p.energy == 4, "Small Charge remains a free one");
             p.energy = 0; game.validationFreeze = false; game.Resolve(false);
             float deadline = Time.realtimeSinceStartup + 8f;
             while (game.busy && Time.realtimeSinceStartup < deadline) yield return null;
             game.validationFreeze = true;
-            vz(!game.busy && game.sim.state.turn == 2 && p.energy == 1, "GO grants exactly one battery from empty");
+            CheckAndRecord(!game.busy && game.sim.state.turn == 2 && p.energy == 1, "GO grants exactly one battery from empty");
             game.validationFreeze = false; game.Resolve(false);
             deadline = Time.realtimeSinceStartup + 8f;
             while (game.busy && Time.realtimeSinceStartup < deadline) yield return null;
             game.validationFreeze = true;
-            vz(!game.busy && game.sim.state.turn == 3 && p.energy == 2, "Unused one carries to two on the next hand");
+            CheckAndRecord(!game.busy && game.sim.state.turn == 3 && p.energy == 2, "Unused one carries to two on the next hand");
             yield return Capture("04-after-two-turns");
             game.OpenHowToPlay(); game.helpIndex = 1; yield return Capture("05-current-help");
         }
 
         IEnumerator VerifyCommentary(RRGame game) {
             game.data.settings.master=game.data.settings.music=game.data.settings.sfx=0;AudioListener.volume=0;
-            game.trackId=3;game.presentation=3;game.series=3;game.StartRace(false,false);
+            game.trackId=3;game.presentation=RRGame.Overhead;game.series=3;game.StartRace(false,false);
             game.sim=RaceSimulation.New(3,3,3,game.profile,false,false,41019u,true);
             for(int i=0;i<3000&&!game.sim.Complete;i++){foreach(Racer c in game.sim.state.racers)game.sim.PlanAI(c);game.sim.Step(.5f,false);if(i%100==0)yield return null;}
             if(!game.sim.Complete)throw new Exception("Audio check race incomplete");
@@ -144,7 +144,7 @@ namespace ZenneVik.RogueRacing {
         IEnumerator VerifyCooldownRegression(RRGame game) {
             AudioListener.volume=0;
             game.data.settings.master=game.data.settings.music=game.data.settings.sfx=game.data.settings.commentary=0f;
-            game.series=3;game.presentation=1;game.trackId=13;
+            game.series=3;game.presentation=RRGame.Cockpit;game.trackId=13;
             game.StartRace(false,false);
             yield return null;
             game.paused=true;game.raceRecorded=true;game.modal="";
@@ -174,7 +174,7 @@ namespace ZenneVik.RogueRacing {
 
             game.modal="";
             game.world.Setup(new RaceSimulation(JsonUtility.FromJson<RaceSave>(saved)),game.profile);
-            game.sim=game.world.simulation;game.world.view=1;game.paused=true;
+            game.sim=game.world.simulation;game.world.view=RRWorld.Chassis;game.paused=true;
             for(int i=0;i<6000&&!Enumerable.Range(0,game.sim.state.racers.Count).All(game.world.FinishParked);i++){
                 game.world.Tick(.1f,false);if(i%120==0)yield return null;
             }
@@ -210,7 +210,7 @@ namespace ZenneVik.RogueRacing {
         }
 
         IEnumerator VerifyCooldownControls(RRGame game) {
-            game.Go("modes");game.presentation=1;game.StartRace(false,false);
+            game.Go("modes");game.presentation=RRGame.Cockpit;game.StartRace(false,false);
             yield return null;
             RaceSimulation pit=RaceSimulation.New(game.sim.state.track,3,1,game.profile,false,false,12345,true);
             Racer pitPlayer=pit.state.racers[0];

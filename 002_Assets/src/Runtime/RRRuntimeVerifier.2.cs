@@ -71,7 +71,7 @@ namespace ZenneVik.RogueRacing
             game.Go("modes"); game.series = 1; game.StartRace(false, false);
             Check(!game.sim.state.realTime && game.sim.state.pitRulesVersion == 1, "Top series did not use released turn-based pit rules");
             game.data.settings.testContinuous = false;
-            game.trackId = 5; game.series = 3; game.presentation = 1; game.StartRace(false, false);
+            game.trackId = 5; game.series = 3; game.presentation = RRGame.Cockpit; game.StartRace(false, false);
             game.sim.state.racers = game.sim.state.racers.Take(1).ToList();
             game.world.Setup(game.sim, game.profile);
             var p = game.sim.state.racers[0];
@@ -102,13 +102,13 @@ namespace ZenneVik.RogueRacing
                 game.world.Tick(0f, false);
                 if (p.pitVisit != null) samples.Add(p.pitVisit.elapsed + "," + p.pitVisit.distance + "," + p.pitVisit.phase);
                 if (turn == 2) yield return Capture("05-pit-entry-route");
-                if (p.pitVisit?.phase == 1) yield return Capture("06-pit-service");
+                if (p.pitVisit?.phase == RRPit.Work) yield return Capture("06-pit-service");
                 if (p.pitVisit?.phase == 3) { yield return Capture("07-pit-exit"); break; }
             }
             Check(p.pitVisit?.phase == 3, "Native pit visit did not exit");
             File.WriteAllLines(Path.Combine(output, "pit-samples.csv"), samples);
             var sim = game.sim; var replay = new RRReplayPath(sim.state, sim.track);
-            int pitFrame = sim.state.replayFrames.FindIndex(f => f.cars[0].pitVisit?.phase == 1); Check(pitFrame > 0, "Pit replay fixture missing");
+            int pitFrame = sim.state.replayFrames.FindIndex(f => f.cars[0].pitVisit?.phase == RRPit.Work); Check(pitFrame > 0, "Pit replay fixture missing");
             game.world.PrepareReplay(); var frame = sim.state.replayFrames[pitFrame];
             game.world.ReplayPoses = new RRCarPose?[] { replay.ProgressivePose(0, pitFrame, frame.time) };
             game.world.TickReplay(.016f, true);
@@ -159,7 +159,7 @@ namespace ZenneVik.RogueRacing
                 game.sim=RaceSimulation.New(1,3,3,game.profile,false,false,12345,false); game.sim.state.racers=game.sim.state.racers.Take(1).ToList();
                 var guideCar=game.sim.state.racers[0]; var guideCorner=game.sim.track.corners[0];
                 guideCar.pos=game.sim.track.Entry(guideCorner)-2; guideCar.speed=guideCar.targetSpeed=240; guideCar.grip=0;
-                game.world.Setup(game.sim,game.profile); game.world.view=3; game.world.BeginMove(); game.sim.Step(.5f,false);
+                game.world.Setup(game.sim,game.profile); game.world.view=RRWorld.Chase; game.world.BeginMove(); game.sim.Step(.5f,false);
                 if(!guideCar.off || guideCar.runoff==null)throw new Exception("Corner guide needs an actual recorded runoff");
                 yield return MakeCornerExample(game, guideCorner);
                 File.Copy(Path.Combine(output,"tutorial-example-corner-control.png"),Path.Combine(RRGame.GuideFolder,"04-corner-control.png"),true);
@@ -222,7 +222,7 @@ namespace ZenneVik.RogueRacing
         {
             UnityEngine.AudioListener.volume = 0f;
             game.data.settings.commentary = game.data.settings.sfx = game.data.settings.music = game.data.settings.master = 0;
-            game.series=3; game.presentation=1; game.trackId=1; game.StartRace(false,false);
+            game.series=3; game.presentation=RRGame.Cockpit; game.trackId=1; game.StartRace(false,false);
             game.raceRecorded=true; game.modal=""; // never serialise the performance fixture
             // Optionally apply the published renderer profile.
             if(System.Environment.GetEnvironmentVariable("RR_HIGH_DETAIL_REVIEW")=="1")RRDisplay.Apply(game.data.settings);

@@ -10,7 +10,7 @@ namespace ZenneVik.RogueRacing
         IEnumerator VerifyHud034(RRGame game)
         {
             yield return VerifyMinimap034(game);
-            game.trackId = 2; game.series = 3; game.presentation = 1; game.StartRace(false, false); game.modal = "";
+            game.trackId = 2; game.series = 3; game.presentation = RRGame.Cockpit; game.StartRace(false, false); game.modal = "";
             game.world.Tick(0.1f, false); yield return Capture("hud-grid");
             var map = game.floatingMinimap;
             map.LayoutMarkers(game, true);
@@ -23,7 +23,7 @@ namespace ZenneVik.RogueRacing
             var board = game.world.distanceBoards.Where(b => b.metres == 50).First();
             for (var i = 0; i < game.sim.state.racers.Count; i++) {
                 var car = game.sim.state.racers[i];
-                car.pos = Mathf.Repeat(board.distance - 18f, track.lap) - (float)i * 5f;
+                car.pos = Mathf.Repeat(board.distance - 18f, track.lap) - i * 5f;
                 car.speed = car.targetSpeed = 100f; car.grip = 60; car.lane = 0f;
             }
             game.world.Setup(game.sim, game.profile);
@@ -98,7 +98,7 @@ namespace ZenneVik.RogueRacing
         IEnumerator VerifyLocal033(RRGame game)
         {
             game.validationFreeze = true; game.data.settings.master = 0f; AudioListener.volume = 0f;
-            game.profile.accessMode = 2; game.profile.name = "Sam"; game.Go("local-tests");
+            game.profile.accessMode = RRAccessMode.Veteran; game.profile.name = "Sam"; game.Go("local-tests");
             yield return Capture("01-local-test-switches");
             game.OpenDecorator(false, 5); yield return null; game.world.Tick(.01f, false);
             Check(game.DecorationItems.Count > 5, "Existing scenery not editable");
@@ -137,7 +137,7 @@ namespace ZenneVik.RogueRacing
             yield return Capture("02-direct-decorator");
             checks.Add("Existing scenery editing, exact placement, group transform, duplicate/delete, undo/redo, save/reopen");
 
-            game.Go("modes"); game.data.settings.testContinuous = false; game.trackId = 5; game.series = 3; game.presentation = 1;
+            game.Go("modes"); game.data.settings.testContinuous = false; game.trackId = 5; game.series = 3; game.presentation = RRGame.Cockpit;
             game.StartRace(false, false);
             game.sim.state.racers = game.sim.state.racers.Take(1).ToList(); game.world.Setup(game.sim, game.profile);
             var p = game.sim.state.racers[0];
@@ -155,13 +155,13 @@ namespace ZenneVik.RogueRacing
                 game.world.Tick(0, false);
                 if (p.pitVisit != null) visits.Add(p.pitVisit.elapsed + "," + p.pitVisit.distance + "," + p.pitVisit.phase);
                 if (turn == 2) yield return Capture("05-pit-entry-route");
-                if (p.pitVisit?.phase == 1) yield return Capture("06-pit-service");
+                if (p.pitVisit?.phase == RRPit.Work) yield return Capture("06-pit-service");
                 if (p.pitVisit?.phase == 3) { yield return Capture("07-pit-exit"); break; }
             }
             Check(p.pitVisit?.phase == 3, "Native pit visit did not exit");
             File.WriteAllLines(Path.Combine(output, "pit-samples.csv"), visits);
             var sim = game.sim; var path = new RRReplayPath(sim.state, sim.track);
-            var index = sim.state.replayFrames.FindIndex(f => f.cars[0].pitVisit?.phase == 1);
+            var index = sim.state.replayFrames.FindIndex(f => f.cars[0].pitVisit?.phase == RRPit.Work);
             Check(index > 0, "Pit replay fixture missing"); game.world.PrepareReplay();
             var replayFrame = sim.state.replayFrames[index];
             game.world.ReplayPoses = new RRCarPose?[] { path.ProgressivePose(0, index, replayFrame.time) };
@@ -194,9 +194,9 @@ namespace ZenneVik.RogueRacing
         IEnumerator VerifyMinimap034(RRGame game)
         {
             game.validationFreeze = true; game.data.settings.master = 0f; AudioListener.volume = 0f;
-            game.profile.accessMode = 2; game.profile.name = "Sam";
+            game.profile.accessMode = RRAccessMode.Veteran; game.profile.name = "Sam";
             foreach (var id in new[] { 2, 5, 15 }) {
-                game.trackId = id; game.series = 3; game.presentation = 1; game.StartRace(false, false); game.modal = "";
+                game.trackId = id; game.series = 3; game.presentation = RRGame.Cockpit; game.StartRace(false, false); game.modal = "";
                 game.sim.state.obstaclesEnabled = false;
                 var racers = game.sim.state.racers;
                 for (var i = 0; i < racers.Count; i++) {
@@ -233,7 +233,7 @@ namespace ZenneVik.RogueRacing
                     CheckMinimap(Vector2.Distance(map.MarkerPoint(game, 0), map.Project(game.world.cars[0].localPosition)) < .001f,
                         "Pit marker snapped to road");
                     yield return Capture("cockpit-pit-lane");
-                    game.presentation = 3; game.world.view = 3; game.world.Tick(.1f, false); yield return Capture("overhead-placement");
+                    game.presentation = RRGame.Overhead; game.world.view = RRWorld.Chase; game.world.Tick(.1f, false); yield return Capture("overhead-placement");
                 }
             }
             var checker = new GameObject("Map geometry check").AddComponent<RRFloatingMinimap>();

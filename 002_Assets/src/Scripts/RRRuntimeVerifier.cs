@@ -34,7 +34,7 @@ namespace ZenneVik.RogueRacing
             game.editDeck = game.profile.quickDeck.ToList();
             game.Go("deck");
             yield return Capture("28-shared-cards");
-            game.Go("modes"); game.trackId = 3; game.series = 3; game.presentation = 1; game.StartRace(false,false);
+            game.Go("modes"); game.trackId = 3; game.series = 3; game.presentation = RRGame.Cockpit; game.StartRace(false,false);
             yield return new WaitForSecondsRealtime(1.5f);
             yield return Capture("29-cockpit-fuel-full");
             if(game.world.root.GetComponentsInChildren<Transform>().Any(t => t.name=="Oak table edge" || t.name=="Table leg" || t.name=="Workshop floor" || t.name.StartsWith("Slot rail"))) throw new Exception("Tabletop props remain in overhead circuit");
@@ -46,7 +46,7 @@ namespace ZenneVik.RogueRacing
             probe.fuel=1750; yield return Capture("29b-cockpit-fuel-half");
             probe.fuel=250; yield return Capture("29c-cockpit-fuel-low");
             // A complete simulated race exercises the persistent debrief and telemetry path.
-            probe.fuel=3500;
+            probe.fuel=RaceSimulation.FuelCapacity;
             for(int n=0;n<1000 && !game.sim.Complete;n++){ foreach(var r in game.sim.state.racers) game.sim.PlanAI(r); game.sim.Step(.5f,false); if(n%20==0) yield return null; }
             if(!game.sim.Complete || game.sim.state.telemetry.Count<5) throw new Exception("Debrief race did not record a complete history");
             game.raceRecorded=true; game.busy=false; game.world.previous=game.sim.state.racers.Select(r=>r.Copy()).ToList(); game.world.UpdateCars(0); game.world.Tick(0,false); game.modal="RACE RESULTS"; yield return Capture("30-race-debrief");
@@ -101,7 +101,7 @@ namespace ZenneVik.RogueRacing
             bool candidates = Environment.GetEnvironmentVariable("RR_SCENERY_CANDIDATES")=="1";
             foreach(int id in new[]{2,4,7,25,9})
             {
-                game.Go("modes"); game.trackId=id; game.series=3; game.presentation=1;
+                game.Go("modes"); game.trackId=id; game.series=3; game.presentation=RRGame.Cockpit;
                 game.StartRace(false,false); yield return null;
                 var track=game.sim.track; var panorama=RRScenery.Find(track);
                 var ground=game.world.root.Find("Scenery surface").GetComponent<Renderer>().sharedMaterial;
@@ -138,13 +138,13 @@ namespace ZenneVik.RogueRacing
             run.drivers[0].earned=40; run.drivers[0].points=35; run.drivers[1].earned=15; run.drivers[1].points=15; run.drivers[2].earned=30; run.drivers[2].points=30;
             var ordered=CareerRules.TeamStandings(run); if(ordered[0]!=0||run.drivers.Where(d=>d.team==0).Sum(d=>d.earned)!=55) throw new Exception("Team totals failed");
             game.Go("career"); yield return Capture("34-driver-team-standings");
-            game.Go("modes"); game.trackId=3; game.series=3; game.presentation=1; game.StartRace(false,false); yield return new WaitForSecondsRealtime(1f);
+            game.Go("modes"); game.trackId=3; game.series=3; game.presentation=RRGame.Cockpit; game.StartRace(false,false); yield return new WaitForSecondsRealtime(1f);
             var probe=game.sim.state.racers[0]; probe.hand.Clear(); probe.hand.Add("Miracle"); probe.energy=5;
             if(!game.sim.Play(probe,0,false) || !probe.miracle) throw new Exception("Miracle did not arm");
             yield return Capture("35-miracle-armed-cockpit"); game.SaveRace(); game.ResumeRace();
             if(!game.sim.state.racers[0].miracle) throw new Exception("Armed Miracle lost on resume");
-            game.presentation=3;game.world.view=3; yield return Capture("35b-miracle-armed-overhead");
-            game.sim.state.racers[0].miracle=false;game.presentation=1;game.world.view=1; yield return Capture("35c-miracle-inactive");
+            game.presentation=RRGame.Overhead;game.world.view=RRWorld.Chase; yield return Capture("35b-miracle-armed-overhead");
+            game.sim.state.racers[0].miracle=false;game.presentation=RRGame.Cockpit;game.world.view=RRWorld.Chassis; yield return Capture("35c-miracle-inactive");
             yield return VerifyTableAndHighlights(game);
             checks.Add("Team race points total both drivers consistently with constructor award; matched standings panels; Miracle armed in both views and after resume, absent when inactive");
         }

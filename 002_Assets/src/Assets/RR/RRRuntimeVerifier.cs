@@ -13,7 +13,7 @@ namespace ZenneVik.RogueRacing
         {
             AudioListener.volume = 0f;
             game.data.settings.master = game.data.settings.music = game.data.settings.sfx = game.data.settings.commentary = 0f;
-            game.series = 3; game.presentation = 3; game.trackId = 1; game.StartRace(false, false);
+            game.series = 3; game.presentation = RRGame.Overhead; game.trackId = 1; game.StartRace(false, false);
             yield return null;
             game.paused = true; game.raceRecorded = true; game.modal = "";
             var sim = game.sim;
@@ -26,8 +26,8 @@ namespace ZenneVik.RogueRacing
             p.obstacles = null;
             p.hand = new List<string> { "Grip", "Brake 20", "Charge 1" };
             var corner = sim.track.corners[0];
-            corner.min = 60f; corner.max = 100f; p.pos = sim.track.Entry(corner) - 2f; p.speed = sim.track.Generated ? 230 : 170; p.grip = 0; p.energy = 3; p.fuel = 3500f;
-            game.world.Setup(sim, game.profile); game.world.view = 3; game.world.follow = false;
+            corner.min = 60f; corner.max = 100f; p.pos = sim.track.Entry(corner) - 2f; p.speed = sim.track.Generated ? 230 : 170; p.grip = 0; p.energy = 3; p.fuel = RaceSimulation.FuelCapacity;
+            game.world.Setup(sim, game.profile); game.world.view = RRWorld.Chase; game.world.follow = false;
             game.world.focus = sim.track.At(sim.track.Entry(corner), 0f); game.world.zoom = 12f;
             string pure = JsonUtility.ToJson(sim.state);
             var preview = RRTraining.Prediction(sim);
@@ -111,7 +111,7 @@ namespace ZenneVik.RogueRacing
             var old = RenderTexture.active; RenderTexture.active=rt;
             var shot=new Texture2D(rt.width,rt.height,TextureFormat.RGB24,false); shot.ReadPixels(new Rect(0,0,rt.width,rt.height),0,0); shot.Apply(); RenderTexture.active=old;
             game.tutorialGateLabels=new Vector2[3];
-            for(int i=0;i<3;i++) game.tutorialGateLabels[i]=(Vector2)cam.WorldToViewportPoint(track.At(e0+span*i*.5f,0f));
+            for(int i=0;i<3;i++) game.tutorialGateLabels[i]=cam.WorldToViewportPoint(track.At(e0+span*i*.5f,0f));
             game.tutorialCornerPicture=shot; game.tutorialExample=true; game.screen="tutorial-example";
             File.WriteAllBytes(Path.Combine(output,"corner-game-art.png"),shot.EncodeToPNG());
             yield return Capture("tutorial-example-corner-control");
@@ -121,8 +121,8 @@ namespace ZenneVik.RogueRacing
         }
         IEnumerator CaptureTutorialPages(RRGame game)
         {
-            game.presentation=1; game.sim=RaceSimulation.New(1,3,1,game.profile,false,false,12345,false);
-            game.sim.state.racers=game.sim.state.racers.Take(1).ToList(); game.world.Setup(game.sim,game.profile); game.world.view=1;
+            game.presentation=RRGame.Cockpit; game.sim=RaceSimulation.New(1,3,1,game.profile,false,false,12345,false);
+            game.sim.state.racers=game.sim.state.racers.Take(1).ToList(); game.world.Setup(game.sim,game.profile); game.world.view=RRWorld.Chassis;
             game.screen="race"; game.modal=""; game.busy=false; game.raceRecorded=true;
             var p=game.sim.state.racers[0]; p.pos=300f; p.speed=100f; p.fuel=1400; p.grip=37; p.energy=3;
             var wheel=game.world.GetComponentsInChildren<RRWheelScreen>().First(x=>!x.overlay);
@@ -161,7 +161,7 @@ namespace ZenneVik.RogueRacing
         {
             game.sim = RaceSimulation.New(1, 3, 3, game.profile, false, false, 12345, false);
             game.sim.state.racers = game.sim.state.racers.Take(1).ToList();
-            game.world.Setup(game.sim, game.profile); game.world.view = 3; game.paused=true; game.modal=""; game.screen="race";
+            game.world.Setup(game.sim, game.profile); game.world.view = RRWorld.Chase; game.paused=true; game.modal=""; game.screen="race";
             var p=game.sim.state.racers[0]; var track=game.sim.track;
             p.pit=2; p.pitEntry=track.lap-track.PitEntryOffset; p.pitExit=track.lap+110f; p.pos=p.pitEntry; p.lane=0f;
             game.world.previous=game.sim.state.racers.Select(c=>c.Copy()).ToList(); game.world.movementBlend=1f;
@@ -184,7 +184,7 @@ namespace ZenneVik.RogueRacing
             game.CaptureShopTab("Packs");yield return Capture("42-themed-packs");
             game.CaptureShopTab("Team development");yield return Capture("43-team-development");
             game.Go("hex");game.hex.draft=RRHexEditor.ConnectedExample();game.hex.Rebuild();yield return Capture("44-track-studio");
-            foreach(int id in new[]{7,9,23,25}){game.Go("modes");game.trackId=id;game.series=3;game.presentation=1;game.StartRace(false,false);yield return null;
+            foreach(int id in new[]{7,9,23,25}){game.Go("modes");game.trackId=id;game.series=3;game.presentation=RRGame.Cockpit;game.StartRace(false,false);yield return null;
                 var panorama=RRScenery.Find(game.sim.track);if(panorama==null||!game.world.CountrysideVisible)throw new Exception("Missing panorama");
                 if(Vector3.Angle(-RenderSettings.sun.transform.forward,RRScenery.LightDirection(panorama))>.01f)throw new Exception("Scenery light mismatch");
                 yield return Capture("landscape-"+id.ToString("D2"));}
@@ -203,7 +203,7 @@ namespace ZenneVik.RogueRacing
             { yield return VerifyResponsiveness(game); yield break; }
             if(Environment.GetEnvironmentVariable("RR_COOLDOWN_REVIEW")=="1")
             { yield return VerifyCooldownRegression(game); yield break; }
-            game.series=3; game.presentation=1; game.trackId=4;
+            game.series=3; game.presentation=RRGame.Cockpit; game.trackId=4;
             game.StartRace(false,false); yield return null;
             // This visual check asserts several simultaneous messages.  Marking
             // its synthetic race recorded prevents an accidental normal finish from overwriting the
@@ -231,9 +231,9 @@ namespace ZenneVik.RogueRacing
             if(sim.driverMessages.Text!="Not enough battery")throw new Exception("Player rejection not routed");
             yield return Capture("07-battery-error-readout");
             sim.driverMessages.Post("",1);
-            p.obstacles.speedLimit=120;game.presentation=3;game.world.view=3;
+            p.obstacles.speedLimit=120;game.presentation=RRGame.Overhead;game.world.view=RRWorld.Chase;
             yield return Capture("08-overhead-speed-limit-readout");
-            game.presentation=1;game.world.view=1;
+            game.presentation=RRGame.Cockpit;game.world.view=RRWorld.Chassis;
             sim.driverMessages.Post("Perfect Sequence inactive",2);
             yield return Capture("09-single-line-hint-position");
             p.miracle=p.pitPrepared=true;

@@ -12,7 +12,7 @@ namespace ZenneVik.RogueRacing
         {
             AudioListener.volume=0f;
             game.data.settings.master=game.data.settings.music=game.data.settings.sfx=game.data.settings.commentary=0f;
-            game.trackId=3;game.series=3;game.presentation=1;
+            game.trackId=3;game.series=3;game.presentation=RRGame.Cockpit;
             game.StartRace(false,false);yield return null;
             Racer p=game.sim.state.racers[0];TrackDef track=game.sim.track;
             game.raceRecorded=true;game.modal="";game.notice="";foreach(Racer rival in game.sim.state.racers.Skip(1))rival.pos=50f;
@@ -24,11 +24,11 @@ namespace ZenneVik.RogueRacing
             yield return Capture("02-pit-entry-cockpit");
             game.Pit();if(!RRRaceGuidance.Resolve(track,p,false).IsCorner)throw new Exception("Cancelling pit leaves stale guidance");
             yield return Capture("03-pit-cancelled");
-            game.Pit();game.presentation=3;game.world.view=3;game.world.Tick(0,false);
+            game.Pit();game.presentation=RRGame.Overhead;game.world.view=RRWorld.Chase;game.world.Tick(0,false);
             yield return Capture("04-pit-entry-overhead");
             var entryStrip=game.world.GetComponentsInChildren<LineRenderer>(true).FirstOrDefault(l=>l.name=="Next corner highlight");
             if(entryStrip!=null&&entryStrip.enabled)throw new Exception("Next-lap corner remains highlighted during pit approach");
-            Place(approach,true,2);game.presentation=1;game.world.view=1;game.world.Tick(0,false);
+            Place(approach,true,2);game.presentation=RRGame.Cockpit;game.world.view=RRWorld.Chassis;game.world.Tick(0,false);
             yield return Capture("05-pit-service");
             float lastCorner=track.corners.Max(c=>track.Entry(c)),finishedCorner=track.corners.Max(c=>track.Entry(c)+Mathf.Repeat(c.exit-c.entry,track.lap));
             Place(track.finish-track.lap+lastCorner-10,false,0);
@@ -37,11 +37,11 @@ namespace ZenneVik.RogueRacing
             Place(track.finish-(track.lap-finishedCorner)*.5f,true,0);
             yield return Capture("07-finish-flag-cockpit");
             if(RRRaceGuidance.Resolve(track,p,false).target!=RRGuidanceTarget.Finish)throw new Exception("Final straight points past flag");
-            game.presentation=3;game.world.view=3;game.world.Tick(0,false);
+            game.presentation=RRGame.Overhead;game.world.view=RRWorld.Chase;game.world.Tick(0,false);
             yield return Capture("08-finish-flag-overhead");
             var finishStrip=game.world.GetComponentsInChildren<LineRenderer>(true).FirstOrDefault(l=>l.name=="Next corner highlight");
             if(finishStrip!=null&&finishStrip.enabled)throw new Exception("Corner beyond finish still highlighted");
-            game.presentation=1;game.world.view=1;Place(track.finish-1,false,0);
+            game.presentation=RRGame.Cockpit;game.world.view=RRWorld.Chassis;Place(track.finish-1,false,0);
             yield return Capture("09-one-metre-to-flag");
             Place(track.finish-track.lap-1,false,0);game.Pit();
             if(p.pitArmed)throw new Exception("Requested impossible stop after last eligible entry");
@@ -50,7 +50,7 @@ namespace ZenneVik.RogueRacing
         IEnumerator VerifySections035(RRGame game)
         {
             game.validationFreeze=true;game.data.settings.master=0;AudioListener.volume=0;
-            game.profile.accessMode=2;game.profile.tutorialComplete=true;game.Go("hex");RRHexEditor e=game.hex;e.NewMap();
+            game.profile.accessMode=RRAccessMode.Veteran;game.profile.tutorialComplete=true;game.Go("hex");RRHexEditor e=game.hex;e.NewMap();
             Check(e.PlaceRoad(3,3,0,3)&&e.PlaceRoad(4,3,0,3)&&e.PlaceRoad(5,3,0,3),"Place a detached three-piece section");
             for(int i=5;i<8;i++)e.ToggleChunkPiece(i);Check(e.LockSelectedSection(),"Lock selected connected pieces");
             string sectionId=e.draft.pieces[5].sectionId;

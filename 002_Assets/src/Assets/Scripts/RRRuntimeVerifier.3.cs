@@ -8,11 +8,11 @@ namespace ZenneVik.RogueRacing
 {
     public partial class RRRuntimeVerifier : MonoBehaviour
     {
-        private sealed partial class gz : IEnumerator<object>, IEnumerator, System.IDisposable
+        private sealed partial class VerifyStint035Iterator : IEnumerator<object>, IEnumerator, System.IDisposable
         {
             bool IEnumerator.MoveNext() {
-                int resumeAt = bon;
-                RRRuntimeVerifier verifier = bop;
+                int resumeAt = state;
+                RRRuntimeVerifier verifier = owner;
                 TrackDef track;
                 RRHillTunnelShape tunnelShape;
                 RRTunnelLamp[] lamps;
@@ -21,40 +21,40 @@ namespace ZenneVik.RogueRacing
                 default:
                     return false;
                 case 0:
-                    bon = -1;
-                    boq = new ex();
-                    boq.ayy = bop;
-                    boq.game = game;
-                    boq.ayz(RRStintPreview.Enabled, "Local rule version active");
-                    boq.game.validationFreeze = true;
-                    boq.game.data.settings.master = 0f;
+                    state = -1;
+                    closure = new GameCrossingClosure();
+                    closure.verifier = owner;
+                    closure.game = game;
+                    closure.Check(RRStintPreview.Enabled, "Local rule version active");
+                    closure.game.validationFreeze = true;
+                    closure.game.data.settings.master = 0f;
                     AudioListener.volume = 0f;
-                    boq.game.profile.accessMode = RRAccessMode.Veteran;
-                    boq.game.profile.tutorialComplete = true;
-                    boq.game.StintReviewShop();
-                    boo = verifier.Capture("01-packs-only");
-                    bon = 1;
+                    closure.game.profile.accessMode = RRAccessMode.Veteran;
+                    closure.game.profile.tutorialComplete = true;
+                    closure.game.StintReviewShop();
+                    current = verifier.Capture("01-packs-only");
+                    state = 1;
                     return true;
                 case 1:
-                    bon = -1;
-                    boq.game.StintReviewUpgrade();
-                    boo = verifier.Capture("02-upgrade-choice");
-                    bon = 2;
+                    state = -1;
+                    closure.game.StintReviewUpgrade();
+                    current = verifier.Capture("02-upgrade-choice");
+                    state = 2;
                     return true;
                 case 2:
-                    bon = -1;
-                    boq.ayz(boq.game.BuySelectedUpgrade(true), "Endurance purchase succeeds");
-                    boq.ayz(boq.game.profile.run.drivers.First(new System.Func<CareerDriver, bool>(boq.aza)).owned.Contains("Grip [Endurance]"), "Purchase changes one collection copy");
-                    boq.game.Go("modes");
-                    boq.game.trackId = 2;
-                    boq.game.series = 3;
-                    boq.game.presentation = RRGame.Cockpit;
-                    boq.game.StartRace(false, false);
-                    boq.game.sim.state.obstaclesEnabled = false;
-                    boq.game.sim.state.racers = boq.game.sim.state.racers.Take(1).ToList();
-                    bor = boq.game.sim.state.racers[0];
-                    bor.obstacles = null;
-                    bor.hand = new System.Collections.Generic.List<string>
+                    state = -1;
+                    closure.Check(closure.game.BuySelectedUpgrade(true), "Endurance purchase succeeds");
+                    closure.Check(closure.game.profile.run.drivers.First(new System.Func<CareerDriver, bool>(closure.IsPlayer)).owned.Contains("Grip [Endurance]"), "Purchase changes one collection copy");
+                    closure.game.Go("modes");
+                    closure.game.trackId = 2;
+                    closure.game.series = 3;
+                    closure.game.presentation = RRGame.Cockpit;
+                    closure.game.StartRace(false, false);
+                    closure.game.sim.state.obstaclesEnabled = false;
+                    closure.game.sim.state.racers = closure.game.sim.state.racers.Take(1).ToList();
+                    racer = closure.game.sim.state.racers[0];
+                    racer.obstacles = null;
+                    racer.hand = new System.Collections.Generic.List<string>
                     {
                         "Accelerate 20§101:4:6",
                         "Grip [Endurance]§102:3:4",
@@ -62,317 +62,317 @@ namespace ZenneVik.RogueRacing
                         "Pit Preparation§104:1:1",
                         "Service Kit§105:1:1"
                     };
-                    bor.deck.RemoveAll(RRObstacles.Is);
-                    bor.deck.AddRange(new[]{ "Accelerate 20§201:1:6", "Accelerate 20§202:2:6", "Accelerate 20§203:2:6" });
-                    bor.discard.Add("Accelerate 20§204:4:6");
-                    bor.energy = 5;
-                    boq.game.world.Setup(boq.game.sim, boq.game.profile);
-                    boq.game.world.Tick(0, false);
-                    boo = verifier.Capture("03-uses-and-special-border");
-                    bon = 3;
+                    racer.deck.RemoveAll(RRObstacles.Is);
+                    racer.deck.AddRange(new[]{ "Accelerate 20§201:1:6", "Accelerate 20§202:2:6", "Accelerate 20§203:2:6" });
+                    racer.discard.Add("Accelerate 20§204:4:6");
+                    racer.energy = 5;
+                    closure.game.world.Setup(closure.game.sim, closure.game.profile);
+                    closure.game.world.Tick(0, false);
+                    current = verifier.Capture("03-uses-and-special-border");
+                    state = 3;
                     return true;
                 case 3:
-                    bon = -1;
-                    boq.game.OpenCardPool();
-                    boq.ayz(boq.game.modal == "CARD POOL", "Card tank opens the pool grid");
-                    boo = verifier.Capture("03b-card-pool-stacks");
-                    bon = 4;
+                    state = -1;
+                    closure.game.OpenCardPool();
+                    closure.Check(closure.game.modal == "CARD POOL", "Card tank opens the pool grid");
+                    current = verifier.Capture("03b-card-pool-stacks");
+                    state = 4;
                     return true;
                 case 4:
-                    bon = -1;
-                    boq.game.modal = "";
-                    boq.ayz(boq.game.sim.Play(bor, 0, false) && bor.discard.Any(t => Catalog.BaseCardName(t) == "Accelerate 20" && RRStintCards.Remaining(t) == 3), "Native card play spends one use");
-                    bor.pos = boq.game.sim.track.lap - boq.game.sim.track.PitEntryOffset - 12f;
-                    bor.speed = 80f;
-                    bor.lane = 0f;
-                    bor.grip = 100;
-                    bor.pitArmed = true;
-                    boq.game.sim.state.randomState = boq.game.sim.random.state;
-                    bos = new RaceSimulation(JsonUtility.FromJson<RaceSave>(JsonUtility.ToJson(boq.game.sim.state)));
-                    boq.game.world.Setup(boq.game.sim, boq.game.profile);
-                    bot = boq.game.gameObject.AddComponent<RRPitContinuityProbe>();
-                    bot.game = boq.game;
-                    boq.game.validationFreeze = false;
-                    boq.game.Resolve(false);
-                    boo = new WaitForSecondsRealtime(2f);
-                    bon = 5;
+                    state = -1;
+                    closure.game.modal = "";
+                    closure.Check(closure.game.sim.Play(racer, 0, false) && racer.discard.Any(t => Catalog.BaseCardName(t) == "Accelerate 20" && RRStintCards.Remaining(t) == 3), "Native card play spends one use");
+                    racer.pos = closure.game.sim.track.lap - closure.game.sim.track.PitEntryOffset - 12f;
+                    racer.speed = 80f;
+                    racer.lane = 0f;
+                    racer.grip = 100;
+                    racer.pitArmed = true;
+                    closure.game.sim.state.randomState = closure.game.sim.random.state;
+                    referenceSim = new RaceSimulation(JsonUtility.FromJson<RaceSave>(JsonUtility.ToJson(closure.game.sim.state)));
+                    closure.game.world.Setup(closure.game.sim, closure.game.profile);
+                    probe = closure.game.gameObject.AddComponent<RRPitContinuityProbe>();
+                    probe.game = closure.game;
+                    closure.game.validationFreeze = false;
+                    closure.game.Resolve(false);
+                    current = new WaitForSecondsRealtime(2f);
+                    state = 5;
                     return true;
                 case 5:
-                    bon = -1;
-                    bou = boq.game.sim.state.turn;
-                    boq.ayz(bor.pit > 0, "Entered measured pit route");
-                    boo = new WaitForSecondsRealtime(3f);
-                    bon = 6;
+                    state = -1;
+                    savedTurn = closure.game.sim.state.turn;
+                    closure.Check(racer.pit > 0, "Entered measured pit route");
+                    current = new WaitForSecondsRealtime(3f);
+                    state = 6;
                     return true;
                 case 6:
-                    bon = -1;
-                    boq.ayz(boq.game.sim.state.turn > bou, "Pit progresses without another GO click");
-                    boq.game.paused = true;
-                    bov = boq.game.world.cars[0].localPosition;
-                    bou = boq.game.sim.state.turn;
-                    boo = new WaitForSecondsRealtime(2f);
-                    bon = 7;
+                    state = -1;
+                    closure.Check(closure.game.sim.state.turn > savedTurn, "Pit progresses without another GO click");
+                    closure.game.paused = true;
+                    pausedPosition = closure.game.world.cars[0].localPosition;
+                    savedTurn = closure.game.sim.state.turn;
+                    current = new WaitForSecondsRealtime(2f);
+                    state = 7;
                     return true;
                 case 7:
-                    bon = -1;
-                    boq.ayz(boq.game.sim.state.turn == bou && boq.game.world.cars[0].localPosition == bov, "Pause stops automatic pit progression and rendered movement");
-                    boq.game.paused = false;
-                    bow = Time.realtimeSinceStartup + 60f;
-                    boy = false;
+                    state = -1;
+                    closure.Check(closure.game.sim.state.turn == savedTurn && closure.game.world.cars[0].localPosition == pausedPosition, "Pause stops automatic pit progression and rendered movement");
+                    closure.game.paused = false;
+                    deadline = Time.realtimeSinceStartup + 60f;
+                    serviceCaptured = false;
                     return WaitForPitExit(verifier);
                 case 8:
-                    bon = -1;
-                    boo = null;
-                    bon = 9;
+                    state = -1;
+                    current = null;
+                    state = 9;
                     return true;
                 case 9:
-                    bon = -1;
+                    state = -1;
                     return WaitForPitExit(verifier);
                 case 10:
-                    bon = -1;
-                    boq.game.Go("hex");
-                    boq.game.hex.NewMap();
-                    boz = boq.game.hex;
-                    boq.ayz(boz.PlaceRoad(3, 3, 0, 3) && boz.PlaceRoad(4, 3, 0, 3) && boz.PlaceRoad(5, 3, -1, 3), "Three pieces placed as a detached connected section");
-                    bpa = JsonUtility.ToJson(boz.draft);
-                    for (pieceIndex = 5; pieceIndex < 8; pieceIndex++) boz.ToggleChunkPiece(pieceIndex);
-                    boo = verifier.Capture("06a-selected-detached-section");
-                    bon = 11;
+                    state = -1;
+                    closure.game.Go("hex");
+                    closure.game.hex.NewMap();
+                    editor = closure.game.hex;
+                    closure.Check(editor.PlaceRoad(3, 3, 0, 3) && editor.PlaceRoad(4, 3, 0, 3) && editor.PlaceRoad(5, 3, -1, 3), "Three pieces placed as a detached connected section");
+                    draftJson = JsonUtility.ToJson(editor.draft);
+                    for (pieceIndex = 5; pieceIndex < 8; pieceIndex++) editor.ToggleChunkPiece(pieceIndex);
+                    current = verifier.Capture("06a-selected-detached-section");
+                    state = 11;
                     return true;
                 case 11:
-                    bon = -1;
-                    bpb = boz.camera.WorldToScreenPoint(RRHexEditor.Center(3, 3));
-                    bpc = boz.camera.WorldToScreenPoint(RRHexEditor.Center(-3, 1));
-                    boz.HandlePointer(bpb, true, false);
-                    boz.RotateHeldChunk();
-                    boz.HandlePointer(bpc, false, false);
-                    boo = verifier.Capture("06b-rotated-section-ghost");
-                    bon = 12;
+                    state = -1;
+                    grabPoint = editor.camera.WorldToScreenPoint(RRHexEditor.Center(3, 3));
+                    dropPoint = editor.camera.WorldToScreenPoint(RRHexEditor.Center(-3, 1));
+                    editor.HandlePointer(grabPoint, true, false);
+                    editor.RotateHeldChunk();
+                    editor.HandlePointer(dropPoint, false, false);
+                    current = verifier.Capture("06b-rotated-section-ghost");
+                    state = 12;
                     return true;
                 case 12:
-                    bon = -1;
-                    boz.HandlePointer(bpc, false, true);
-                    boq.ayz(boz.draft.pieces[5].q == -3 && boz.draft.pieces[5].r == 1 && boz.draft.pieces[5].entry == 4, "Pointer drop moves and rotates the whole section");
-                    boq.ayz(RRTrackChunks.Connected(boz.draft, new System.Collections.Generic.HashSet<int> { 5, 6, 7 }), "Dropped pieces keep their internal connections");
-                    boo = verifier.Capture("06c-moved-section");
-                    bon = 13;
+                    state = -1;
+                    editor.HandlePointer(dropPoint, false, true);
+                    closure.Check(editor.draft.pieces[5].q == -3 && editor.draft.pieces[5].r == 1 && editor.draft.pieces[5].entry == 4, "Pointer drop moves and rotates the whole section");
+                    closure.Check(RRTrackChunks.Connected(editor.draft, new System.Collections.Generic.HashSet<int> { 5, 6, 7 }), "Dropped pieces keep their internal connections");
+                    current = verifier.Capture("06c-moved-section");
+                    state = 13;
                     return true;
                 case 13:
-                    bon = -1;
-                    boz.Undo();
-                    boq.ayz(JsonUtility.ToJson(boz.draft) == bpa, "Undo restores the whole chunk in one action");
-                    boz.ToggleChunkPiece(5);
-                    boz.ToggleChunkPiece(6);
-                    boz.HandlePointer(bpb, true, false);
-                    boz.CancelPlacement();
-                    boz.Rebuild();
-                    boq.ayz(JsonUtility.ToJson(boz.draft) == bpa, "Cancel leaves original pieces unchanged");
-                    Store.Write("detached-chunk-test.json", boz.draft);
-                    boq.ayz(JsonUtility.ToJson(Store.Read<HexDraft>("detached-chunk-test.json")) == bpa, "Unfinished detached draft saves and reloads");
-                    bpd = RRCrossoverExamples.FigureEight(false);
-                    boq.game.hex.draft = bpd;
-                    boq.game.hex.Rebuild();
-                    boo = verifier.Capture("06-bridge-editor");
-                    bon = 14;
+                    state = -1;
+                    editor.Undo();
+                    closure.Check(JsonUtility.ToJson(editor.draft) == draftJson, "Undo restores the whole chunk in one action");
+                    editor.ToggleChunkPiece(5);
+                    editor.ToggleChunkPiece(6);
+                    editor.HandlePointer(grabPoint, true, false);
+                    editor.CancelPlacement();
+                    editor.Rebuild();
+                    closure.Check(JsonUtility.ToJson(editor.draft) == draftJson, "Cancel leaves original pieces unchanged");
+                    Store.Write("detached-chunk-test.json", editor.draft);
+                    closure.Check(JsonUtility.ToJson(Store.Read<HexDraft>("detached-chunk-test.json")) == draftJson, "Unfinished detached draft saves and reloads");
+                    figureEight = RRCrossoverExamples.FigureEight(false);
+                    closure.game.hex.draft = figureEight;
+                    closure.game.hex.Rebuild();
+                    current = verifier.Capture("06-bridge-editor");
+                    state = 14;
                     return true;
                 case 14:
-                    bon = -1;
-                    bpe = bpd.pieces.Last(x => x.q == -1 && x.r == 1);
-                    bpd.pieces.Remove(bpe);
-                    bpd.pieces.First(x => x.q == -1 && x.r == 1).overpass = false;
-                    boq.game.hex.Rebuild();
-                    boq.game.hex.PlaceRoad(bpe.q, bpe.r, bpe.kind, bpe.entry);
-                    boq.ayz(boq.game.hex.CrossingPrompt, "Dropping onto a road opens over-under choice");
-                    boo = verifier.Capture("07-over-under-choice");
-                    bon = 15;
+                    state = -1;
+                    crossingPiece = figureEight.pieces.Last(x => x.q == -1 && x.r == 1);
+                    figureEight.pieces.Remove(crossingPiece);
+                    figureEight.pieces.First(x => x.q == -1 && x.r == 1).overpass = false;
+                    closure.game.hex.Rebuild();
+                    closure.game.hex.PlaceRoad(crossingPiece.q, crossingPiece.r, crossingPiece.kind, crossingPiece.entry);
+                    closure.Check(closure.game.hex.CrossingPrompt, "Dropping onto a road opens over-under choice");
+                    current = verifier.Capture("07-over-under-choice");
+                    state = 15;
                     return true;
                 case 15:
-                    bon = -1;
-                    boq.ayz(boq.game.hex.PlaceCrossing(bpe, true, false, -1), "Crossing choice places a valid second route");
-                    boq.ayz(RRHexEditor.Validate(boq.game.hex.draft).StartsWith("CONNECTED"), "Editor choice preserves connected loop");
-                    boq.game.StartHexTest();
-                    boq.ayz(boq.game.screen == "race", "Crossing draft starts playable race");
-                    boq.t = boq.game.sim.track;
-                    boq.center = RRHexEditor.Center(-1, 1);
-                    boq.game.sim.state.racers = boq.game.sim.state.racers.Take(2).ToList();
-                    boq.game.sim.state.racers[0].pos = boq.azb(true);
-                    boq.game.sim.state.racers[1].pos = boq.azb(false);
-                    boq.game.world.Setup(boq.game.sim, boq.game.profile);
-                    boq.game.world.view = RRWorld.Chase;
-                    boq.game.world.follow = false;
-                    boq.game.world.focus = boq.center + Vector3.up;
-                    boq.game.world.zoom = 10f;
-                    boq.game.world.pitch = 42f;
-                    boq.game.world.yaw = 20f;
-                    boq.game.world.Tick(0, false);
-                    boo = verifier.Capture("08-cars-over-under");
-                    bon = 16;
+                    state = -1;
+                    closure.Check(closure.game.hex.PlaceCrossing(crossingPiece, true, false, -1), "Crossing choice places a valid second route");
+                    closure.Check(RRHexEditor.Validate(closure.game.hex.draft).StartsWith("CONNECTED"), "Editor choice preserves connected loop");
+                    closure.game.StartHexTest();
+                    closure.Check(closure.game.screen == "race", "Crossing draft starts playable race");
+                    closure.t = closure.game.sim.track;
+                    closure.center = RRHexEditor.Center(-1, 1);
+                    closure.game.sim.state.racers = closure.game.sim.state.racers.Take(2).ToList();
+                    closure.game.sim.state.racers[0].pos = closure.CrossingPos(true);
+                    closure.game.sim.state.racers[1].pos = closure.CrossingPos(false);
+                    closure.game.world.Setup(closure.game.sim, closure.game.profile);
+                    closure.game.world.view = RRWorld.Chase;
+                    closure.game.world.follow = false;
+                    closure.game.world.focus = closure.center + Vector3.up;
+                    closure.game.world.zoom = 10f;
+                    closure.game.world.pitch = 42f;
+                    closure.game.world.yaw = 20f;
+                    closure.game.world.Tick(0, false);
+                    current = verifier.Capture("08-cars-over-under");
+                    state = 16;
                     return true;
                 case 16:
-                    bon = -1;
-                    boq.ayz(Mathf.Abs(boq.game.world.cars[0].localPosition.y - boq.game.world.cars[1].localPosition.y) > 1.6f, "Rendered cars occupy separate levels");
-                    boq.game.Go("hex");
-                    boq.game.hex.draft = RRCrossoverExamples.FigureEight(true);
-                    boq.game.hex.status = "Hill and lit tunnel test";
-                    boq.game.hex.zoom = 70f;
-                    boq.game.hex.Rebuild();
-                    boo = verifier.Capture("08b-hill-tunnel-editor");
-                    bon = 17;
+                    state = -1;
+                    closure.Check(Mathf.Abs(closure.game.world.cars[0].localPosition.y - closure.game.world.cars[1].localPosition.y) > 1.6f, "Rendered cars occupy separate levels");
+                    closure.game.Go("hex");
+                    closure.game.hex.draft = RRCrossoverExamples.FigureEight(true);
+                    closure.game.hex.status = "Hill and lit tunnel test";
+                    closure.game.hex.zoom = 70f;
+                    closure.game.hex.Rebuild();
+                    current = verifier.Capture("08b-hill-tunnel-editor");
+                    state = 17;
                     return true;
                 case 17:
-                    bon = -1;
-                    boq.game.StartHexTest();
-                    boq.ayz(boq.game.screen == "race", "Hill tunnel draft starts playable race");
-                    track = boq.game.sim.track;
-                    bpf = track.crossingLayouts.Single();
-                    tunnelShape = RRHillTunnelShape.FromTrack(track, bpf);
-                    boq.ayz(tunnelShape.Valid, "Hill tunnel has a covered route");
-                    lamps = boq.game.world.root.GetComponentsInChildren<RRTunnelLamp>();
-                    boq.ayz(lamps.Length >= 3 && lamps.Length <= 6 && lamps.All(l => l.GetComponent<Light>().shadows == LightShadows.None), "Tunnel has bounded steady lighting without shadow-map cost");
-                    boq.game.sim.state.racers = boq.game.sim.state.racers.Take(1).ToList();
-                    bpg = boq.game.sim.state.racers[0];
-                    bpg.pos = bpf.lower - 4f * track.lap / track.length;
-                    bpg.lane = 0f;
-                    boq.game.world.Setup(boq.game.sim, boq.game.profile);
-                    boq.game.world.view = RRWorld.Chase;
-                    boq.game.world.follow = false;
-                    boq.game.world.focus = track.At(bpf.lower, 0f) + Vector3.up * .5f;
-                    boq.game.world.zoom = 13f;
-                    boq.game.world.pitch = 25f;
-                    boq.game.world.yaw = Quaternion.LookRotation(track.Tangent(bpf.lower)).eulerAngles.y + 28f;
-                    boq.game.world.Tick(0, false);
-                    boo = verifier.Capture("08c-landscaped-tunnel-entrance");
-                    bon = 18;
+                    state = -1;
+                    closure.game.StartHexTest();
+                    closure.Check(closure.game.screen == "race", "Hill tunnel draft starts playable race");
+                    track = closure.game.sim.track;
+                    crossing = track.crossingLayouts.Single();
+                    tunnelShape = RRHillTunnelShape.FromTrack(track, crossing);
+                    closure.Check(tunnelShape.Valid, "Hill tunnel has a covered route");
+                    lamps = closure.game.world.root.GetComponentsInChildren<RRTunnelLamp>();
+                    closure.Check(lamps.Length >= 3 && lamps.Length <= 6 && lamps.All(l => l.GetComponent<Light>().shadows == LightShadows.None), "Tunnel has bounded steady lighting without shadow-map cost");
+                    closure.game.sim.state.racers = closure.game.sim.state.racers.Take(1).ToList();
+                    tunnelRacer = closure.game.sim.state.racers[0];
+                    tunnelRacer.pos = crossing.lower - 4f * track.lap / track.length;
+                    tunnelRacer.lane = 0f;
+                    closure.game.world.Setup(closure.game.sim, closure.game.profile);
+                    closure.game.world.view = RRWorld.Chase;
+                    closure.game.world.follow = false;
+                    closure.game.world.focus = track.At(crossing.lower, 0f) + Vector3.up * .5f;
+                    closure.game.world.zoom = 13f;
+                    closure.game.world.pitch = 25f;
+                    closure.game.world.yaw = Quaternion.LookRotation(track.Tangent(crossing.lower)).eulerAngles.y + 28f;
+                    closure.game.world.Tick(0, false);
+                    current = verifier.Capture("08c-landscaped-tunnel-entrance");
+                    state = 18;
                     return true;
                 case 18:
-                    bon = -1;
-                    boq.game.world.view = RRWorld.Chassis;
-                    boq.game.world.Tick(0, false);
-                    boo = verifier.Capture("08d-lit-tunnel-cockpit");
-                    bon = 19;
+                    state = -1;
+                    closure.game.world.view = RRWorld.Chassis;
+                    closure.game.world.Tick(0, false);
+                    current = verifier.Capture("08d-lit-tunnel-cockpit");
+                    state = 19;
                     return true;
                 case 19:
-                    bon = -1;
-                    bpg.pos = bpf.lower;
-                    boq.game.world.Setup(boq.game.sim, boq.game.profile);
-                    boq.game.world.view = RRWorld.Chassis;
-                    boq.game.world.Tick(0, false);
-                    boo = verifier.Capture("08e-inside-lit-tunnel");
-                    bon = 20;
+                    state = -1;
+                    tunnelRacer.pos = crossing.lower;
+                    closure.game.world.Setup(closure.game.sim, closure.game.profile);
+                    closure.game.world.view = RRWorld.Chassis;
+                    closure.game.world.Tick(0, false);
+                    current = verifier.Capture("08e-inside-lit-tunnel");
+                    state = 20;
                     return true;
                 case 20:
-                    bon = -1;
-                    bph = QualitySettings.vSyncCount;
-                    bpi = Application.targetFrameRate;
+                    state = -1;
+                    savedVSyncCount = QualitySettings.vSyncCount;
+                    savedTargetFrameRate = Application.targetFrameRate;
                     QualitySettings.vSyncCount = 0;
                     Application.targetFrameRate = -1;
-                    bpj = boq.game.world.root.GetComponentsInChildren<RRTunnelLamp>().Select(l => l.GetComponent<Light>()).ToArray();
-                    bpk = new System.Collections.Generic.List<string> { "mode,mean_frame_ms,frames" };
-                    bpl = new[] { false, true };
-                    bpm = 0;
+                    tunnelLights = closure.game.world.root.GetComponentsInChildren<RRTunnelLamp>().Select(l => l.GetComponent<Light>()).ToArray();
+                    frameTimeRows = new System.Collections.Generic.List<string> { "mode,mean_frame_ms,frames" };
+                    lightingModes = new[] { false, true };
+                    lightingModeIndex = 0;
                     return NextLightingMode(verifier);
                 case 21:
-                    bon = -1;
-                    bpp++;
+                    state = -1;
+                    frameCount++;
                     return WarmUpFrame(verifier);
                 case 22:
-                    bon = -1;
-                    bpp++;
+                    state = -1;
+                    frameCount++;
                     return TimedFrame(verifier);
                 case 23:
-                    bon = -1;
-                    boq.game.helpIndex = 6;
-                    boo = verifier.Capture("10-help-upgrades");
-                    bon = 24;
+                    state = -1;
+                    closure.game.helpIndex = 6;
+                    current = verifier.Capture("10-help-upgrades");
+                    state = 24;
                     return true;
                 case 24:
-                    bon = -1;
-                    boq.game.helpIndex = 1;
-                    boo = verifier.Capture("11-help-cards");
-                    bon = 25;
+                    state = -1;
+                    closure.game.helpIndex = 1;
+                    current = verifier.Capture("11-help-cards");
+                    state = 25;
                     return true;
                 case 25:
-                    bon = -1;
-                    boq.game.helpIndex = 11;
-                    boo = verifier.Capture("12-help-chunks");
-                    bon = 26;
+                    state = -1;
+                    closure.game.helpIndex = 11;
+                    current = verifier.Capture("12-help-chunks");
+                    state = 26;
                     return true;
                 case 26:
-                    bon = -1;
+                    state = -1;
                     return false;
                 }
             }
 
             private bool WaitForPitExit(RRRuntimeVerifier verifier) {
-                if ((bor.pit > 0 || boq.game.busy) && Time.realtimeSinceStartup < bow) {
-                    if (!boy && bor.pitVisit?.phase == RRPit.Work) {
-                        boy = true;
-                        boo = verifier.Capture("04-service-bay");
-                        bon = 8;
+                if ((racer.pit > 0 || closure.game.busy) && Time.realtimeSinceStartup < deadline) {
+                    if (!serviceCaptured && racer.pitVisit?.phase == RRPit.Work) {
+                        serviceCaptured = true;
+                        current = verifier.Capture("04-service-bay");
+                        state = 8;
                         return true;
                     }
-                    boo = null;
-                    bon = 9;
+                    current = null;
+                    state = 9;
                     return true;
                 }
-                boq.ayz(bor.pit == 0 && !boq.game.busy && bor.hand.Count == 5, "Automatic pit returns control with fresh five-card hand");
-                boq.game.validationFreeze = true;
-                bot.enabled = false;
-                File.WriteAllLines(Path.Combine(verifier.output, "pit-frame-motion.csv"), bot.rows);
-                File.WriteAllText(Path.Combine(verifier.output, "pit-continuity.txt"), $"moving frames {bot.movingFrames}; turn boundaries {bot.boundaryFrames}; speed ratio min {bot.minRatio:F5}, max {bot.maxRatio:F5}; maximum sampled frame {bot.maxFrameMs:F3} ms");
-                boq.ayz(bot.boundaryFrames >= 3 && bot.minRatio > .9f && bot.maxRatio < 1.1f, "Pit car keeps steady travel speed across turn boundaries");
-                while (bos.state.turn < boq.game.sim.state.turn) bos.Step(.5f, true);
-                boq.ayz(bos.state.clock == boq.game.sim.state.clock && JsonUtility.ToJson(bos.state.racers[0]) == JsonUtility.ToJson(bor), "Continuous pit presentation preserves manual-turn timing, position and restored cards");
-                Destroy(bot);
-                boo = verifier.Capture("05-pit-exit");
-                bon = 10;
+                closure.Check(racer.pit == 0 && !closure.game.busy && racer.hand.Count == 5, "Automatic pit returns control with fresh five-card hand");
+                closure.game.validationFreeze = true;
+                probe.enabled = false;
+                File.WriteAllLines(Path.Combine(verifier.output, "pit-frame-motion.csv"), probe.rows);
+                File.WriteAllText(Path.Combine(verifier.output, "pit-continuity.txt"), $"moving frames {probe.movingFrames}; turn boundaries {probe.boundaryFrames}; speed ratio min {probe.minRatio:F5}, max {probe.maxRatio:F5}; maximum sampled frame {probe.maxFrameMs:F3} ms");
+                closure.Check(probe.boundaryFrames >= 3 && probe.minRatio > .9f && probe.maxRatio < 1.1f, "Pit car keeps steady travel speed across turn boundaries");
+                while (referenceSim.state.turn < closure.game.sim.state.turn) referenceSim.Step(.5f, true);
+                closure.Check(referenceSim.state.clock == closure.game.sim.state.clock && JsonUtility.ToJson(referenceSim.state.racers[0]) == JsonUtility.ToJson(racer), "Continuous pit presentation preserves manual-turn timing, position and restored cards");
+                Destroy(probe);
+                current = verifier.Capture("05-pit-exit");
+                state = 10;
                 return true;
             }
 
             private bool NextLightingMode(RRRuntimeVerifier verifier) {
-                if (bpm < bpl.Length) {
-                    bpn = bpl[bpm];
-                    foreach (Light light in bpj) light.enabled = bpn;
-                    bpp = 0;
+                if (lightingModeIndex < lightingModes.Length) {
+                    lightsOn = lightingModes[lightingModeIndex];
+                    foreach (Light light in tunnelLights) light.enabled = lightsOn;
+                    frameCount = 0;
                     return WarmUpFrame(verifier);
                 }
-                bpl = null;
-                QualitySettings.vSyncCount = bph;
-                Application.targetFrameRate = bpi;
-                File.WriteAllLines(Path.Combine(verifier.output, "tunnel-frame-times.csv"), bpk);
-                boq.game.OpenHowToPlay();
-                boq.game.helpIndex = 4;
-                boo = verifier.Capture("09-help-pit");
-                bon = 23;
+                lightingModes = null;
+                QualitySettings.vSyncCount = savedVSyncCount;
+                Application.targetFrameRate = savedTargetFrameRate;
+                File.WriteAllLines(Path.Combine(verifier.output, "tunnel-frame-times.csv"), frameTimeRows);
+                closure.game.OpenHowToPlay();
+                closure.game.helpIndex = 4;
+                current = verifier.Capture("09-help-pit");
+                state = 23;
                 return true;
             }
 
             private bool WarmUpFrame(RRRuntimeVerifier verifier) {
-                if (bpp < 30) {
-                    boo = null;
-                    bon = 21;
+                if (frameCount < 30) {
+                    current = null;
+                    state = 21;
                     return true;
                 }
-                bpo = Time.realtimeSinceStartupAsDouble;
-                bpp = 0;
+                timingStart = Time.realtimeSinceStartupAsDouble;
+                frameCount = 0;
                 return TimedFrame(verifier);
             }
 
             private bool TimedFrame(RRRuntimeVerifier verifier) {
-                if (bpp < 180) {
-                    boo = null;
-                    bon = 22;
+                if (frameCount < 180) {
+                    current = null;
+                    state = 22;
                     return true;
                 }
-                bpk.Add((bpn ? "tunnel_lights_on" : "tunnel_lights_off") + "," + (((Time.realtimeSinceStartupAsDouble - bpo) * 1000d / 180d).ToString("F3")) + ",180");
-                bpm++;
+                frameTimeRows.Add((lightsOn ? "tunnel_lights_on" : "tunnel_lights_off") + "," + (((Time.realtimeSinceStartupAsDouble - timingStart) * 1000d / 180d).ToString("F3")) + ",180");
+                lightingModeIndex++;
                 return NextLightingMode(verifier);
             }
 
             object IEnumerator<object>.Current {
                 [System.Diagnostics.DebuggerHidden]
                 get {
-                    return boo;
+                    return current;
                 }
             }
             [System.Diagnostics.DebuggerHidden]
@@ -382,7 +382,7 @@ namespace ZenneVik.RogueRacing
             object IEnumerator.Current {
                 [System.Diagnostics.DebuggerHidden]
                 get {
-                    return boo;
+                    return current;
                 }
             }
         }
@@ -404,19 +404,19 @@ namespace ZenneVik.RogueRacing
             public Rect bounds;
         }
 
-        private sealed class hf : IEnumerator<object>, IEnumerator, System.IDisposable
+        private sealed class VerifyTrainingIterator : IEnumerator<object>, IEnumerator, System.IDisposable
         {
             private int state;
             private object current;
             public RRGame game;
-            public RRRuntimeVerifier brc;
-            private fe tutorial;
+            public RRRuntimeVerifier owner;
+            private TrainingProgressClosure tutorial;
             private int pitStops;
             private int step;
             private Racer player;
             private int team;
             [System.Diagnostics.DebuggerHiddenAttribute]
-            public hf(int a) {
+            public VerifyTrainingIterator(int a) {
                 state = a;
             }
 
@@ -426,13 +426,13 @@ namespace ZenneVik.RogueRacing
 
             bool IEnumerator.MoveNext() {
                 int resumeAt = state;
-                RRRuntimeVerifier verifier = brc;
+                RRRuntimeVerifier verifier = owner;
                 switch (resumeAt) {
                 default:
                     return false;
                 case 0:
                     state = -1;
-                    tutorial = new fe();
+                    tutorial = new TrainingProgressClosure();
                     game.Go("tutorial-offer");
                     current = verifier.Capture("13-two-lap-training-offer");
                     state = 1;
@@ -536,7 +536,7 @@ namespace ZenneVik.RogueRacing
 
             private bool PlayTrainingTurn(RRRuntimeVerifier verifier) {
                 if (!tutorial.t.cardDone && tutorial.t.required != "" && player.pit == 0 && !player.off) {
-                    int i = player.hand.FindIndex(tutorial.azv ?? (tutorial.azv = tutorial.azw));
+                    int i = player.hand.FindIndex(tutorial.requiredCardPredicate ?? (tutorial.requiredCardPredicate = tutorial.IsRequiredCard));
                     if (i < 0) throw new System.Exception("Scripted lesson card missing: " + tutorial.t.required);
                     game.SelectCard(i);
                     game.SelectCard(i);

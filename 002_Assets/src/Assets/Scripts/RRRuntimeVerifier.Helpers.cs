@@ -17,7 +17,7 @@ namespace ZenneVik.RogueRacing
         void CheckHud(bool ok, string message) => Check(ok, "HUD 0.1.34: " + message);
         void CheckMinimap(bool ok, string message) => Check(ok, "Minimap 0.1.34: " + message);
         // The battery suite states what each step proves: a passed step is listed in verification.txt.
-        void vz(bool ok, string message) { Check(ok, message); checks.Add(message); }
+        void CheckAndRecord(bool ok, string message) { Check(ok, message); checks.Add(message); }
 
         // Screen point (pixels, y up) of hex cell (q, r) in the editor's camera.
         Vector2 Cell(int q, int r) => P(q, r, FindFirstObjectByType<RRGame>().hex);
@@ -52,14 +52,14 @@ namespace ZenneVik.RogueRacing
         }
 
         // Suites whose bodies are written elsewhere: the decompiled iterators of RRRuntimeVerifier.3.cs.
-        IEnumerator VerifyStint035(RRGame game) => new gz(0) { bop = this, game = game };
-        IEnumerator VerifyTraining(RRGame game) => new hf(0) { brc = this, game = game };
+        IEnumerator VerifyStint035(RRGame game) => new VerifyStint035Iterator(0) { owner = this, game = game };
+        IEnumerator VerifyTraining(RRGame game) => new VerifyTrainingIterator(0) { owner = this, game = game };
 
         // A finished packaged field (the current race when it is complete), recorded, with results allowed.
         IEnumerator FinishedRace(RRGame game)
         {
             if (game.screen == "race" && game.sim != null && game.sim.Complete) yield break;
-            game.Go("modes"); game.trackId = 3; game.series = 1; game.presentation = 1; game.StartRace(false, false);
+            game.Go("modes"); game.trackId = 3; game.series = 1; game.presentation = RRGame.Cockpit; game.StartRace(false, false);
             yield return null;
             for (int turn = 0; turn < 1000 && !game.sim.Complete; turn++)
             {
@@ -118,9 +118,9 @@ namespace ZenneVik.RogueRacing
         IEnumerator DiagnoseHalo(RRGame game)
         {
             game.data.settings.master = 0; AudioListener.volume = 0;
-            game.Go("modes"); game.trackId = 3; game.series = 3; game.presentation = 1; game.StartRace(false, false);
+            game.Go("modes"); game.trackId = 3; game.series = 3; game.presentation = RRGame.Cockpit; game.StartRace(false, false);
             yield return null;
-            game.world.view = 1;
+            game.world.view = RRWorld.Chassis;
             foreach (float look in new[] { -60f, 0f, 60f }) { game.world.look = look; yield return Capture("halo-look-" + look); }
         }
 
@@ -140,7 +140,7 @@ namespace ZenneVik.RogueRacing
         IEnumerator VerifyFollowup031(RRGame game)
         {
             game.data.settings.master = 0; AudioListener.volume = 0;
-            game.Go("modes"); game.trackId = 3; game.presentation = 1; game.StartRace(false, false); yield return null;
+            game.Go("modes"); game.trackId = 3; game.presentation = RRGame.Cockpit; game.StartRace(false, false); yield return null;
             int reports = game.GetComponents<RRReports>().Length;
             game.modal = "REPORT BUG"; game.data.settings.record = true;
             yield return Capture("report-details-offline");

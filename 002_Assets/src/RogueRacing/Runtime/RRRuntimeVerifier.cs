@@ -11,7 +11,7 @@ namespace ZenneVik.RogueRacing
             game.validationFreeze = true;
             game.data.settings.master = 0;
             AudioListener.volume = 0;
-            game.profile.accessMode = 2;
+            game.profile.accessMode = RRAccessMode.Veteran;
             game.profile.tutorialComplete = true;
             game.Go("hex");
             RRHexEditor e = game.hex; e.draft = RRHexEditor.ConnectedExample();
@@ -48,14 +48,14 @@ namespace ZenneVik.RogueRacing
 
         IEnumerator VerifyCleanWheel(RRGame game)
         {
-            foreach (int presentation in new[] { 1, 3 })
+            foreach (int presentation in new[] { RRGame.Cockpit, RRGame.Overhead })
             {
                 game.Go("modes"); game.series = 3; game.presentation = presentation; game.trackId = 3; game.StartRace(false, false);
                 yield return null; Racer r = game.sim.state.racers[0];
                 r.hand = new List<string> { "Accelerate 20", "Brake 20", "Grip", "Charge 1", "Boost" };
                 r.energy = 5; game.realRunning = false;
                 yield return Capture("18-clean-wheel-" + presentation);
-                RRWheelScreen wheel = presentation == 1 ? game.world.cockpitWheel : game.world.hudWheel;
+                RRWheelScreen wheel = presentation == RRGame.Cockpit ? game.world.cockpitWheel : game.world.hudWheel;
                 Rect bounds = wheel.CleanBounds;
                 Vector2 F(float x, float y) => new Vector2(bounds.x + bounds.width*x/760f, bounds.y + bounds.height*(1 - y/486f));
                 wheel.CleanClick(F(244,286), 0);
@@ -81,7 +81,7 @@ namespace ZenneVik.RogueRacing
             }
             foreach (int n in new[] { 6, 8, 12 })
             {
-                game.Go("modes"); game.series = 3; game.presentation = 1; game.trackId = 3; game.StartRace(false, false);
+                game.Go("modes"); game.series = 3; game.presentation = RRGame.Cockpit; game.trackId = 3; game.StartRace(false, false);
                 yield return null; Racer r = game.sim.state.racers[0];
                 string[] names = { "Accelerate 20", "Brake 20", "Grip", "Charge 1", "Boost", "Fuel" };
                 r.hand = Enumerable.Range(0, n).Select(i => names[i % names.Length]).ToList();
@@ -108,7 +108,7 @@ namespace ZenneVik.RogueRacing
                 if (r.hand.Count != before - 1) throw new System.Exception("Overlapping last card cannot play");
             }
             checks.Add("Flat metallic overlapping hands: every card selectable at 6, 8 and 12 cards; lower, lock and play beyond card five");
-            game.Go("modes"); game.series = 1; game.presentation = 1; game.StartRace(false,false);
+            game.Go("modes"); game.series = 1; game.presentation = RRGame.Cockpit; game.StartRace(false,false);
             yield return Capture("18c-turn-based-cockpit");
             if (game.sim.state.realTime) throw new System.Exception("Real-time exposed in release flow");
             var closeBounds = game.world.cockpitWheel.PedalBounds;
@@ -127,7 +127,7 @@ namespace ZenneVik.RogueRacing
         {
             AudioListener.volume = 0;
             game.data.settings.master = game.data.settings.music = game.data.settings.sfx = game.data.settings.commentary = 0;
-            game.series = 3; game.presentation = 1; game.trackId = 4; game.StartRace(false, false);
+            game.series = 3; game.presentation = RRGame.Cockpit; game.trackId = 4; game.StartRace(false, false);
             yield return null;
             game.raceRecorded = true; game.modal = ""; game.notice = "";
             var sim = game.sim;
@@ -155,7 +155,7 @@ namespace ZenneVik.RogueRacing
             sim.ResolveObstacle(p, 0);
             game.modal = "";
             DealObstacle("Cooling Alarm", game, p);
-            game.presentation = 3; game.world.view = 3;
+            game.presentation = RRGame.Overhead; game.world.view = RRWorld.Chase;
             game.SelectCard(1); game.SelectCard(1);
             p.energy = 0;
             yield return Capture("07-cooling-zero-battery");
@@ -180,7 +180,7 @@ namespace ZenneVik.RogueRacing
             Texture previousSky = null;
             foreach (TrackDef def in Catalog.Tracks)
             {
-                game.Go("modes"); game.trackId = def.id; game.series = 3; game.presentation = 1; game.StartRace(false, false);
+                game.Go("modes"); game.trackId = def.id; game.series = 3; game.presentation = RRGame.Cockpit; game.StartRace(false, false);
                 yield return null;
                 CircuitPanorama panorama = RRScenery.Find(def);
                 if (panorama == null || !game.world.CountrysideVisible || game.world.CountrysideSource != panorama.sourceId) throw new System.Exception("Missing circuit panorama: " + def.name);
@@ -200,12 +200,12 @@ namespace ZenneVik.RogueRacing
                 }
                 yield return Resources.UnloadUnusedAssets();
             }
-            game.Go("modes"); game.trackId = 16; game.series = 3; game.presentation = 1; game.StartRace(false, false);
+            game.Go("modes"); game.trackId = 16; game.series = 3; game.presentation = RRGame.Cockpit; game.StartRace(false, false);
             yield return null;
             if (!game.world.CountrysideVisible || RenderSettings.skybox.shader.name != "RogueRacing/Level Panorama") throw new System.Exception("Riverbank panorama missing");
             Texture riverbank = RenderSettings.skybox.GetTexture("_MainTex");
             if (riverbank == null || riverbank.width != 4096) throw new System.Exception("Panorama texture missing or not sized correctly");
-            if (game.sim.state.racers.Any(r => r.fuel != 3500)) throw new System.Exception("Starting fuel incorrect");
+            if (game.sim.state.racers.Any(r => r.fuel != RaceSimulation.FuelCapacity)) throw new System.Exception("Starting fuel incorrect");
             yield return Capture("01-riverbank-cockpit");
             RRWheelScreen wheel = game.world.cockpitWheel;
             Rect bounds = wheel.CleanBounds;

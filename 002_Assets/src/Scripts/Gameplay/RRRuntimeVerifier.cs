@@ -62,7 +62,7 @@ namespace ZenneVik.RogueRacing
             yield return Capture("06-draft-test-drive");
             game.Go("hex"); game.Go(game.studioBack); game.LeaveTrackStudio();
             if (game.screen != "title") throw new Exception("Studio did not return to main menu");
-            game.trackId = 2; game.presentation = 1; game.series = 3; game.StartRace(false);
+            game.trackId = 2; game.presentation = RRGame.Cockpit; game.series = 3; game.StartRace(false);
             yield return null;
             if (game.world.distanceBoards.Count < 1) throw new Exception("No placed boards");
             var board = game.world.distanceBoards.OrderBy(d => d.metres).First();
@@ -71,7 +71,7 @@ namespace ZenneVik.RogueRacing
             game.world.previous = game.sim.state.racers.Select(c => c.Copy()).ToList();
             game.world.UpdateCars(0);
             yield return Capture("07-distance-board-cockpit");
-            game.presentation = 3; game.world.view = 3; game.world.follow = false;
+            game.presentation = RRGame.Overhead; game.world.view = RRWorld.Chase; game.world.follow = false;
             game.world.focus = game.sim.track.At(board.entry);
             game.world.pitch = 70;
             game.world.zoom = 42;
@@ -135,7 +135,7 @@ namespace ZenneVik.RogueRacing
             game.data.settings.master = game.data.settings.music = game.data.settings.sfx = game.data.settings.commentary = 0;
             for (int id = 1; id <= 3; id++)
             {
-                game.Go("modes"); game.trackId = id; game.series = 3; game.presentation = 3; game.StartRace(false);
+                game.Go("modes"); game.trackId = id; game.series = 3; game.presentation = RRGame.Overhead; game.StartRace(false);
                 yield return null;
                 var sim = game.sim; var track = sim.track; game.raceRecorded = true; game.modal = "";
                 if (!track.VariableWidth) throw new Exception("Native track missing width profile");
@@ -143,7 +143,7 @@ namespace ZenneVik.RogueRacing
                 float centre = (zone.start + zone.end) * .5f;
                 for (int i = 0; i < sim.state.racers.Count; i++) { var r = sim.state.racers[i]; r.pos = zone.start - 40 - i * 22; r.lane = RRRacingLine.At(track, r.pos); r.speed = 100; }
                 game.world.previous = sim.state.racers.Select(c => c.Copy()).ToList(); game.world.movementBlend = 1;
-                game.world.view = 3; game.world.follow = false; game.world.focus = track.At(centre);
+                game.world.view = RRWorld.Chase; game.world.follow = false; game.world.focus = track.At(centre);
                 game.world.pitch = 69; game.world.zoom = id == 3 ? 24 : 17;
                 game.world.yaw = Vector3.SignedAngle(Vector3.forward, track.Tangent(centre), Vector3.up) - 30;
                 yield return Capture("track-" + id + "-runoff-overhead");
@@ -152,7 +152,7 @@ namespace ZenneVik.RogueRacing
                 Racer lead = sim.state.racers[0]; lead.pos = zone.start - zone.taper * .75f;
                 lead.lane = RRRacingLine.At(track, lead.pos);
                 game.world.previous = sim.state.racers.Select(c => c.Copy()).ToList(); game.world.movementBlend = 1;
-                game.presentation = 1; game.world.view = 1; game.world.follow = true;
+                game.presentation = RRGame.Cockpit; game.world.view = RRWorld.Chassis; game.world.follow = true;
                 yield return Capture("track-" + id + "-taper-cockpit");
                 var clock = System.Diagnostics.Stopwatch.StartNew(); lead.hand = new List<string> { "Accelerate 20", "Brake 20", "Grip", "Charge 1" }; lead.energy = 5; int played = lead.cardsPlayed;
                 game.SelectCard(0); game.SelectCard(0); clock.Stop();
@@ -181,7 +181,7 @@ namespace ZenneVik.RogueRacing
         IEnumerator VerifyVisual026(RRGame game)
         {
             game.data.settings.master = game.data.settings.music = game.data.settings.sfx = game.data.settings.commentary = 0; AudioListener.volume = 0;
-            foreach (int id in new[] { 5, 8, 12, 17, 19, 21, 28 }) { game.Go("modes"); game.trackId = id; game.series = 3; game.presentation = 1; game.StartRace(false); yield return null;
+            foreach (int id in new[] { 5, 8, 12, 17, 19, 21, 28 }) { game.Go("modes"); game.trackId = id; game.series = 3; game.presentation = RRGame.Cockpit; game.StartRace(false); yield return null;
             var track = game.sim.track;
             var corner = track.corners.FirstOrDefault(c => c.name == "Open bend 5");
             if (corner != null) for (int phase = 0; phase < 3; phase++)

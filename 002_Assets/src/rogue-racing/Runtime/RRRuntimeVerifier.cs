@@ -9,7 +9,7 @@ namespace ZenneVik.RogueRacing {
  public partial class RRRuntimeVerifier:MonoBehaviour {
   IEnumerator VerifyPanoramaLighting(RRGame game){
    foreach(CircuitPanorama e in RRScenery.Entries){
-    game.Go("modes");game.trackId=e.trackId;game.series=3;game.presentation=1;game.StartRace(false,false);
+    game.Go("modes");game.trackId=e.trackId;game.series=3;game.presentation=RRGame.Cockpit;game.StartRace(false,false);
     yield return null;Light light=RenderSettings.sun;
     Vector3 direction=RRScenery.LightDirection(e);
     if(Vector3.Angle(-light.transform.forward,direction)>.01f||Mathf.Abs(light.shadowStrength-e.shadowStrength)>.001f)throw new Exception("Light mismatch: "+e.trackName);
@@ -42,7 +42,7 @@ namespace ZenneVik.RogueRacing {
     RRReleaseUpdates.Latest="";
     checks.Add("Native signed release verified; tampering rejected; exact online version check and no-downgrade ordering pass.");
    }
-   game.trackId=12;game.series=3;game.presentation=1;game.StartRace(false,false);
+   game.trackId=12;game.series=3;game.presentation=RRGame.Cockpit;game.StartRace(false,false);
    yield return null;Racer player=game.sim.state.racers[0];player.hand=new List<string>{"Accelerate 20","Brake 20","Grip","Charge 1","Brake 60"};player.energy=5;
    game.SaveRace();yield return Capture("01-wheel-before");
    RRWheelScreen wheel=game.world.GetComponentsInChildren<RRWheelScreen>(true).First(w=>!w.overlay);
@@ -68,7 +68,7 @@ namespace ZenneVik.RogueRacing {
    Event cardClick=new Event{type=EventType.MouseDown,button=0,mousePosition=wheel.HandCardBounds(1).center};wheel.HandleWheelEvent(cardClick);
    if(game.wheelHistoryOpen||cardClick.type!=EventType.Used||JsonUtility.ToJson(game.sim.state)!=withoutScroll||game.selectedCard!=1)throw new Exception("History close played or changed a card");
    yield return Capture("04-history-closed");
-   game.presentation=3;game.world.view=3;game.selectedCard=-1;yield return null;
+   game.presentation=RRGame.Overhead;game.world.view=RRWorld.Chase;game.selectedCard=-1;yield return null;
    wheel=game.world.GetComponentsInChildren<RRWheelScreen>(true).First(w=>w.overlay);yield return Capture("05-overhead-wheel");
    messagePoint=wheel.CleanBounds.position+RRWheelScreen.MessageReadoutBounds.center*(wheel.CleanBounds.width/1000);wheel.CleanClick(messagePoint,0);
    if(!game.wheelHistoryOpen)throw new Exception("Overhead wheel history unavailable");yield return Capture("06-overhead-history");
@@ -78,8 +78,7 @@ namespace ZenneVik.RogueRacing {
    if(game.sim.driverMessages.History.Count!=historyCount+1)throw new Exception("Repeated message duplicated in same turn");
    checks.Add("Wheel history opens from strip, wraps long messages, consumes scrolling, closes without click-through, and works in cockpit/overhead.");
    int savedCount=Store.Read<PlayerData>("players.json").race.racers[0].cardsPlayed;
-   Racer aiCard=player;
-   aiCard.hand=new List<string>{"Accelerate 20"};game.selectedCard=0;game.SelectCard(0);
+   player.hand=new List<string>{"Accelerate 20"};game.selectedCard=0;game.SelectCard(0);
    game.ExitRaceWithoutSaving();yield return new WaitForSecondsRealtime(.6f);
    if(Store.Read<PlayerData>("players.json").race.racers[0].cardsPlayed!=savedCount)throw new Exception("Deferred save survived exit without saving");
    checks.Add("Exit without saving cancels pending card checkpoint and preserves last autosave.");
@@ -90,7 +89,7 @@ namespace ZenneVik.RogueRacing {
    string lateFixture=Environment.GetEnvironmentVariable("RR_LATE_RACE_FIXTURE");
    if(!string.IsNullOrEmpty(lateFixture)){
     game.Go("modes");game.sim=new RaceSimulation(JsonUtility.FromJson<RaceSave>(File.ReadAllText(lateFixture)));game.sim.state.profileId=game.profile.id;game.sim.state.complete=false;game.sim.state.awarded=false;player=game.sim.state.racers[0];player.id=game.profile.id;player.finished=0;player.dnf=player.off=player.stalled=false;player.pit=0;player.pendingChoice="";player.hand=new List<string>{"Accelerate 20","Brake 20","Grip"};player.energy=5;
-    game.screen="race";game.presentation=1;game.selectedCard=-1;game.busy=game.paused=false;game.world.Setup(game.sim,game.profile);game.SaveRace();yield return null;
+    game.screen="race";game.presentation=RRGame.Cockpit;game.selectedCard=-1;game.busy=game.paused=false;game.world.Setup(game.sim,game.profile);game.SaveRace();yield return null;
     byte[] beforeBytes=File.ReadAllBytes(Store.PathFor("players.json"));played=player.cardsPlayed;timer.Restart();
     game.SelectCard(0);game.SelectCard(0);double duration=timer.Elapsed.TotalMilliseconds;
     if(player.cardsPlayed!=played+1||!beforeBytes.SequenceEqual(File.ReadAllBytes(Store.PathFor("players.json"))))throw new Exception("Late-race card handler wrote synchronously or failed");
@@ -115,14 +114,14 @@ namespace ZenneVik.RogueRacing {
    var payload=RRTrackSubmission.Payload(draft,game.profile.name);File.WriteAllText(Path.Combine(output,"private-submission-sample.json"),Json.Stringify(payload));
    var normal=game.data.race;Store.Write("hex-track-draft-v1.json",draft);var savedDraft=Store.Read<HexDraft>("hex-track-draft-v1.json");
    if(savedDraft.city!=draft.city||savedDraft.latitude!=draft.latitude||RRTrackSubmission.Issue(savedDraft)!="")throw new Exception("Creator location persistence");
-   game.hex.locationOpen=false;game.StartHexTest();if(!game.sim.track.Generated||game.sim.track.city!=draft.city||(object)game.data.race!=(object)normal)throw new Exception("Creator test changed normal race or lost location");
+   game.hex.locationOpen=false;game.StartHexTest();if(!game.sim.track.Generated||game.sim.track.city!=draft.city||game.data.race!=normal)throw new Exception("Creator test changed normal race or lost location");
    yield return Capture("05-creator-test");checks.Add("Creator metadata, licensed panorama choice and private payload compile; test race preserves normal save. No submission sent.");
    for(int page=1;page<=3;page++){
-    game.Go("modes");game.trackId=page;game.presentation=1;game.StartRace(false,false);game.paused=false;
+    game.Go("modes");game.trackId=page;game.presentation=RRGame.Cockpit;game.StartRace(false,false);game.paused=false;
     yield return Capture("06-track-"+page+"-cockpit");
-    game.world.view=3;game.world.follow=false;Bounds all=new Bounds(game.sim.track.points[0],Vector3.zero);foreach(Vector3 point in game.sim.track.points)all.Encapsulate(point);
+    game.world.view=RRWorld.Chase;game.world.follow=false;Bounds all=new Bounds(game.sim.track.points[0],Vector3.zero);foreach(Vector3 point in game.sim.track.points)all.Encapsulate(point);
     game.world.focus=all.center;game.world.zoom=Mathf.Max(all.size.z*.68f,all.size.x*.46f);game.world.Tick(0,false);yield return Capture("07-track-"+page+"-overhead");
-    var world=game.world;game.presentation=1;world.view=1;game.paused=false;
+    var world=game.world;game.presentation=RRGame.Cockpit;world.view=RRWorld.Chassis;game.paused=false;
     Racer driver=game.sim.state.racers[0];driver.hand=new List<string>{"Accelerate 20","Brake 20","Grip"};driver.energy=5;int played=driver.cardsPlayed;
     game.SelectCard(0);game.SelectCard(0);if(driver.cardsPlayed!=played+1)throw new Exception("Rapid card play blocked");
     game.paused=true;for(int turn=0;turn<12;turn++){game.sim.PlanAI(driver);game.world.BeginMove();game.sim.Step(.5f,true);for(int frame=0;frame<25;frame++){game.world.Tick(.02f,true);yield return null;}game.world.Tick(0,false);}game.paused=false;

@@ -27,7 +27,7 @@ public partial class RRRuntimeVerifier : MonoBehaviour {
   if(System.Environment.GetEnvironmentVariable("RR_MOVEMENT032_REVIEW")=="1"){yield return VerifyMovement032(game);if(RRRuntimeVerifier.runtimeErrorCount>0)throw new System.Exception("Runtime errors: "+RRRuntimeVerifier.runtimeErrorCount);File.WriteAllText(Path.Combine(output,"verification.txt"),"PASS\n"+string.Join("\n",checks));Application.Quit(0);yield break;}
   if(System.Environment.GetEnvironmentVariable("RR_REPORTDETAIL031_REVIEW")=="1"){
    var audio=game.data.settings;audio.commentary=audio.sfx=audio.music=audio.master=0;AudioListener.volume=0f;
-   game.trackId=20;game.presentation=1;game.StartRace(false,false);yield return null;
+   game.trackId=20;game.presentation=RRGame.Cockpit;game.StartRace(false,false);yield return null;
    // Nested descriptions must enlarge; they must never be clipped by the frame.
    game.modal="REPORT BUG";game.data.settings.record=true;
    yield return Capture("report-details-offline");
@@ -68,7 +68,7 @@ public partial class RRRuntimeVerifier : MonoBehaviour {
   game.ConfigureDriverCreation(2,3,2);yield return Capture("01d-driver-creation-female");
   game.CommitDriver();var newId=game.profile.id;
   var saved=Store.Read<PlayerData>("players.json").profiles.First(p=>p.id==newId);
-  if(saved.portrait!=2||saved.outfitScheme!=3||saved.accessMode!=2||saved.discoveries.Count!=Catalog.Cards.Length)throw new System.Exception("Driver appearance/access did not persist");
+  if(saved.portrait!=2||saved.outfitScheme!=3||saved.accessMode!=RRAccessMode.Veteran||saved.discoveries.Count!=Catalog.Cards.Length)throw new System.Exception("Driver appearance/access did not persist");
   checks.Add("Character/outfit/access creation and saved profile persistence");
   game.Go("profiles");yield return Capture("01e-combined-driver-cards");
   game.EditDriver(game.profile);
@@ -113,7 +113,7 @@ public partial class RRRuntimeVerifier : MonoBehaviour {
   // rules; use the same actions the real buttons call.
   game.VerifyMenuLimits();checks.Add("Deck copy/size limits, five-card pack purchase and checkpoint development gating");
   // Watch rather than Grand Prix: quick CPU turns can complete before a frame.
-  game.series=3;game.presentation=3;game.trackId=1;game.StartRace(false,false);yield return null;
+  game.series=3;game.presentation=RRGame.Overhead;game.trackId=1;game.StartRace(false,false);yield return null;
   var player=game.sim.state.racers[0];
   // A raised card is still on the curved hand.
   player.hand=new(){"Accelerate 20","Brake 20","Grip","Charge 1","Fuel"};
@@ -179,7 +179,7 @@ public partial class RRRuntimeVerifier : MonoBehaviour {
   game.world.follow=true;game.world.pitch=53;game.world.zoom=30;
   game.sim.Play(game.sim.state.racers[0],0,false);game.Resolve(false);
   yield return new WaitForSecondsRealtime(1.6f);checks.Add("Actual player resolves and car animation completed");
-  game.presentation=1;game.world.view=1;
+  game.presentation=RRGame.Cockpit;game.world.view=RRWorld.Chassis;
   yield return Capture("09-cockpit");
   yield return VerifyLookExtremes(game);
   // Pausing uses the normal full race display and its own checkbox drawer.
@@ -218,7 +218,7 @@ public partial class RRRuntimeVerifier : MonoBehaviour {
   game.hex.entry=1;game.hex.status=game.hex.PlacementIssue(RRHexEditor.Piece(3,-1,-1,1),-1);
   if(game.hex.status!="")throw new System.Exception("Connected tight bend wrongly rejected: "+game.hex.status);
   game.hex.status="Connected tight bend has road and kerb clearance.";
-  game.hex.HandlePointer((Vector2)game.hex.camera.WorldToScreenPoint(RRHexEditor.Center(3,-1)),false,false);
+  game.hex.HandlePointer(game.hex.camera.WorldToScreenPoint(RRHexEditor.Center(3,-1)),false,false);
   yield return Capture("11d-editor-tight-bend-clearance");
   game.hex.CancelPlacement();
   // The previous saved map is never overwritten until Save/handoff/quit; New
@@ -261,7 +261,7 @@ public partial class RRRuntimeVerifier : MonoBehaviour {
   game.hex.CancelPlacement();
   // Existing hexes are hot: press selects the topmost start section and the
   // same pointer drag moves that section to one of its legal valid landings.
-  source=(Vector2)game.hex.camera.WorldToScreenPoint(RRHexEditor.Center(0,0));
+  source=game.hex.camera.WorldToScreenPoint(RRHexEditor.Center(0,0));
   var target=(Vector2)game.hex.camera.WorldToScreenPoint(RRHexEditor.Center(1,1));
   game.hex.HandlePointer(source,true,false);game.hex.HandlePointer(target,false,true);
   if(game.hex.draft.pieces[0].q!=-1||game.hex.draft.pieces[0].r!=1)throw new System.Exception("Existing start section pointer drag failed");
@@ -293,7 +293,7 @@ public partial class RRRuntimeVerifier : MonoBehaviour {
   if(testData.testRace?.customTrack==null||game.data.race!=normalRace||new RaceSimulation(testData.testRace).track.points.Length<100)
    throw new System.Exception("Custom test race did not preserve normal save or restore its track");
   checks.Add("Connected hex loop compiles, drives and saves separately from original race");
-  game.Go("modes");game.series=1;game.presentation=1;game.StartRace(false,false);
+  game.Go("modes");game.series=1;game.presentation=RRGame.Cockpit;game.StartRace(false,false);
   game.Resolve(false);
   yield return new WaitForSecondsRealtime(3);
   if(game.sim.state.racers[0].pos<=0)throw new System.Exception("Real-time player did not move");
@@ -310,7 +310,7 @@ public partial class RRRuntimeVerifier : MonoBehaviour {
   // Temporarily use the old no-follow overview only to prove the player bay is
   // still the normal crew/hydrogen cell. The real primary camera above is the
   // normal pit experience.
-  game.presentation=3;game.world.view=3;game.world.follow=false;game.world.zoom=3;game.world.focus=game.world.cars[0].localPosition;
+  game.presentation=RRGame.Overhead;game.world.view=RRWorld.Chase;game.world.follow=false;game.world.zoom=3;game.world.focus=game.world.cars[0].localPosition;
   yield return Capture("12c-pit-crew-overview");
   foreach(var crew in game.world.GetComponentsInChildren<RRServiceCrew>())
   {
@@ -318,9 +318,9 @@ public partial class RRRuntimeVerifier : MonoBehaviour {
    File.WriteAllLines(Path.Combine(output,"crew-bones.txt"),crew.GetComponentsInChildren<Transform>().Select(b=>b.name));
   }
   foreach(var crew in game.world.GetComponentsInChildren<RRServiceCrew>())
-   foreach(var bounds in crew.GetComponentsInChildren<Renderer>())
-    if(bounds.enabled)File.AppendAllText(Path.Combine(output,"crew-bounds.txt"),bounds.name+" "+bounds.bounds+"\n");
-  game.presentation=1;game.world.view=1;
+   foreach(var renderer in crew.GetComponentsInChildren<Renderer>())
+    if(renderer.enabled)File.AppendAllText(Path.Combine(output,"crew-bounds.txt"),renderer.name+" "+renderer.bounds+"\n");
+  game.presentation=RRGame.Cockpit;game.world.view=RRWorld.Chassis;
   me.pit=0;me.pos=me.pitExit;
   // A resolved car interpolates from its still-held pit bay to the generated
   // centreline. It is never respawned at either the six-cell exit or the road.
