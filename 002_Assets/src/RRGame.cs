@@ -92,14 +92,14 @@ namespace ZenneVik.RogueRacing
             return c.page == tablePage && TableVisible(c.name);
         }
 
-        internal static void vt(Rect r, string text, int size, Color color, bool bold = false)
+        internal static void TutorialExampleText(Rect r, string text, int size, Color color, bool bold = false)
         {
             GUIStyle style = new GUIStyle(GUI.skin.label) { fontSize = size, fontStyle = bold ? FontStyle.Bold : FontStyle.Normal, wordWrap = true };
             style.normal.textColor = color;
             GUI.Label(r, text, style);
         }
 
-        internal static void vw(Rect r, string text, int size, Color color, bool bold = false)
+        internal static void TutorialMechanicText(Rect r, string text, int size, Color color, bool bold = false)
         {
             GUIStyle style = new GUIStyle(GUI.skin.label) { fontSize = size, fontStyle = bold ? FontStyle.Bold : FontStyle.Normal, wordWrap = true };
             style.normal.textColor = color;

@@ -36,7 +36,7 @@ public static class RRTraining {
 	public static RaceSimulation New(Profile profile) {
 		var s=RaceSimulation.New(1,3,1,profile,false,true,7139u,true); s.state.track=-2; s.state.customTrack=Track(); s.track=s.state.customTrack;
 		s.state.training=new TutorialProgress { formatVersion=3 };
-		for(int i=0;i<s.state.racers.Count;i++){ Racer c=s.state.racers[i]; c.speed=c.targetSpeed=i==0?60:50; c.pos=-i*170; c.fuel=3500; }
+		for(int i=0;i<s.state.racers.Count;i++){ Racer c=s.state.racers[i]; c.speed=c.targetSpeed=i==0?60:50; c.pos=-i*170; c.fuel=RaceSimulation.FuelCapacity; }
 		Racer player=s.state.racers[0]; player.hand.Clear(); player.discard.Clear(); player.exhausted.Clear(); player.stintCards=false;
 		player.deck=Catalog.PlayerStarter.Concat(new[]{"Boost","Draw 1","Warm-up Lap","Pit Preparation"}).ToList();
 		RRStintCards.Initialize(player);

@@ -25,8 +25,7 @@ public static class RRDriverTemperament {
     public static DriverTemperament Create(string identity) {
         var seed = RROnlineRules.Seed("temperament-v1:" + identity);
         var random = new RandomStream(seed);
-        var temperament = new DriverTemperament { risk = random.Range(3), craft = random.Range(3), resources = random.Range(3), seed = seed };
-        return temperament;
+        return new DriverTemperament { risk = random.Range(3), craft = random.Range(3), resources = random.Range(3), seed = seed };
     }
     public static string Key(DriverTemperament t) { return t == null ? "legacy" : t.risk + "/" + t.craft + "/" + t.resources; }
     public static bool Current(Racer r) { return r.temperament != null && r.temperament.version == 1; }

@@ -284,7 +284,7 @@ namespace ZenneVik.RogueRacing {
     public int energy = 5;
     public float charge;
     public int refreshTurn = -1;
-    public float fuel = 3500;
+    public float fuel = RaceSimulation.FuelCapacity;
     public int cardsPlayed;
     public float emptySeconds;
     public float offSide = 1f;

@@ -124,7 +124,7 @@ namespace ZenneVik.RogueRacing
             request.build = Application.version; sending = true; inFlight = request; OnlineReply reply = null;
             for (int attempt = 0; attempt < 2; attempt++)
             {
-                string endpoint = RROnlineServer.IsTestClient ? "http://127.0.0.1:8879/online" : RROnlineAccess.Endpoint;
+                string endpoint = RROnlineServer.IsTestClient ? "http://127.0.0.1:" + RROnlineServer.Port + "/online" : RROnlineAccess.Endpoint;
                 using (var web = new UnityWebRequest(endpoint, "POST"))
                 {
                     web.uploadHandler = new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(JsonUtility.ToJson(request))); web.downloadHandler = new DownloadHandlerBuffer(); web.timeout = 12;

@@ -57,7 +57,7 @@ public static class RREnduranceMigration {
             if (state.tutorial && c == state.racers[0]) { Func<string,string> replace=n=>Catalog.BaseCardName(n)=="Fuel"?"Warm-up Lap"+n.Substring(RRStintCards.Name(n).Length):n; c.hand=c.hand.Select(replace).ToList(); c.deck=c.deck.Select(replace).ToList(); c.discard=c.discard.Select(replace).ToList(); }
             c.hand = Cards(c.hand); c.deck = Cards(c.deck); c.discard = Cards(c.discard); c.exhausted = Cards(c.exhausted);
             if (!c.stintCards) { RRStintCards.Initialize(c); c.exhausted = c.exhausted.Select(t => RRStintCards.WithUses(t, 0)).ToList(); }
-            c.straightTier = c.rechargeTier = 0; c.charge = 0; c.emptySeconds = 0; c.stalled = false; c.fuel = 3500;
+            c.straightTier = c.rechargeTier = 0; c.charge = 0; c.emptySeconds = 0; c.stalled = false; c.fuel = RaceSimulation.FuelCapacity;
         }
         if (state.training != null && state.training.required == "Fuel") state.training.required = "Warm-up Lap";
     }

@@ -218,7 +218,7 @@ namespace ZenneVik.RogueRacing {
 				OnlineAccount[] seatOrder = { a, b }; if (random.Range(2) == 1) Array.Reverse(seatOrder);
 				matches.Add(new OnlineMatch {
 					id = Guid.NewGuid().ToString("N"), phase = "ballot", raceSeed = raceSeed,
-					created = now, lastTick = now, phaseAt = now + 30000,
+					created = now, lastTick = now, phaseAt = now + RROnlineRules.TrackVoteMs,
 					trackChoices = eligible.Take(3).ToList(),
 					seats = seatOrder.Select(account => new OnlineSeat { account = account.id, lastSeen = now }).ToList()
 				});
@@ -249,13 +249,13 @@ namespace ZenneVik.RogueRacing {
 		}
 		void BeginPlanning(OnlineMatch m, long now) {
 			m.phase = "planning"; m.paused = false; m.lastTick = now;
-			foreach (OnlineSeat s in m.seats) { s.ready = m.sim.state.racers.First(r => r.id == s.account).pit > 0; s.deadline = now + 20000; }
+			foreach (OnlineSeat s in m.seats) { s.ready = m.sim.state.racers.First(r => r.id == s.account).pit > 0; s.deadline = now + RROnlineRules.PlanningMs; }
 			m.publicBoundary = RROnlineRules.Clone(m.sim.state);
 		}
 		void Lock(OnlineMatch m, OnlineSeat seat, long now, bool giveResponseTime = true) {
 			seat.ready = true;
 			// A player's first lock starts the response countdown for all opponents.
-			if (!m.qualifying && giveResponseTime) foreach (OnlineSeat other in m.seats.Where(s => s != seat && !s.ready)) other.deadline = now + 10000;
+			if (!m.qualifying && giveResponseTime) foreach (OnlineSeat other in m.seats.Where(s => s != seat && !s.ready)) other.deadline = now + RROnlineRules.ReadyMs;
 		}
 
 		public void Tick(long now) {
@@ -336,7 +336,7 @@ namespace ZenneVik.RogueRacing {
 				if (score == .5) { a.draws++; b.draws++; } else if (score == 1) { a.wins++; b.losses++; } else { b.wins++; a.losses++; }
 				bool full = m.sim.state.turn >= 6 && m.sim.state.racers.All(r => r.cardsPlayed >= 2);
 				foreach (OnlineAccount acct in new[] { a, b }) {
-					int cash = full ? (m.winner == "" ? 30 : m.winner == acct.id ? 40 : 25) : 0;
+					int cash = full ? (m.winner == "" ? RROnlineRules.DrawCash : m.winner == acct.id ? RROnlineRules.WinCash : RROnlineRules.LossCash) : 0;
 					Racer racer = m.sim.state.racers.First(r => r.id == acct.id);
 					if (!completedRace && acct.id != m.winner) cash = 0;
 					acct.cash += cash; m.cash[acct.id] = cash;
@@ -355,7 +355,7 @@ namespace ZenneVik.RogueRacing {
 			OnlineMatch m = Current(a.id); if (m == null) return r;
 			OnlineSeat seat = m.seats.First(s => s.account == a.id);
 			r.reactions = m.reactions.Where(x => x.expires > now).Select(RROnlineRules.Clone).ToList();
-			r.reactionReadyAt = seat.reactionReadyAt; r.reactionWindowUntil = m.settledAt + 30000;
+			r.reactionReadyAt = seat.reactionReadyAt; r.reactionWindowUntil = m.settledAt + RROnlineReactions.ResultsWindowMs;
 			r.match = m.id; r.phase = m.phase; r.qualifying = m.qualifying; r.ordered = m.ordered; r.done = m.settled; r.paused = m.paused;
 			r.pole = m.pole; r.deadline = m.phase == "grid" ? m.phaseAt : seat.deadline;
 			r.reconnectDeadline = now + m.seats.Min(s => s.grace);
@@ -389,14 +389,14 @@ namespace ZenneVik.RogueRacing {
 		// Presets keep every displayed word server-authored and immune to browser tampering.
 		OnlineReply Reaction(OnlineAccount account, OnlineMatch match, OnlineRequest request, long now) {
 			Require(match != null && match.id == request.match && !match.qualifying && match.seats.Count == 2, "Reactions are available in your head-to-head session.");
-			Require(!match.settled || now < match.settledAt + 30000, "The reaction window has closed.");
+			Require(!match.settled || now < match.settledAt + RROnlineReactions.ResultsWindowMs, "The reaction window has closed.");
 			Require(RROnlineReactions.Index(request.reaction) >= 0, "Choose a preset reaction.");
 			OnlineSeat seat = match.seats.First(s => s.account == account.id);
 			if (seat.lastReactionRequest == request.requestId) return View(account, now);
 			Require(now >= seat.reactionReadyAt, "Please wait before sending another reaction.");
-			seat.reactionReadyAt = now + 8000; seat.lastReactionRequest = request.requestId;
+			seat.reactionReadyAt = now + RROnlineReactions.CooldownMs; seat.lastReactionRequest = request.requestId;
 			match.reactions.RemoveAll(r => r.sender == account.id || r.expires <= now);
-			match.reactions.Add(new OnlineReaction { sender = account.id, kind = request.reaction, at = now, expires = now + 5000 });
+			match.reactions.Add(new OnlineReaction { sender = account.id, kind = request.reaction, at = now, expires = now + RROnlineReactions.DisplayMs });
 			return View(account, now);
 		}
 	}

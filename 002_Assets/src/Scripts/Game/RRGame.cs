@@ -93,15 +93,15 @@ namespace ZenneVik.RogueRacing {
             var teal=new UE.Color(0,.69f,.76f);var white=UE.Color.white;
             Fill(new Rect(0,0,1920,1080),new UE.Color(.94f,.95f,.94f));
             Fill(new Rect(0,0,1920,12),teal);
-            vt(new Rect(58,39,1000,36),"ROGUE RACING  /  DRIVING SCHOOL",22,muted,true);
-            vt(new Rect(55,84,1660,80),"GRIP HAS ITS LIMITS",58,ink,true);
-            vt(new Rect(59,169,1670,50),"Brake before the corner. Grip helps you hold the line.",29,muted,false);
+            TutorialExampleText(new Rect(58,39,1000,36),"ROGUE RACING  /  DRIVING SCHOOL",22,muted,true);
+            TutorialExampleText(new Rect(55,84,1660,80),"GRIP HAS ITS LIMITS",58,ink,true);
+            TutorialExampleText(new Rect(59,169,1670,50),"Brake before the corner. Grip helps you hold the line.",29,muted,false);
             var logo=Tex("rr-logo");if(logo!=null)GUI.DrawTexture(new Rect(1660,39,200,110),logo,ScaleMode.ScaleToFit);
             var diagram=new Rect(58,250,1150,700);
             Fill(new Rect(55,247,1156,706),ink);
             if(tutorialCornerPicture!=null)GUI.DrawTexture(diagram,tutorialCornerPicture,ScaleMode.StretchToFill);
-            Fill(new Rect(76,270,330,46),ink);Fill(new Rect(92,289,38,5),teal);vt(new Rect(144,275,240,35),"CONTROLLED LINE",19,white,true);
-            Fill(new Rect(76,322,330,46),ink);Fill(new Rect(92,341,38,5),new UE.Color(1,.58f,.06f));vt(new Rect(144,327,240,35),"TOO FAST · RUNOFF",19,white,true);
+            Fill(new Rect(76,270,330,46),ink);Fill(new Rect(92,289,38,5),teal);TutorialExampleText(new Rect(144,275,240,35),"CONTROLLED LINE",19,white,true);
+            Fill(new Rect(76,322,330,46),ink);Fill(new Rect(92,341,38,5),new UE.Color(1,.58f,.06f));TutorialExampleText(new Rect(144,327,240,35),"TOO FAST · RUNOFF",19,white,true);
             if(tutorialGateLabels!=null){
                 for(var index=0;index<3;index++){
                     var point=tutorialGateLabels[index];
@@ -111,19 +111,19 @@ namespace ZenneVik.RogueRacing {
                     Stroke(new Vector2(x-5,y-5),new Vector2(x+5,y+5),3,teal);
                     Stroke(new Vector2(x-5,y+5),new Vector2(x+5,y-5),3,teal);
                     var labels=new[]{"ENTRY","APEX","EXIT"};
-                    vt(new Rect(x-60+2,y-64+2,150,32),labels[index],23,ink,true);
-                    vt(new Rect(x-60,y-64,150,32),labels[index],23,white,true);
+                    TutorialExampleText(new Rect(x-60+2,y-64+2,150,32),labels[index],23,ink,true);
+                    TutorialExampleText(new Rect(x-60,y-64,150,32),labels[index],23,white,true);
                 }
             }
             Fill(new Rect(1254,250,606,700),ink);Fill(new Rect(1254,250,606,5),teal);
-            vt(new Rect(1294,286,520,44),"CONTROL THROUGH THE CORNER",23,new UE.Color(.38f,.92f,.94f),true);
-            vt(new Rect(1294,350,520,125),"Entry, apex, exit.\nThe car needs control all the way through.",32,white,true);
-            vt(new Rect(1294,492,520,105),"Spare grip absorbs strain. A small mistake costs speed and pushes you wide.",26,new UE.Color(.77f,.84f,.85f),false);
-            vt(new Rect(1294,603,520,100),"Lose control and momentum carries you wide. Slowing down immediately reduces the distance you gain.",26,new UE.Color(.77f,.84f,.85f),false);
+            TutorialExampleText(new Rect(1294,286,520,44),"CONTROL THROUGH THE CORNER",23,new UE.Color(.38f,.92f,.94f),true);
+            TutorialExampleText(new Rect(1294,350,520,125),"Entry, apex, exit.\nThe car needs control all the way through.",32,white,true);
+            TutorialExampleText(new Rect(1294,492,520,105),"Spare grip absorbs strain. A small mistake costs speed and pushes you wide.",26,new UE.Color(.77f,.84f,.85f),false);
+            TutorialExampleText(new Rect(1294,603,520,100),"Lose control and momentum carries you wide. Slowing down immediately reduces the distance you gain.",26,new UE.Color(.77f,.84f,.85f),false);
             CardFace(new Rect(1294,742,104,166),"Brake 20",false,true,false);CardFace(new Rect(1410,742,104,166),"Grip",false,true,false);
-            vt(new Rect(1555,765,260,108),"Less speed.\nMore grip.\nA safer corner.",27,white,true);
-            vt(new Rect(58,986,1510,45),"Stay controlled from entry through every apex to exit. Clean corners do not recharge battery.",26,ink,true);
-            vt(new Rect(1633,988,230,40),"04  /  CORNER CONTROL",17,muted,true);
+            TutorialExampleText(new Rect(1555,765,260,108),"Less speed.\nMore grip.\nA safer corner.",27,white,true);
+            TutorialExampleText(new Rect(58,986,1510,45),"Stay controlled from entry through every apex to exit. Clean corners do not recharge battery.",26,ink,true);
+            TutorialExampleText(new Rect(1633,988,230,40),"04  /  CORNER CONTROL",17,muted,true);
             GUI.matrix=old;
         }
         
@@ -138,13 +138,13 @@ namespace ZenneVik.RogueRacing {
             var white = UE.Color.white;
             Fill(new Rect(0,0,1920,1080),new UE.Color(.94f,.95f,.94f));
             Fill(new Rect(0,0,1920,12),teal);
-            vw(new Rect(58,39,1000,36),"ROGUE RACING  /  DRIVING SCHOOL",22,muted,true);
-            vw(new Rect(55,84,1660,80),tutorialPage.title,55,ink,true);
-            vw(new Rect(59,169,1670,50),tutorialPage.subtitle,29,muted,false);
+            TutorialMechanicText(new Rect(58,39,1000,36),"ROGUE RACING  /  DRIVING SCHOOL",22,muted,true);
+            TutorialMechanicText(new Rect(55,84,1660,80),tutorialPage.title,55,ink,true);
+            TutorialMechanicText(new Rect(59,169,1670,50),tutorialPage.subtitle,29,muted,false);
             var logo = Tex("rr-logo"); if(logo!=null) GUI.DrawTexture(new Rect(1660,39,200,110),logo,ScaleMode.ScaleToFit);
             Fill(new Rect(55,247,1156,706),ink);
             var wheel = new Rect(58,310,1150,575);
-            vw(new Rect(83,266,1080,42),"ON YOUR WHEEL",22,new UE.Color(.38f,.92f,.94f),true);
+            TutorialMechanicText(new Rect(83,266,1080,42),"ON YOUR WHEEL",22,new UE.Color(.38f,.92f,.94f),true);
             if(tutorialWheelPicture!=null) GUI.DrawTexture(wheel,tutorialWheelPicture,ScaleMode.ScaleAndCrop);
             var z = tutorialPage.focus;
             var target = new Rect(wheel.x+z.x*1.15f,wheel.y+z.y*1.15f,z.width*1.15f,z.height*1.15f);
@@ -153,16 +153,16 @@ namespace ZenneVik.RogueRacing {
                 Fill(new Rect(x+(dx<0?-18:0),y,18,3),teal);
                 Fill(new Rect(x,y+(dy<0?-18:0),3,18),teal);
             }
-            vw(new Rect(85,902,1080,37),tutorialPage.example,22,white,false);
+            TutorialMechanicText(new Rect(85,902,1080,37),tutorialPage.example,22,white,false);
             Fill(new Rect(1254,250,606,700),ink);Fill(new Rect(1254,250,606,5),teal);
-            vw(new Rect(1294,288,520,133),tutorialPage.lead,31,white,true);
-            vw(new Rect(1294,442,520,150),tutorialPage.body,26,new UE.Color(.77f,.84f,.85f),false);
-            vw(new Rect(1294,610,520,115),tutorialPage.tip,26,new UE.Color(.77f,.84f,.85f),false);
+            TutorialMechanicText(new Rect(1294,288,520,133),tutorialPage.lead,31,white,true);
+            TutorialMechanicText(new Rect(1294,442,520,150),tutorialPage.body,26,new UE.Color(.77f,.84f,.85f),false);
+            TutorialMechanicText(new Rect(1294,610,520,115),tutorialPage.tip,26,new UE.Color(.77f,.84f,.85f),false);
             CardFace(new Rect(1294,748,104,166),tutorialPage.card1,false,true,false);
             CardFace(new Rect(1414,748,104,166),tutorialPage.card2,false,true,false);
-            vw(new Rect(1560,785,240,100),"Plan.\nPlay.\nPress GO.",26,white,true);
-            vw(new Rect(58,986,1430,45),"Learn one mechanic. Try it on your next move.",26,ink,true);
-            vw(new Rect(1620,990,250,36),tutorialPage.id.Substring(0,2)+" / DRIVING SCHOOL",17,muted,true);
+            TutorialMechanicText(new Rect(1560,785,240,100),"Plan.\nPlay.\nPress GO.",26,white,true);
+            TutorialMechanicText(new Rect(58,986,1430,45),"Learn one mechanic. Try it on your next move.",26,ink,true);
+            TutorialMechanicText(new Rect(1620,990,250,36),tutorialPage.id.Substring(0,2)+" / DRIVING SCHOOL",17,muted,true);
             GUI.matrix=oldMatrix;
         }
 

@@ -93,7 +93,7 @@ public static class RROnlineRules {
         for (int i = 0; i < accounts.Count; i++) {
             var a = accounts[i];
             var order = qualifying && ordered ? a.deck.ToList() : OpeningOrder(a.deck, (uint)(qualifying ? Seed("online-5-card-endurance:" + trackId) : seed ^ ((i + 1) * -1640531535)));
-            var racer = new Racer { id = a.id, name = a.name, team = i == 0 ? 0 : 4, personality = "Balanced", grip = 60, gripScale = 20, pos = 0, lane = qualifying ? 0 : (i == 0 ? -.72f : .72f), speed = 100, targetSpeed = 100, fuel = 3500, energy = RREnduranceBattery.StartEnergy(), onlineDrawState = seed ^ unchecked((uint)((i + 1) * -2048144777)), drawOrder = order.ToList() };
+            var racer = new Racer { id = a.id, name = a.name, team = i == 0 ? 0 : 4, personality = "Balanced", grip = 60, gripScale = 20, pos = 0, lane = qualifying ? 0 : (i == 0 ? -.72f : .72f), speed = 100, targetSpeed = 100, fuel = RaceSimulation.FuelCapacity, energy = RREnduranceBattery.StartEnergy(), onlineDrawState = seed ^ unchecked((uint)((i + 1) * -2048144777)), drawOrder = order.ToList() };
             racer.deck = order.AsEnumerable().Reverse().ToList();
             save.racers.Add(racer);
             sim.Draw(racer);

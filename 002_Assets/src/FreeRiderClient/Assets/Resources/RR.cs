@@ -192,7 +192,7 @@ namespace ZenneVik.RogueRacing
                 r.pos = -((i / 2) * 2.6f + (i % 2) * 0.35f) * track.lap / track.length;
                 r.lane = i % 2 == 0 ? -0.72f : 0.72f;
                 r.speed = 80f;
-                r.fuel = 3500f;
+                r.fuel = RaceSimulation.FuelCapacity;
                 r.grip = 60;
                 r.deck = new List<string>(sim.StintBattery ? RREnduranceBattery.GeneratedDeck(Catalog.Starter) : Catalog.Starter);
                 r.stintCards = false;
@@ -255,7 +255,7 @@ namespace ZenneVik.RogueRacing
             rawLine.SetActive(showPieces);
             Vector3[] fine = Enumerable.Range(0, Mathf.CeilToInt(t.lap)).Select(i => t.At(i, RRRacingLine.At(t, i))).Concat(new[] { t.At(0, RRRacingLine.At(t, 0)) }).ToArray();
             line = Line("Generated reference line", fine, Color.cyan, 0.085f, 0.21f);
-            stats = string.Format("{0:0} m per lap  ·  {1} laps  ·  {2:0} m race\n{3} corner complexes  ·  30 m straight pieces\nFuel before cards / pits: {4:0} m of {5:0} m", t.lap, t.laps, t.finish, t.generatedCorners.Length, t.finish, 3500f);
+            stats = string.Format("{0:0} m per lap  ·  {1} laps  ·  {2:0} m race\n{3} corner complexes  ·  30 m straight pieces\nFuel before cards / pits: {4:0} m of {5:0} m", t.lap, t.laps, t.finish, t.generatedCorners.Length, t.finish, RaceSimulation.FuelCapacity);
         }
         GameObject Line(string name, Vector3[] points, Color colour, float width, float height)
         {

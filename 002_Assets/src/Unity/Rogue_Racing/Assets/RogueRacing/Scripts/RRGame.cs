@@ -227,7 +227,7 @@ namespace ZenneVik.RogueRacing
                 if (GUI.Button(r, RROnlineReactions.Labels[i], button))
                 {
                     online.Send(new OnlineRequest { op = "reaction", reaction = RROnlineReactions.Kinds[i] });
-                    localReactionReadyAt = now + 8000;
+                    localReactionReadyAt = now + RROnlineReactions.CooldownMs;
                     reactionTray = false;
                 }
                 GUI.DrawTexture(new Rect(r.x + 24, r.y + 6, 68, 68), RROnlineReactions.Icon(i));
