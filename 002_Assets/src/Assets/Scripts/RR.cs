@@ -182,7 +182,7 @@ public partial class RRGame : MonoBehaviour
         camera.nearClipPlane = .01f;
         camera.transform.position = bounds.center + new Vector3(-1f, .65f, 1f).normalized * (bounds.size.magnitude + 10f);
         camera.transform.LookAt(bounds.center);
-        var target = RenderTexture.GetTemporary(256, 256, TablePageSize, RenderTextureFormat.ARGB32);
+        var target = RenderTexture.GetTemporary(256, 256, 24, RenderTextureFormat.ARGB32);
         camera.targetTexture = target;
         var previousTarget = RenderTexture.active;
         camera.Render();

@@ -66,7 +66,7 @@ public partial class RRGame : MonoBehaviour
         for (int page = 0; page * 5 < groups.Count; page++)
             height += 315 + groups.Skip(page * 5).Take(5).Max(
                 g => g.Count() - 1
-            ) * TablePageSize;
+            ) * 24;
         poolScroll = GUI.BeginScrollView(new Rect(180, 300, 1540, 645), poolScroll,
             new Rect(0, 0, 1500, Mathf.Max(630, height)));
         float y = 0;
@@ -84,7 +84,7 @@ public partial class RRGame : MonoBehaviour
                 for (int layer = 0; layer < ordered.Count; layer++)
                 {
                     var copy = ordered[layer];
-                    var r = new Rect(x + 35 + (layer % 2) * 3, y + 47 + layer * TablePageSize, 155, 250);
+                    var r = new Rect(x + 35 + (layer % 2) * 3, y + 47 + layer * 24, 155, 250);
                     CardFace(r, copy.token, false, true);
                     if (copy.state != "DRAW") RRCardPainter.Shared.Dim(r);
                     Text(new Rect(x + 202, r.y + 2, 92, 22), copy.state, 12,
@@ -93,7 +93,7 @@ public partial class RRGame : MonoBehaviour
             }
             y += 315 + visible.Max(
                 g => g.Count() - 1
-            ) * TablePageSize;
+            ) * 24;
         }
         GUI.EndScrollView();
         Text(new Rect(180, 968, 1510, 35),

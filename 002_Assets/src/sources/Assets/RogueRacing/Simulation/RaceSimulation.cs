@@ -29,7 +29,7 @@ public class RaceSimulation {
 	void ExhaustName(Racer c,string name){if(c.stintCards)RRStintCards.ExhaustRace(c,name);else{if(c.lockIndex>=0&&c.lockIndex<c.hand.Count){if(Catalog.BaseCardName(c.hand[c.lockIndex])==name)c.lockIndex=-1;else c.lockIndex-=c.hand.Take(c.lockIndex).Count(n=>Catalog.BaseCardName(n)==name);}c.hand.RemoveAll(n=>Catalog.BaseCardName(n)==name);c.deck.RemoveAll(n=>Catalog.BaseCardName(n)==name);c.discard.RemoveAll(n=>Catalog.BaseCardName(n)==name);}}
 	void MigrateExpanded(Racer c){if(c.exhausted==null)c.exhausted=new List<string>();var t=c==state.racers.FirstOrDefault()?state.telemetry:state.driverTelemetry?.FirstOrDefault(d=>d.id==c.id)?.turns;if(c.miracle||(t!=null&&t.Any(x=>x.cards.Contains("Miracle")))||(c==state.racers.FirstOrDefault()&&(state.playedThisTurn?.Contains("Miracle")??false)))c.miracleUsed=true;if(c.miracleUsed)ExhaustName(c,"Miracle");}
 	public string ExpandedBlocked(Racer c,string token){string n=Catalog.BaseCardName(token);float speed=state.realTime?c.targetSpeed:c.speed;if(c.committed==token&&c.commitTurn>state.turn)return "Reserved for next turn";if(!string.IsNullOrEmpty(c.pendingChoice))return "Finish choosing for "+c.pendingChoice;if(n=="Miracle"&&c.miracleUsed)return "Miracle already used this race";if(singleUse.Contains(n)&&c.exhausted.Any(x=>Catalog.BaseCardName(x)==n))return "Already used this race";
-		switch(n){case "Patient Launch":return speed<100?"":"Requires speed below 100 km/h";case "Second Gear":case "Slow Charge": if(speed>=80)return "Requires speed below 80 km/h";if(n=="Slow Charge"&&c.slowChargeTurn==state.turn)return "Once per turn";break;case "Open Road": track.Next(c.pos+0.01f,out float gap);if(gap<=250)return "Needs more than 250 m to next corner";break;case "Measured Exit":if(c.perfectTurn!=state.turn-1)return "Requires a perfect entry last turn";break;case "Last Push":if(!track.OnFinalStraight(c.pos))return "Final finishing straight only";break;case "Tow Release":if(c.towTurn!=state.turn&&!NearRival(c,20,true))return "Begin turn within 20 m behind a rival";break;case "Deep Braking":case "Brake Harvest":if(speed<80)return "Requires at least 80 km/h";break;case "Settle the Car":case "Lift and Coast":if(speed<PitSpeed)return "Requires at least 60 km/h";if(n=="Lift and Coast"&&c.coastTurn==state.turn)return "Once per turn";break;case "Cold Tyres":if(GripUnits(c)>1)return "Requires 20% grip or less";break;case "Warm-up Lap":if(c.pos>=track.lap)return "First lap only";break;case "Clean Rhythm":if(c.cleanRhythm)return "Already armed";break;case "Emergency Reserve":if(c.energy!=0)return "Requires zero battery";break;case "Pit Lane Charge":if(!c.pitArmed||c.pos>=track.finish-track.lap)return "Arm a planned pit first";break;case "Fuel Margin":if(c.fuel>=600)return "Requires less than 600 m fuel";break;case "Final Lap Reserve":if(c.pos<track.finish-track.lap)return "Final lap only";break;case "Steady Hands":if(speed<40)return "Requires at least 40 km/h";if(c.rhythm)return "Corner Rhythm already armed";break;case "Scout Ahead":if(c.hand.Any(x=>Catalog.Card(x).speed>0))return "Requires no acceleration cards in hand";break;case "Small Toolbox":if(c.hand.Count>2)return "Final two cards in hand only";break;case "Comeback":if(c.lostPositions<2)return "Lose two on-track positions last turn";break;case "Clear Air":if(NearRival(c,30,false))return "Requires 30 m of clear air";break;case "Service Kit":if(c.serviceKit)return "Already armed";if(!c.exhausted.Any(Restorable))return "No eligible exhausted card";break;case "Risk Assessment":if(HasObstacle(c))return "Resolve the obstacle before starting a projection";break;case "Commitment":if(c.hand.Count(x=>!RRObstacles.Is(x))<2)return "Requires another ordinary card";if(c.committed!="")return "Card already reserved";if(c.hand.Count<2)return "Requires another card in hand";break;case "Engineer Call":if((state.online&&c.onlineDeckCount>=0?c.onlineDeckCount:c.deck.Count)==0)return "Draw pile is empty";break;case "Double Stint":if(c.doubleStint>0)return "Already armed";break;case "Switch Plan":if(c.hand.Count(x=>!RRObstacles.Is(x))<2)return "Requires another ordinary card";if(c.switchTurn==state.turn)return "Once per turn";if(c.hand.Count<2)return "Requires another card";if((state.online&&c.onlineDeckCount>=0?c.onlineDeckCount:c.deck.Count)==0)return "Draw pile is empty";break;case "Team Signal":if(c.signalTurn>=state.turn)return "Already signalled";if(!state.career||!state.racers.Any(r=>r!=c&&r.team==c.team&&r.finished==0&&!r.off&&r.pit==0&&Mathf.Abs(r.pos-c.pos)<PitSpeed))return "Requires active career teammate within 60 m";break;
+		switch(n){case "Patient Launch":return speed<100?"":"Requires speed below 100 km/h";case "Second Gear":case "Slow Charge": if(speed>=80)return "Requires speed below 80 km/h";if(n=="Slow Charge"&&c.slowChargeTurn==state.turn)return "Once per turn";break;case "Open Road": track.Next(c.pos+0.01f,out float gap);if(gap<=250)return "Needs more than 250 m to next corner";break;case "Measured Exit":if(c.perfectTurn!=state.turn-1)return "Requires a perfect entry last turn";break;case "Last Push":if(!track.OnFinalStraight(c.pos))return "Final finishing straight only";break;case "Tow Release":if(c.towTurn!=state.turn&&!NearRival(c,20,true))return "Begin turn within 20 m behind a rival";break;case "Deep Braking":case "Brake Harvest":if(speed<80)return "Requires at least 80 km/h";break;case "Settle the Car":case "Lift and Coast":if(speed<60)return "Requires at least 60 km/h";if(n=="Lift and Coast"&&c.coastTurn==state.turn)return "Once per turn";break;case "Cold Tyres":if(GripUnits(c)>1)return "Requires 20% grip or less";break;case "Warm-up Lap":if(c.pos>=track.lap)return "First lap only";break;case "Clean Rhythm":if(c.cleanRhythm)return "Already armed";break;case "Emergency Reserve":if(c.energy!=0)return "Requires zero battery";break;case "Pit Lane Charge":if(!c.pitArmed||c.pos>=track.finish-track.lap)return "Arm a planned pit first";break;case "Fuel Margin":if(c.fuel>=600)return "Requires less than 600 m fuel";break;case "Final Lap Reserve":if(c.pos<track.finish-track.lap)return "Final lap only";break;case "Steady Hands":if(speed<40)return "Requires at least 40 km/h";if(c.rhythm)return "Corner Rhythm already armed";break;case "Scout Ahead":if(c.hand.Any(x=>Catalog.Card(x).speed>0))return "Requires no acceleration cards in hand";break;case "Small Toolbox":if(c.hand.Count>2)return "Final two cards in hand only";break;case "Comeback":if(c.lostPositions<2)return "Lose two on-track positions last turn";break;case "Clear Air":if(NearRival(c,30,false))return "Requires 30 m of clear air";break;case "Service Kit":if(c.serviceKit)return "Already armed";if(!c.exhausted.Any(Restorable))return "No eligible exhausted card";break;case "Risk Assessment":if(HasObstacle(c))return "Resolve the obstacle before starting a projection";break;case "Commitment":if(c.hand.Count(x=>!RRObstacles.Is(x))<2)return "Requires another ordinary card";if(c.committed!="")return "Card already reserved";if(c.hand.Count<2)return "Requires another card in hand";break;case "Engineer Call":if((state.online&&c.onlineDeckCount>=0?c.onlineDeckCount:c.deck.Count)==0)return "Draw pile is empty";break;case "Double Stint":if(c.doubleStint>0)return "Already armed";break;case "Switch Plan":if(c.hand.Count(x=>!RRObstacles.Is(x))<2)return "Requires another ordinary card";if(c.switchTurn==state.turn)return "Once per turn";if(c.hand.Count<2)return "Requires another card";if((state.online&&c.onlineDeckCount>=0?c.onlineDeckCount:c.deck.Count)==0)return "Draw pile is empty";break;case "Team Signal":if(c.signalTurn>=state.turn)return "Already signalled";if(!state.career||!state.racers.Any(r=>r!=c&&r.team==c.team&&r.finished==0&&!r.off&&r.pit==0&&Mathf.Abs(r.pos-c.pos)<60))return "Requires active career teammate within 60 m";break;
 		}return "";
 	}
 	bool NearRival(Racer c,float range,bool ahead)=>state.racers.Any(o=>o!=c&&o.finished==0&&!o.off&&o.pit==0&&(ahead?Mathf.Repeat(o.pos-c.pos,track.lap)>0.01f&&Mathf.Repeat(o.pos-c.pos,track.lap)<=range:Mathf.Min(Mathf.Repeat(o.pos-c.pos,track.lap),Mathf.Repeat(c.pos-o.pos,track.lap))<=range));
@@ -54,7 +54,7 @@ public class RaceSimulation {
 		return fallback;
 	}
 	IEnumerable<float> LaneChoices(Racer c,float lane,float target){ float guide=RRRacingLine.At(track,target),offset=lane-RRRacingLine.At(track,c.pos),gap=Mathf.Max(0,target-c.pos)*track.length/track.lap; if(gap<0.001f)return new[]{lane}; float maxChange=Mathf.Min(0.6f,gap*0.1f),preferred=Mathf.MoveTowards(offset,0,Mathf.Min(0.3f,gap*0.065f)); preferred=PassingOffset(c,offset,target,preferred); preferred=WidthTrafficOffset(c,target,preferred);
-		var rival=state.career?state.racers.FirstOrDefault(o=>o!=c&&o.team==c.team&&o.finished==0&&o.pit==0&&Mathf.Abs(o.pos-c.pos)<PitSpeed&&(o.signalTurn==state.turn||c.signalTurn==state.turn)):null;
+		var rival=state.career?state.racers.FirstOrDefault(o=>o!=c&&o.team==c.team&&o.finished==0&&o.pit==0&&Mathf.Abs(o.pos-c.pos)<60&&(o.signalTurn==state.turn||c.signalTurn==state.turn)):null;
 		if(rival!=null)preferred=c.pos>=rival.pos?0.75f:-0.75f;
 		preferred=PitApproachOffset(c,target,preferred);
 		var candidates=new List<float>{preferred,offset}; foreach(var o in state.racers.Where(o=>o!=c&&o.finished==0&&o.pit==0&&!o.off)){ float d=Mathf.Abs(Mathf.Repeat(o.pos-c.pos+track.lap/2,track.lap)-track.lap/2)*track.length/track.lap; if(d>12)continue; float centre=o.lane-RRRacingLine.At(track,o.pos),spacing=1.1f;candidates.Add(centre-spacing);candidates.Add(centre+spacing); }
@@ -74,14 +74,14 @@ public class RaceSimulation {
 			float speedRatio=Mathf.Min(2,speed/Mathf.Max(1,limit));
 			float reverse=0;int sign=Mathf.Abs(curvature)>0.008f?Math.Sign(curvature):0;if(sign!=0){if(control.generatedSign!=0&&control.generatedSign!=sign)reverse=2;control.generatedSign=sign;}
 			float generatedLoad=(angle*0.1f+reverse)*speedRatio*speedRatio;int before=c.grip;SpendGeneratedGrip(c,generatedLoad);control.wear+=before-c.grip;
-			control.strain+=excess/20*(angle/PitSpeed*0.6f+(reverse>0?0.1f:0));
+			control.strain+=excess/20*(angle/60*0.6f+(reverse>0?0.1f:0));
 			float pressureGrip=control.strain*GripStep(c);int generatedGripUse=Mathf.FloorToInt(Mathf.Min(control.temporaryGrip,pressureGrip));control.temporaryGrip-=generatedGripUse;
 			float generatedUnits=(generatedGripUse+SpendGeneratedGrip(c,Mathf.Max(0,pressureGrip-generatedGripUse)))/GripStep(c);control.strain=Mathf.Max(0,control.strain-generatedUnits);
 			if(generatedUnits>0)c.speed=Mathf.Max(20,c.speed-8*generatedUnits);
 			bool genericAccident=control.strain>=RunoffStrain;
 			if(genericAccident){AddTelemetry(c,middle,speed);if(c.miracle){c.miracle=false;control.clean=false;control.strain=0;c.speed=Mathf.Min(c.speed,limit/GripMultiplier(c));Tell(c,"MIRACLE · CONTROL RECOVERED",3);}
 			else{BeginRunoff(c,start,middle,lane,track.corners[group],excess,control.strain,ref amount,reserved);c.sequence=0;control.clean=false;return;}}
-			if(excess>0.1f){c.speed=Mathf.Max(20,c.speed-Mathf.Min(8,excess*0.18f)*angle/PitSpeed);trouble=true;}
+			if(excess>0.1f){c.speed=Mathf.Max(20,c.speed-Mathf.Min(8,excess*0.18f)*angle/60);trouble=true;}
 			float exit=corner.entry+lap*track.lap+corner.span;
 			if(exit<=to+0.001f&&!control.awarded){CleanCorner(c,control);if(control.clean){c.lastCorner=StintBattery?"CLEAN COMPLEX":"CLEAN COMPLEX · +1 BATTERY";Tell(c,c.lastCorner,2);}AddTelemetry(c,exit,Effective(c));}
 		}
@@ -97,7 +97,7 @@ public class RaceSimulation {
 		}
 		BeginTelemetry();boundary=state.racers.Select(c=>c.Copy()).ToList();
 		foreach(var c in state.racers){if(c.finished>0)continue;c.wait=Mathf.Max(0,c.wait-dt);if(c.pit==0)c.speed=Mathf.MoveTowards(c.speed,c.targetSpeed,(c.targetSpeed<c.speed?40:20)*dt);Cap(c);}
-		List<Racer>reserved=new List<Racer>();foreach(var c in state.racers.OrderByDescending(c=>c.pos)){Advance(c,dt/PitServiceSeconds,reserved);reserved.Add(c);}
+		List<Racer>reserved=new List<Racer>();foreach(var c in state.racers.OrderByDescending(c=>c.pos)){Advance(c,dt/3.6f,reserved);reserved.Add(c);}
 		EndTelemetry(dt);state.clock+=dt;state.randomState=random.state;state.complete=Complete;
 	}
 	public bool TimeBudgetMovement=>state.movementRulesVersion>=1&&track.Generated&&ProgressiveCorners;
@@ -106,12 +106,12 @@ public class RaceSimulation {
 	public static float ClassifiedSeconds(Racer racer)=>Mathf.Max(0,(racer.finishTick-1)*1.8f)+racer.trackLimitPenaltySeconds;
 	float MoveCrossing(Racer c,float distance,float fallback){if(!moveTimes.TryGetValue(c.id,out var points)||points.Count==0)return fallback;if(distance<=points[0].x)return points[0].y;for(int n=1;n<points.Count;n++)if(distance<=points[n].x+0.0001f)return Mathf.Lerp(points[n-1].y,points[n].y,Mathf.InverseLerp(points[n-1].x,points[n].x,distance));return points[points.Count-1].y;}
 	void TimedCornerMove(Racer c,float start,ref float amount,List<Racer> reserved,float factor){
-		if(c.cornerControl==null)c.cornerControl=new List<CornerControl>();c.runoff=null;float maximum=Mathf.Min(track.finish,start+amount),budget=Mathf.Max(0,factor*PitServiceSeconds),spent=0,progress=start;
+		if(c.cornerControl==null)c.cornerControl=new List<CornerControl>();c.runoff=null;float maximum=Mathf.Min(track.finish,start+amount),budget=Mathf.Max(0,factor*3.6f),spent=0,progress=start;
 		float powerFactor=track.InCorner(start)?1:1+0.05f*c.straightTier,fromLane=boundary?.FirstOrDefault(x=>x.id==c.id)?.lane??c.lane,toLane=c.lane;
 		var path=new List<Vector2>{new Vector2(start,0)};moveTimes[c.id]=path;bool trouble=false;
 		var edges=track.generatedCorners.SelectMany(d=>new[]{d.entry,d.entry+d.span}).ToArray();
 		while(spent<budget-1e-5f&&progress<maximum-0.0001f){
-			float rate=Mathf.Max(0.001f,c.speed*powerFactor/PitServiceSeconds),step=Mathf.Min(1/60f,budget-spent,(maximum-progress)/rate),next=progress+rate*step;
+			float rate=Mathf.Max(0.001f,c.speed*powerFactor/3.6f),step=Mathf.Min(1/60f,budget-spent,(maximum-progress)/rate),next=progress+rate*step;
 			float tolerance=Mathf.Max(0.001f,Mathf.Abs(progress)*1.2e-7f);
 			foreach(float edge in edges){float distance=Mathf.Repeat(edge-progress,track.lap);if(distance<=tolerance||distance>=next-progress)continue;next=progress+distance;step=distance/rate;}
 			if(next<=progress||spent+step<=spent)break;float middle=(progress+next)*0.5f;float lane=LaneAt(middle);int group=track.GeneratedGroup(middle);
@@ -121,13 +121,13 @@ public class RaceSimulation {
 				float speedRatio=Mathf.Min(2,speed/Mathf.Max(1,limit));
 				float reverse=0;int sign=Mathf.Abs(curvature)>0.008f?Math.Sign(curvature):0;if(sign!=0){if(control.generatedSign!=0&&control.generatedSign!=sign)reverse=2;control.generatedSign=sign;}
 				int before=c.grip;SpendGeneratedGrip(c,(angle*0.1f+reverse)*speedRatio*speedRatio);control.wear+=before-c.grip;
-				float excess=Mathf.Max(0,speed-limit);control.clean&=excess<=0.1f;control.strain+=excess/20*(angle/PitSpeed*0.6f+(reverse>0?0.1f:0));
+				float excess=Mathf.Max(0,speed-limit);control.clean&=excess<=0.1f;control.strain+=excess/20*(angle/60*0.6f+(reverse>0?0.1f:0));
 				float pressureGrip=control.strain*GripStep(c);int generatedGripUse=Mathf.FloorToInt(Mathf.Min(control.temporaryGrip,pressureGrip));control.temporaryGrip-=generatedGripUse;
 				float generatedUnits=(generatedGripUse+SpendGeneratedGrip(c,Mathf.Max(0,pressureGrip-generatedGripUse)))/GripStep(c);control.strain=Mathf.Max(0,control.strain-generatedUnits);
 				if(generatedUnits>0)c.speed=Mathf.Max(20,c.speed-8*generatedUnits);
 				if(control.strain>=RunoffStrain){AddTelemetry(c,next,speed);control.clean=false;if(c.miracle){c.miracle=false;control.strain=0;c.speed=Mathf.Min(c.speed,limit/GripMultiplier(c));Tell(c,"MIRACLE · CONTROL RECOVERED",3);}
 				else{var departure=RRRacingLine.Travel(track,start,maximum,fromLane,toLane,Mathf.InverseLerp(start,maximum,next));TimedRunoff(c,start,next,LaneAt(next),departure,curvature,excess,control.strain,spent,budget,maximum,ref amount,reserved);c.sequence=0;return;}}
-				if(excess>0.1f){c.speed=Mathf.Max(20,c.speed-Mathf.Min(8,excess*0.18f)*angle/PitSpeed);trouble=true;}
+				if(excess>0.1f){c.speed=Mathf.Max(20,c.speed-Mathf.Min(8,excess*0.18f)*angle/60);trouble=true;}
 				float exit=corner.entry+lap*track.lap+corner.span;
 				if(exit<=next+0.001f&&!control.awarded){CleanCorner(c,control);if(control.clean){c.lastCorner=StintBattery?"CLEAN COMPLEX · CONTROLLED EXIT":"CLEAN COMPLEX · +1 BATTERY";Tell(c,c.lastCorner,2);}AddTelemetry(c,exit,Effective(c));}
 			}progress=next;}
@@ -136,7 +136,7 @@ public class RaceSimulation {
 		float LaneAt(float d){float u=Mathf.InverseLerp(start,maximum,d);return Mathf.Clamp(RRRacingLine.At(track,d)+Mathf.Lerp(fromLane-RRRacingLine.At(track,start),toLane-RRRacingLine.At(track,maximum),Mathf.SmoothStep(0,1,u)),-track.LaneLimit(d),track.LaneLimit(d));}
 	}
 	void TimedRunoff(Racer c,float start,float gate,float lane,RRCarPose departure,float curvature,float excess,float strain,float elapsed,float total,float maximum,ref float amount,List<Racer> reserved){
-		float severity=Mathf.Clamp01(excess/110+(strain-RunoffStrain)*0.2f),scale=track.length/track.lap;float speed0=Mathf.Max(0,c.speed/PitServiceSeconds),deceleration=Mathf.Lerp(10,22,severity);
+		float severity=Mathf.Clamp01(excess/110+(strain-RunoffStrain)*0.2f),scale=track.length/track.lap;float speed0=Mathf.Max(0,c.speed/3.6f),deceleration=Mathf.Lerp(10,22,severity);
 		float position=0;float markerDistance=gate;var path=new List<Vector3>{departure.position};var headings=new List<Vector3>{departure.forward};var checkpoints=new List<float>{elapsed};float startElapsed=elapsed;Vector3 heading=departure.forward,stop=departure.position;bool crossed=false;float excursionSeconds=elapsed;
 		while(elapsed<total-1e-5f&&speed0>0.001f&&position<maximum-gate-0.0001f){
 			float tick=Mathf.Min(1/60f,total-elapsed,speed0/deceleration),finish=Mathf.Max(0,speed0-deceleration*tick),distance=(speed0+finish)*0.5f*tick;
@@ -155,8 +155,8 @@ public class RaceSimulation {
 			path.Add(stop);headings.Add(nextForward);checkpoints.Add(elapsed);speed0=finish;
 		}
 		markerDistance=Mathf.Min(markerDistance,track.finish-0.001f);RRReplayMotion.Pose(track,markerDistance,0,out var lanePoint,out var tangent);float beyond=Vector3.Dot(stop-lanePoint,new Vector3(-tangent.z,0,tangent.x));
-		var motion=new RunoffMotion{timed=true,crossedLimits=crossed,excursionSeconds=excursionSeconds,heading=departure.forward,directions=headings.ToArray(),moveSeconds=total,gateSeconds=checkpoints[0],rejoinSpeed=Mathf.Lerp(PitSpeed,20,severity),times=checkpoints.ToArray(),path=path.ToArray(),gate=gate,end=markerDistance,gateLane=lane,endLane=beyond,start=departure.position,control=(departure.position+stop)*0.5f,stop=stop,spin=severity>0.82f};
-		c.runoff=motion;c.off=true;c.offSide=beyond<0?-1:1;c.lane=beyond;c.charge=0;c.speed=Mathf.Min(c.speed,speed0*PitServiceSeconds);c.targetSpeed=c.speed;
+		var motion=new RunoffMotion{timed=true,crossedLimits=crossed,excursionSeconds=excursionSeconds,heading=departure.forward,directions=headings.ToArray(),moveSeconds=total,gateSeconds=checkpoints[0],rejoinSpeed=Mathf.Lerp(60,20,severity),times=checkpoints.ToArray(),path=path.ToArray(),gate=gate,end=markerDistance,gateLane=lane,endLane=beyond,start=departure.position,control=(departure.position+stop)*0.5f,stop=stop,spin=severity>0.82f};
+		c.runoff=motion;c.off=true;c.offSide=beyond<0?-1:1;c.lane=beyond;c.charge=0;c.speed=Mathf.Min(c.speed,speed0*3.6f);c.targetSpeed=c.speed;
 		amount=Mathf.Max(0,markerDistance-start);moveFuel[c.id]=Mathf.Max(0,gate-start)+position;c.lastCorner=motion.spin?"SPIN · PRESS GO TO RECOVER":(crossed?"OFF TRACK · PRESS GO TO RECOVER":"SLIDE · PRESS GO TO RECOVER");Tell(c,c.lastCorner,3);
 		if(crossed)RegisterTrackLimit(c);
 	}
@@ -210,7 +210,7 @@ public class RaceSimulation {
 
 	public static CornerDef NextControl(TrackDef track, float position, out float ahead, out int phase) {
 		ahead = float.MaxValue; phase = 0; CornerDef result = null;
-		if(track.Generated){foreach(var g in track.generatedGates){float a=Mathf.Repeat(g.distance-position,track.lap);if(a<=0.001f)a=track.lap;if(a<ahead){ahead=a;phase=g.phase;var corner=track.corners[g.group];float limit=track.GeneratedLimit(g.distance,PitSpeed,RRRacingLine.At(track,g.distance));result=new CornerDef{name=corner.name+" · "+g.label,entry=corner.entry,exit=corner.exit,min=limit*0.8f,max=limit};}}return result;}
+		if(track.Generated){foreach(var g in track.generatedGates){float a=Mathf.Repeat(g.distance-position,track.lap);if(a<=0.001f)a=track.lap;if(a<ahead){ahead=a;phase=g.phase;var corner=track.corners[g.group];float limit=track.GeneratedLimit(g.distance,60,RRRacingLine.At(track,g.distance));result=new CornerDef{name=corner.name+" · "+g.label,entry=corner.entry,exit=corner.exit,min=limit*0.8f,max=limit};}}return result;}
 		foreach (CornerDef c in track.corners) for (int step = 0; step < 3; step++) {
 			float gate = Mathf.Repeat(track.Entry(c) + CornerSpan(track, c) * step * 0.5f - position, track.lap);
 			if (gate <= 0.001f) gate = track.lap; if (gate < ahead) { ahead = gate; phase = step; result = c; }
@@ -281,7 +281,7 @@ public class RaceSimulation {
 		for(int n=1;n<=40;n++){float t=n/40f;var pose=RRProgressiveMotion.Pose(track,gate,end,lane,endLane,null,motion,false,true,t);
 			if(state.racers.Any(other=>other!=c&&other.pit==0&&other.finished==0&&RRTrafficGeometry.Overlap(pose,other.off&&other.runoff!=null?new RRCarPose(other.runoff.stop,track.Tangent(other.pos)):RRTrafficGeometry.Road(track,other.pos,other.lane),out _,0.05f))){float prior=Mathf.Max(0,(n-1)/40f);var stopPose=RRProgressiveMotion.Pose(track,gate,end,lane,endLane,null,motion,false,true,prior);motion.control=Vector3.Lerp(motion.start,motion.control,prior);motion.stop=stopPose.position;motion.end=RRProgressiveMotion.ProjectStop(track,motion.stop,gate,end);var stoppedTangent=track.Tangent(motion.end);motion.endLane=Vector3.Dot(motion.stop-track.At(motion.end,0),new Vector3(-stoppedTangent.z,0,stoppedTangent.x));motion.spin=false;break;}}
 		end=motion.end;
-		c.runoff=motion;c.off=true;c.offSide=direction;c.lane=motion.endLane;c.charge=0;c.speed=Mathf.Max(20,c.speed-(20+PitSpeed*severity));c.targetSpeed=c.speed;
+		c.runoff=motion;c.off=true;c.offSide=direction;c.lane=motion.endLane;c.charge=0;c.speed=Mathf.Max(20,c.speed-(20+60*severity));c.targetSpeed=c.speed;
 		amount=end-start;c.lastCorner=motion.spin?"SPIN · PRESS GO TO RECOVER":"OFF TRACK · PRESS GO TO RECOVER";Tell(c,c.lastCorner,3);
 	}
 	ReplayFrame Snapshot(float time)=>new ReplayFrame {pathVersion=ProgressiveCorners?2:1,time=time,turn=state.turn,cars=state.racers.Select(r=>new ReplayCar{pitVisit=r.pitVisit?.Copy(),pitSamples=r.pitSamples?.Select(x=>new PitSample(x.time,new PitVisit{distance=x.distance,phase=x.phase})).ToList(),runoff=r.runoff,pos=r.pos,lane=r.lane,speed=Effective(r),off=r.off,dnf=r.dnf,pit=r.pit,finished=r.finished}).ToList()};
@@ -333,7 +333,7 @@ public class RaceSimulation {
 		racer.offSide=n%2==0?-1:1;if(!career&&!tutorial&&n>0)racer.deckArchetype=RRAIDecks.Names[aiColours[(n-1)%aiColours.Count]];if(driver!=null&&!RRStintPreview.Enabled){racer.straightTier=profile.run.teams[driver.team].straight/5;racer.rechargeTier=profile.run.teams[driver.team].recharge/5;}if(sim.StintBattery){racer.energy=RREnduranceBattery.StartEnergy();racer.deck=racer.deck.Select(RREnduranceBattery.Replacement).ToList();}sim.random.Shuffle(racer.deck);sim.InitializeObstacles(racer,seed^(uint)(-1640531527*(n+1)));sim.Draw(racer);state.racers.Add(racer);}
 		int human=state.racers.FindIndex(c=>c.id==profile.id);if(human>0){var car=state.racers[human];state.racers.RemoveAt(human);state.racers.Insert(0,car);}sim.SyncRequiredPits();state.randomState=sim.random.state;return sim;
 	}
-	void RecordGates(Racer c,float start,float end,float factor){int first=Mathf.Max(1,Mathf.FloorToInt(Mathf.Max(0,start)/(track.lap/3))+1),last=Mathf.FloorToInt(end/(track.lap/3));for(int n=first;n<=last;n++){float where=n*track.lap/3,ratio=(where-start)/Mathf.Max(0.001f,end-start);float time=TimeBudgetMovement&&moveTimes.ContainsKey(c.id)?state.clock+MoveCrossing(c,where,factor*PitServiceSeconds*ratio):state.realTime?state.clock-factor*PitServiceSeconds*(1-ratio):state.clock+factor*PitServiceSeconds*ratio;c.timingSplits.Add(Mathf.Max(0,time));}}
+	void RecordGates(Racer c,float start,float end,float factor){int first=Mathf.Max(1,Mathf.FloorToInt(Mathf.Max(0,start)/(track.lap/3))+1),last=Mathf.FloorToInt(end/(track.lap/3));for(int n=first;n<=last;n++){float where=n*track.lap/3,ratio=(where-start)/Mathf.Max(0.001f,end-start);float time=TimeBudgetMovement&&moveTimes.ContainsKey(c.id)?state.clock+MoveCrossing(c,where,factor*3.6f*ratio):state.realTime?state.clock-factor*3.6f*(1-ratio):state.clock+factor*3.6f*ratio;c.timingSplits.Add(Mathf.Max(0,time));}}
 	bool Rejoin(Racer c){
 		foreach(float candidate in LaneChoices(c,c.lane,c.pitExit)){
 			var incoming=RRTrafficGeometry.Road(track,c.pitExit,candidate);
@@ -373,7 +373,7 @@ public class RaceSimulation {
 		var card=Catalog.Card(name); if(c.energy<CardCost(c,name))return "Not enough battery";
 		if(name=="Second Wind"&&c.energy!=0)return "Requires zero battery";
 		if(name=="Calculated Risk"&&GripUnits(c)<2)return "Requires 40% grip";
-		if(name=="Regenerative Braking"&&c.speed<PitSpeed)return "Requires at least 60 km/h";
+		if(name=="Regenerative Braking"&&c.speed<60)return "Requires at least 60 km/h";
 		if(name=="Slipstream"&&!Slipstream(c))return "Requires a car within 30m ahead";
 		if(name=="Miracle"&&c.miracle||name=="Corner Rhythm"&&c.rhythm||name=="Pit Preparation"&&c.pitPrepared||name=="Perfect Sequence"&&c.sequence>0)return "Already armed";
 		return "";
@@ -431,7 +431,7 @@ public class RaceSimulation {
 			for(int i=0;i<c.hand.Count;i++)
 			{
 				string token=c.hand[i],name=Catalog.BaseCardName(token);if(Blocked(c,token)!="")continue;float score=0;var card=Catalog.Card(token);
-				if((name=="Charge"||name=="Charge 1")&&c.energy<5)score=PitSpeed;
+				if((name=="Charge"||name=="Charge 1")&&c.energy<5)score=60;
 				else if(name=="Fuel"&&c.fuel<Mathf.Min(2750,track.finish-c.pos+100))score=70;else if(name=="Second Wind")score=90;
 				else if(name=="Miracle"&&near&&GripUnits(c)<2)score=40;else if(name=="Pit Preparation"&&c.pitArmed)score=35;
 				else if(name=="Corner Rhythm"&&c.grip<MaxGrip(c))score=15;
@@ -451,7 +451,7 @@ public class RaceSimulation {
 		if(state.racers.Any(c=>ObstacleGoBlock(c)!=""||!string.IsNullOrEmpty(c.pendingChoice)))return;
 		SyncRequiredPits();foreach(var c in state.racers)PrepareRequiredPit(c);BeginTelemetry();boundary=state.racers.Select(c=>c.Copy()).ToList();
 		var committed=new List<Racer>();foreach(var c in state.racers.OrderByDescending(c=>c.pos).ThenBy(c=>state.online?RROnlineRules.Seed(state.resultId+":"+state.turn+":"+c.id):0).ThenBy(c=>c.id)){Advance(c,factor,committed);committed.Add(c);}
-		EndTelemetry(factor*PitServiceSeconds);ExpandedTurnEnd();state.turn++;state.clock+=factor*PitServiceSeconds;
+		EndTelemetry(factor*3.6f);ExpandedTurnEnd();state.turn++;state.clock+=factor*3.6f;
 		if(StintBattery)foreach(var c in state.racers.Where(r=>r.finished==0&&!r.dnf))c.energy=Mathf.Min(5,c.energy+RREnduranceBattery.Income());
 		foreach(var c in state.racers.Where(c=>c.finished==0))if(!StintCards||c.pit<=0){DiscardOrdinaryHand(c,true);Draw(c);}
 		state.randomState=random.state;state.complete=Complete;
@@ -460,7 +460,7 @@ public class RaceSimulation {
 		if(state.localRealtimeTest){LocalContinuousStep(dt);return;}
 		state.clock+=dt;state.turn=(int)(state.clock*10)+1;bool ready=(int)(state.clock*10)%20==0;
 		foreach(var c in state.racers){if(c.finished>0)continue;if(c.wait>0)c.wait=Mathf.Max(0,c.wait-dt);if(ready&&c!=state.racers[0]){float intendedSpeed=c.speed;c.speed=c.targetSpeed;PlanAI(c);c.targetSpeed=c.speed;c.speed=intendedSpeed;}c.speed=Mathf.MoveTowards(c.speed,c.targetSpeed,(c.targetSpeed<c.speed?40:20)*dt);Cap(c);}
-		boundary=state.racers.Select(c=>c.Copy()).ToList();List<Racer> reserved=new List<Racer>();foreach(var c in state.racers.OrderByDescending(c=>c.pos)){Advance(c,dt/PitServiceSeconds,reserved);reserved.Add(c);}
+		boundary=state.racers.Select(c=>c.Copy()).ToList();List<Racer> reserved=new List<Racer>();foreach(var c in state.racers.OrderByDescending(c=>c.pos)){Advance(c,dt/3.6f,reserved);reserved.Add(c);}
 		state.randomState=random.state;state.complete=Complete;
 	}
 	bool MovementClear(Racer c,float move,float lane,List<Racer> reserved){
@@ -508,7 +508,7 @@ public class RaceSimulation {
 		moveTimes.Remove(c.id);moveFuel.Remove(c.id);c.pitSamples=null;
 		if(c.pitVisit!=null&&c.pitVisit.phase==3)c.pitVisit=null;
 		if(c.finished>0||ObstacleGoBlock(c)!=""||FuelStop(c))return;PrepareRequiredPit(c);Cap(c);if(c.wait>0)return;
-		if(state.pitRulesVersion>=1&&c.pit>0&&c.pitVisit!=null&&c.pitVisit.Valid){AdvanceTimedPit(c,factor*PitServiceSeconds,0,reserved);return;}
+		if(state.pitRulesVersion>=1&&c.pit>0&&c.pitVisit!=null&&c.pitVisit.Valid){AdvanceTimedPit(c,factor*3.6f,0,reserved);return;}
 		if(c.pit>0)
 		{
 			if(c.pit==1&&!Rejoin(c)){if(state.realTime)c.wait=0.3f;return;}
@@ -557,8 +557,8 @@ public class RaceSimulation {
 		if(c.pitArmed&&remaining<=move+(state.pitRulesVersion>=1?0.001f:0)&&!c.off){move=remaining;c.pitEntry=c.pos+move;c.pitExit=c.pitEntry+track.PitEntryOffset+track.PitExitOffset;c.pit=c.pitPrepared?1:2;
 			if(state.pitRulesVersion>=1)
 			{
-				float entryTime=MoveCrossing(c,c.pitEntry,c.speed>0?remaining/c.speed*PitServiceSeconds:factor*PitServiceSeconds);
-				c.fuel=Mathf.Max(0,c.fuel-move);float launchPos=c.pos;c.pos=c.pitEntry;RecordGates(c,launchPos,c.pos,factor);StartTimedPit(c,Mathf.Min(factor*PitServiceSeconds,entryTime),factor*PitServiceSeconds,reserved);return;
+				float entryTime=MoveCrossing(c,c.pitEntry,c.speed>0?remaining/c.speed*3.6f:factor*3.6f);
+				c.fuel=Mathf.Max(0,c.fuel-move);float launchPos=c.pos;c.pos=c.pitEntry;RecordGates(c,launchPos,c.pos,factor);StartTimedPit(c,Mathf.Min(factor*3.6f,entryTime),factor*3.6f,reserved);return;
 			}
 			c.pitPrepared=false;c.pitArmed=false;c.wait=state.realTime?2:0;
 		}
@@ -567,10 +567,10 @@ public class RaceSimulation {
 		{
 			c.charge+=moved*(1+0.05f*c.rechargeTier);
 			while(c.charge>=250){c.charge-=250;c.energy=Mathf.Min(5,c.energy+1);c.emptySeconds=0;}
-			if(c.energy<5){c.emptySeconds+=factor*PitServiceSeconds*(1+0.05f*c.rechargeTier);if(c.emptySeconds>=PitServiceSeconds){c.energy++;c.emptySeconds=0;c.charge=0;}}else c.emptySeconds=0;
+			if(c.energy<5){c.emptySeconds+=factor*3.6f*(1+0.05f*c.rechargeTier);if(c.emptySeconds>=3.6f){c.energy++;c.emptySeconds=0;c.charge=0;}}else c.emptySeconds=0;
 		}
 		IntroduceObstacles(c);if(state.realTime&&!state.localRealtimeTest&&c.hand.Count==0)Draw(c);
-		if(c.pos>=track.finish&&!OwesPit(c)){c.finished=state.turn;c.finishTick=TimeBudgetMovement?1+(state.clock+MoveCrossing(c,track.finish,factor*PitServiceSeconds))/1.8f:state.turn+(track.finish-start)/Mathf.Max(move,0.001f);c.miracle=c.rhythm=c.pitPrepared=false;c.nextDraw=c.sequence=0;}
+		if(c.pos>=track.finish&&!OwesPit(c)){c.finished=state.turn;c.finishTick=TimeBudgetMovement?1+(state.clock+MoveCrossing(c,track.finish,factor*3.6f))/1.8f:state.turn+(track.finish-start)/Mathf.Max(move,0.001f);c.miracle=c.rhythm=c.pitPrepared=false;c.nextDraw=c.sequence=0;}
 		FuelStop(c);
 	}
 	public List<Racer> Results()=>state.racers.OrderBy(c=>c.dnf).ThenBy(c=>c.finished>0?ClassifiedTick(c):float.MaxValue).ThenByDescending(c=>c.pos).ToList();
@@ -680,7 +680,7 @@ public class RaceSimulation {
 			if(elapsedFromVisit==previousMoveTime&&v.phase==1&&v.service>0)continue;
 			if(elapsedFromVisit==previousMoveTime&&v.phase==3)break;
 		}
-		RecordGates(c,before,c.pos,(offset+seconds)/PitServiceSeconds);
+		RecordGates(c,before,c.pos,(offset+seconds)/3.6f);
 		if(v.phase>=3&&state.realTime){DiscardOrdinaryHand(c,false);Draw(c);}
 	}
 	public string message{get=>latestMessage;set{latestMessage=value;driverMessages.CurrentTurn=state?.turn??0;driverMessages.Post(value,2);}}

@@ -54,7 +54,7 @@ namespace ZenneVik.RogueRacing
             }
             Panel(new Rect(70, 200, 1780, 730), 0.97f);
             Text(new Rect(100, 225, 1720, 60), "CHOOSE YOUR CIRCUIT", 34, null, true);
-            Text(new Rect(150, 300, 1620, 90), "Pick the same circuit: race there. Pick different circuits: race the one neither driver chose.\nYour locked choice stays hidden from your opponent.", TablePageSize, null, true);
+            Text(new Rect(150, 300, 1620, 90), "Pick the same circuit: race there. Pick different circuits: race the one neither driver chose.\nYour locked choice stays hidden from your opponent.", 24, null, true);
             for (int i = 0; i < view.trackChoices.Count; i++)
             {
                 int id = view.trackChoices[i];
@@ -146,7 +146,7 @@ namespace ZenneVik.RogueRacing
                 int p = CareerRules.PackPrice(theme);
                 if (Button(new Rect(x + 30, 575, 355, 45), "BUY · $" + p, a.cash >= p && !view.queued)) online.Send(new OnlineRequest { op = "pack", theme = theme });
             }
-            Text(new Rect(100, 685, 1650, 80), "Cards are sold in packs only. Duplicates are physical copies with their own uses. Online cash and decks remain separate from your career.", TablePageSize);
+            Text(new Rect(100, 685, 1650, 80), "Cards are sold in packs only. Duplicates are physical copies with their own uses. Online cash and decks remain separate from your career.", 24);
             Text(new Rect(100, 795, 1650, 85), "Each pack contains five cards. Rarity odds are the same for all packs: 50% three Common + two Uncommon; 50% four Common + one Rare.", 22);
         }
 
@@ -174,7 +174,7 @@ namespace ZenneVik.RogueRacing
             Panel(new Rect(430, 180, 1060, 720));
             CardFace(new Rect(480, 250, 300, 490), onlineInspect, false, true);
             Text(new Rect(830, 260, 600, 60), Catalog.Card(onlineInspect).name, 30);
-            Text(new Rect(830, 360, 590, 330), Catalog.Card(onlineInspect).description, TablePageSize);
+            Text(new Rect(830, 360, 590, 330), Catalog.Card(onlineInspect).description, 24);
             if (Button(new Rect(860, 770, 500, 60), "CLOSE", true)) modal = "";
         }
 
@@ -183,7 +183,7 @@ namespace ZenneVik.RogueRacing
             var rec = online.view.account.tracks.FirstOrDefault(t => t.track == onlineTrack);
             Panel(new Rect(450, 250, 1020, 470));
             Text(new Rect(490, 280, 940, 60), Catalog.Tracks.First(t => t.id == onlineTrack).name, 32, null, true);
-            Text(new Rect(490, 365, 940, 80), "One rating per account. Choosing again replaces your previous rating.", TablePageSize, null, true);
+            Text(new Rect(490, 365, 940, 80), "One rating per account. Choosing again replaces your previous rating.", 24, null, true);
             for (int i = 1; i <= 5; i++) if (Choice(new Rect(520 + (i-1) * 175, 480, 155, 70), i + " ★", rec != null && rec.stars == i)) { online.Send(new OnlineRequest { op = "rate", track = onlineTrack, index = i }); modal = ""; }
             if (Button(new Rect(710, 610, 500, 60), "CLOSE", true)) modal = "";
         }
