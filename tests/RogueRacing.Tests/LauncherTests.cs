@@ -1,4 +1,4 @@
-// The launcher's jobs (001_Updater, ZenneVikLauncher.exe), each run as a user runs it: with Mono, under Xvfb where a window opens,
+// The launcher's jobs (Updater/, ZenneVikLauncher.exe), each run as a user runs it: with Mono, under Xvfb where a window opens,
 // in a temp copy of the build output. No key is made and nothing is signed: feeds and manifests here carry no valid signature.
 using System;
 using System.Collections.Generic;
