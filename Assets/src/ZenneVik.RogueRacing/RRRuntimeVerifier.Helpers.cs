@@ -51,7 +51,7 @@ namespace ZenneVik.RogueRacing
             return times[times.Count / 2];
         }
 
-        // Suites whose bodies are written elsewhere: the decompiled iterators of RRRuntimeVerifier.3.cs.
+        // Suites whose bodies are written elsewhere: the decompiled iterators of RRRuntimeVerifier.Iterators.cs.
         IEnumerator VerifyStint035(RRGame game) => new VerifyStint035Iterator(0) { owner = this, game = game };
         IEnumerator VerifyTraining(RRGame game) => new VerifyTrainingIterator(0) { owner = this, game = game };
 

@@ -6,7 +6,7 @@ namespace ZenneVik.RogueRacing
 {
     public partial class RRRuntimeVerifier
     {
-        // The other half of the decompiled iterator VerifyStint035Iterator (RRRuntimeVerifier.3.cs): its state, captured values and Dispose.
+        // The other half of the decompiled iterator VerifyStint035Iterator (RRRuntimeVerifier.Iterators.cs): its state, captured values and Dispose.
         private sealed partial class VerifyStint035Iterator
         {
             private int state;
