@@ -7,7 +7,7 @@ using Xunit;
 using ZenneVik.RogueRacing;
 using static WheelTests; // Type, Frames, Until, Screen: typed commands played through the stand-in's loop
 
-// Issue 7's race jobs, played from the game's start as a player does them: a new driver, the garage, then the race.
+// The race jobs, played from the game's start as a player does them: a new driver, the garage, then the race.
 // Long runs to the flag use the game's own public methods (PlanAI, Resolve), as its verifiers do.
 [Collection("Game loop")]
 public class RaceJobTests : IDisposable
